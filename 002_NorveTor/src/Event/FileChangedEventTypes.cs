@@ -1,0 +1,12 @@
+namespace NorveTor.Event
+{
+    /// <summary>
+    /// Values are implicit; append new kinds at the end.
+    /// </summary>
+    public enum FileChangedEventTypes
+    {
+        FileSystem,
+        WatchingIdle,
+        OutsideClosed,
+    }
+}

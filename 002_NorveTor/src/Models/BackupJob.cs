@@ -1,0 +1,6 @@
+namespace NorveTor.Models
+{
+    public partial class BackupJob
+    {
+    }
+}

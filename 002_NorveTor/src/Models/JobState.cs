@@ -1,0 +1,12 @@
+namespace NorveTor.Models
+{
+    /// <summary>
+    /// Implicit values 0 to 2.
+    /// </summary>
+    public enum JobState
+    {
+        Pending,
+        Running,
+        Waiting
+    }
+}

@@ -1,0 +1,11 @@
+namespace NorveTor.Models
+{
+    /// <summary>
+    /// Implicit values 0 and 1.
+    /// </summary>
+    public enum ServiceProtocol
+    {
+        RESTful,
+        WebDav,
+    }
+}

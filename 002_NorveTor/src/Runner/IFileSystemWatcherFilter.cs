@@ -1,0 +1,11 @@
+namespace NorveTor.Runner
+{
+    /// <summary>
+    /// Returning true suppresses the event for that path.
+    /// </summary>
+    public interface IFileSystemWatcherFilter
+    {
+        bool IgnoreDeletedFileSystem(string fullPath);
+        bool IgnoreChangedFileSystem(string fullPath);
+    }
+}
