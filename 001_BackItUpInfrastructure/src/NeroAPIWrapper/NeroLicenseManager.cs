@@ -384,7 +384,7 @@ namespace BackItUp.Infrastructure.NeroAPIWrapper
             }
             catch (System.Exception e)
             {
-                LogHelper.UILogger.DebugFormat("GetNero365State excetpion:", e);
+                LogHelper.UILogger.Debug("GetNero365State excetpion:", e);
             }
            
             return nero365State;
@@ -533,20 +533,19 @@ namespace BackItUp.Infrastructure.NeroAPIWrapper
             }
             catch (Exception e)
             {
-                LogHelper.UILogger.DebugFormat("IsApplicationLicenseValid exception", e);
+                LogHelper.UILogger.Debug("IsApplicationLicenseValid exception", e);
             }
             finally
             {
                 result = !IsLicenseExpired;
                 IsClosedByLicense = IsLicenseExpired;
+                lock (this)
+                {
+                    checkLicenseCount--;
+                }
             }
                        
             SetIsLicenseWindowPopup(false);
-
-            lock (this)
-            {
-                checkLicenseCount--;
-            }
 
             LogHelper.UILogger.DebugFormat("IsApplicationLicenseValid end" + Thread.CurrentThread.ManagedThreadId.ToString() + "Name: " + Thread.CurrentThread.Name);
 
