@@ -47,5 +47,14 @@ namespace Utilities.Common
             }
             return id;
         }
+
+        public static string ReplacePlaceHolder(string text, string placeHolder, string value)
+        {
+            if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(placeHolder))
+            {
+                return text;
+            }
+            return text.Replace(placeHolder, value ?? string.Empty);
+        }
     }
 }
