@@ -501,8 +501,6 @@ namespace NorveTor.Core
             {
                 mbJob.IsDeleted = true;
 
-                // GetJobFile and GetJobErrorFile have no MobileBackup case and return an empty
-                // string for this job type.
                 string fileName = GetJobFile(mbJob);
                 string errorFileName = GetJobErrorFile(mbJob);
                 _jobLoader.Delete(fileName);
@@ -763,6 +761,7 @@ namespace NorveTor.Core
             switch (job.Type)
             {
                 case JobType.Backup:
+                case JobType.MobileBackup:
                     jobFile = Path.Combine(FolderDefine.SaveJobFolder, job.JobID + ".nji");
                     break;
 
@@ -788,6 +787,7 @@ namespace NorveTor.Core
             switch (job.Type)
             {
                 case JobType.Backup:
+                case JobType.MobileBackup:
                     jobErrorFile = Path.Combine(FolderDefine.SaveJobFolder, job.JobID + ".Error.xml");
                     break;
 
