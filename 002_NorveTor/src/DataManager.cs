@@ -7,7 +7,6 @@ using NorveTor.Cloud;
 using Utilities;
 using Alphaleonis.Win32.Filesystem;
 using Utilities.Common;
-using NorveTor.Repository;
 using NorveTor.Models;
 using NorveTor.Indexing;
 using NorveTor.Cloud.WebDav;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Alphaleonis.Win32.Filesystem;
 using NorveTor.Indexing;
 using Utilities.Common;
-using Utilities.Logger;
 using Utilities.Extensions;
 
 namespace NorveTor.Comparer

@@ -1,4 +1,4 @@
-using NorveTor.Native.ExtensionErrorNative;
+using static NorveTor.Native.ExtensionErrorNative;
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;

@@ -1,5 +1,4 @@
 using BackItUp;
-using NorveTor.Enums;
 using NorveTor.Event;
 using NorveTor.Models;
 

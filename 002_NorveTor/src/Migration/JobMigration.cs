@@ -4,11 +4,8 @@ using System.Runtime.InteropServices;
 using Alphaleonis.Win32.Filesystem;
 using BackItUp.NLogger;
 using NorveTor.Error;
-using NorveTor.Internal;
 using NorveTor.Migration;
 using NorveTor.Models;
-using NorveTor.Operations;
-using NorveTor.ViewModels;
 using NBEngineLib;
 
 namespace NorveTor.Migration

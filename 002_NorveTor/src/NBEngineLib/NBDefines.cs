@@ -47,7 +47,11 @@ namespace NBEngineLib
         /// This is bit 16, the first value above the 16-bit range the earlier flags use, so the
         /// underlying type must stay at least 32 bits wide.
         /// </summary>
-        RD_READ_WRITE_FOR_RESTORE = 0x00010000
+        RD_READ_WRITE_FOR_RESTORE = 0x00010000,
+        RD_LAST_BACKEDUP = 0x00020000,
+        RD_LOAD_NO_FILE_DATA = 0x00040000,
+        READ_DATA_TYPE_JOB_DATA = 0x00080000,
+        READ_DATA_TYPE_LAST_BACKUP_FILE = 0x00100000
     }
 
     /// <summary>

@@ -1,4 +1,3 @@
-using NorveTor.Indexing;
 using NorveTor.Native;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -22,11 +21,11 @@ namespace NorveTor.Native
 
 
     /// <summary>
-    /// The native side passes a long percentage and byte count; the item argument is marshalled by
-    /// the runtime's default rules for its type.
+    /// Progress of a restore module: availInfo says which arguments hold data (a finished file and
+    /// its size, or a percentage and the remaining seconds, or a step name in currentFile).
     /// </summary>
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-    public delegate void RestoreProgressCallback(long lPercentOfTotalDone, long lTotalBytesDone, IndexingFile item);
+    public delegate void RestoreProgressCallback(ProgressAvailableInfo availInfo, int progressOrState, long remainingTimeOrFileSize, [MarshalAs(UnmanagedType.LPWStr), In] string currentFile, int lNBErrorCode);
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     public delegate void RestoreEndCallback(int lNBErrorCode);

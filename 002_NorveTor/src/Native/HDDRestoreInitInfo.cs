@@ -1,8 +1,4 @@
 using System.Runtime.InteropServices;
-using Garronor.BIU.Core.Models;
-using NorveTor.ViewModels;
-using static NorveTor.Native.RestoreSettings;
-using static NorveTor.Native.RestoreSourceInit;
 
 namespace NorveTor.Native
 {

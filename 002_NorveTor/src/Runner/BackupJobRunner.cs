@@ -19,10 +19,7 @@ using NorveTor.Event;
 using NorveTor.Error;
 using NorveTor.Cloud;
 using Utilities.Common;
-using NorveTor.Authentication;
 using Utilities.Extensions;
-using NorveTor.Common;
-using NorveTor.Command;
 
 namespace NorveTor.Runner
 {

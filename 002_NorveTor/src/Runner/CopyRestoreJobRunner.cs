@@ -7,7 +7,6 @@ using NorveTor.Models;
 using NorveTor.Native;
 using Alphaleonis.Win32.Filesystem;
 using NorveTor.Event;
-using NorveTor.Common;
 using File = Alphaleonis.Win32.Filesystem.File;
 using Path = Alphaleonis.Win32.Filesystem.Path;
 

@@ -4,7 +4,6 @@ using NorveTor.Models;
 using NorveTor.Native;
 using NorveTor.Transfer;
 using NBEngineLib;
-using NLogger;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,17 +1,14 @@
 using Alphaleonis.Win32.Filesystem;
 using BackItUp.NLogger;
 using NorveTor.Database;
-using NorveTor.ExtendFilePathName;
 using NorveTor.Indexing;
 using NorveTor.Indexing.Internal;
 using NorveTor.JsonModel;
 using NorveTor.Native;
-using NorveTor.Operation.Model;
 using NorveTor.Transfer;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Utilities.Extension;
 
 namespace NorveTor.Runner
 {

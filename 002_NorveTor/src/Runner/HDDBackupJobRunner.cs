@@ -14,7 +14,6 @@ using Utilities.Common;
 
 using Alphaleonis.Win32.Filesystem;
 using NorveTor.Core;
-using NorveTor.View;
 
 namespace NorveTor.Runner
 {

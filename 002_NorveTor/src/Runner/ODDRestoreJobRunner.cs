@@ -2,16 +2,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using NorveTor.Crypto;
 using NorveTor.Error;
 using NorveTor.Event;
 using NorveTor.Migration;
 using NorveTor.Models;
 using NorveTor.Native;
-using NorveTor.Persist;
-using NorveTor.RestorePoint;
 using NorveTor.Transfer;
-using NorveTor.Utility;
 using NBEngineLib;
 
 namespace NorveTor.Runner

@@ -1,21 +1,16 @@
 using NorveTor.Error;
 using NorveTor.Event;
-using NorveTor.Log;
 using NorveTor.Models;
 using NorveTor.Native;
-using NorveTor.Parameter;
-using NorveTor.Service;
 using NorveTor.Transfer;
 using Microsoft.Win32;
 using NBEngineLib;
 using DeviceManage;
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using System.Windows.Documents;
 
 namespace NorveTor.Runner
 {

@@ -4,16 +4,12 @@ using System.Collections.Generic;
 using NorveTor.Models;
 using NorveTor.Database;
 using NorveTor.Error;
-using NorveTor.OP;
 using NorveTor.Transfer;
-using NorveTor.Config;
 using NorveTor.Event;
 using NorveTor.Cloud;
-using NorveTor.Profile;
 using NorveTor.Native;
 
 
-using DriveInfo = Utilities.DriveInfo;
 using BackItUp.OnlineService;
 using System.Diagnostics;
 

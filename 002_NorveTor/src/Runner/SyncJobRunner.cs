@@ -8,7 +8,6 @@ using NorveTor.Native;
 using NorveTor.Transfer;
 using DeviceManage.Helper;
 using DeviceManage.IntegratedModel;
-using NLogger;
 using System;
 using System.Collections.Generic;
 using System.IO;

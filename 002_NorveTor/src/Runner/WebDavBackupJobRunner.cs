@@ -1,4 +1,3 @@
-using alphaleon.BackItUp.IO;
 using Alphaleonis.Win32.Filesystem;
 using BackItUp.NLogger;
 using BackItUp.OnlineService;
@@ -12,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Utilities.Extensions;
-using BCK = NorveTor.Kernel;
 
 #pragma warning disable IDE0079 // 请删除不必要的忽略
 #pragma warning disable IDE1006 // 命名样式

@@ -1,4 +1,3 @@
-using alphaleon.BackItUp.IO;
 using Alphaleonis.Win32.Filesystem;
 using BackItUp.NLogger;
 using BackItUp.OnlineService;

@@ -1,7 +1,6 @@
 using System;
 using BackItUp.OnlineService;
 using NorveTor.Cloud;
-using NorveTor.Jobs;
 using NorveTor.Models;
 using NorveTor.Native;
 using Alphaleonis.Win32.Filesystem;

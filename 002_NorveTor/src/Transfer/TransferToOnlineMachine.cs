@@ -4,8 +4,6 @@ using BackItUp.NLogger;
 using BackItUp.OnlineService;
 using NorveTor.Cloud;
 using NorveTor.Runner;
-using NorveTor.Setting;
-using NorveTor.Utilities.Extension.TransferItemExt;
 using BackItUp.Network.Common;
 using Alphaleonis.Win32.Filesystem;
 using Utilities.Common;

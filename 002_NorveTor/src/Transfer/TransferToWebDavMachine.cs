@@ -3,7 +3,6 @@ using BackItUp.OnlineService.WebDav;
 using BackItUp.OnlineService.WebDav.Model;
 using NorveTor.Cloud;
 using NorveTor.Cloud.WebDav;
-using NorveTor.Engine;
 using NorveTor.Models;
 using NorveTor.Runner;
 using Utilities.Common;

@@ -1,11 +1,9 @@
-using NorveTor.Desktop;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using Utilities.Common;
 using NorveTor.Models;
-using Utilities.Common.Services;
 using NorveTor.Event;
 
 namespace NorveTor.Indexing.Internal

@@ -1,6 +1,5 @@
 using NorveTor.Native;
 using NorveTor.Transfer;
-using OnlineService;
 using System.Threading;
 
 namespace NorveTor.Runner.Operator
