@@ -8,3 +8,12 @@ namespace NorveTor.Migration
     /// </summary>
     public delegate void JobMigrationEventHandler(object sender, JobMigrationEventArgs e);
 }
+
+namespace NorveTor.Migration
+{
+    public class JobMigrationEventArgs : System.EventArgs
+    {
+        public JobMigrationContent content { get; set; }
+        public bool IsStart { get; set; }
+    }
+}
