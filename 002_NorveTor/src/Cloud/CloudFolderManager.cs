@@ -384,7 +384,7 @@ namespace NorveTor.Cloud
 
                 if(eArgs != null && eArgs.Exception != null)
                 {
-                    if(eArgs.Exception.ServiceError == ServiceErrors.Conflict)
+                    if(eArgs.Exception.ServiceError == BackItUp.Network.Common.ServerErrors.Conflict)
                     {
                         newFolder = GetFolder(parent, name, ref isBreak);
                     }

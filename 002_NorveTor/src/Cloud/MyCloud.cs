@@ -553,7 +553,7 @@ namespace NorveTor.Cloud
                     {
                         EventHandler<CloudServiceEventArgs> userReadyHandle = (s, e) =>
                         {
-                            if (!e.IsSucceeded && e.Exception != null && e.Exception.ServiceError == (int)System.Net.HttpStatusCode.Unauthorized)
+                            if (!e.IsSucceeded && e.Exception != null && (int)e.Exception.ServiceError == (int)System.Net.HttpStatusCode.Unauthorized)
                             {
                                 isAuthAvail = false;
                                 LogManager.DefaultLogger.DebugFormat("RequestUser faile, exception: {0}", e.Exception.Message);
@@ -665,7 +665,7 @@ namespace NorveTor.Cloud
 
             // Maintenance Mode is disabled to Fix 203-938
             LogHelper.UILogger.Warn("CheckMaintenanceMode is disabled in code, please reopen it if you needed it again");
-            int state = (int)CloudServiceState.Normal;
+            int state = (int)CloudServiceState.Working;
 
             retryAfter = 0;
 
@@ -765,12 +765,12 @@ namespace NorveTor.Cloud
             // value gives 0.
             if (isFromCache)
             {
-                return Extension.IsNull(this.CachedSubscription) ? 0L :
-                       Extension.IsNull(this.CachedSubscription.TotalSpace) ? 0L : this.CachedSubscription.TotalSpace.Value;
+                return this.CachedSubscription.IsNull() ? 0L :
+                       this.CachedSubscription.TotalSpace.IsNull() ? 0L : this.CachedSubscription.TotalSpace.Value;
             }
            
-            return Extension.IsNull(this.Subscription)? 0L :
-                                          Extension.IsNull(this.Subscription.TotalSpace) ? 0L : this.Subscription.TotalSpace.Value;
+            return this.Subscription.IsNull()? 0L :
+                                          this.Subscription.TotalSpace.IsNull() ? 0L : this.Subscription.TotalSpace.Value;
         }
 
         //Ellemex-202 show the used cloud storage space
@@ -778,11 +778,11 @@ namespace NorveTor.Cloud
         {
             if (isFromCache)
             {
-                return Extension.IsNull(this.CachedSubscription) ? 0L :
-                       Extension.IsNull(this.CachedSubscription.UsedSpace) ? 0L : this.CachedSubscription.UsedSpace.Value;
+                return this.CachedSubscription.IsNull() ? 0L :
+                       this.CachedSubscription.UsedSpace.IsNull() ? 0L : this.CachedSubscription.UsedSpace.Value;
             }
-            return Extension.IsNull(this.Subscription) ? 0L :
-                   Extension.IsNull(this.Subscription.UsedSpace) ? 0L : this.Subscription.UsedSpace.Value;
+            return this.Subscription.IsNull() ? 0L :
+                   this.Subscription.UsedSpace.IsNull() ? 0L : this.Subscription.UsedSpace.Value;
         }
     }
 }

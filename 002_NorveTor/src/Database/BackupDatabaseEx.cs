@@ -206,7 +206,7 @@ namespace NorveTor.Database
                     foreach (var script in CREATE_TABLE_SQL)
                     {
                         Int64 rowCount = 0;
-                        this.ExecuteSQL(script, out rowCount);
+                        this.ExecuteSQL(script, ref rowCount);
                     }
                 }
 
@@ -259,7 +259,7 @@ namespace NorveTor.Database
             EnsureIsOpen();
 
             long rowCount = 0;
-            ExecuteSQL(DELETE_ALL_RECORDS, out rowCount);
+            ExecuteSQL(DELETE_ALL_RECORDS, ref rowCount);
         }
 
 
@@ -323,7 +323,7 @@ namespace NorveTor.Database
                 oneFile.ModiticationTimeLocal == null ? 0 : (long)oneFile.ModiticationTimeLocal.Value.Ticks, oneFile.CreationTime.Ticks,
                 oneFile.CreationTimeLocal == null ? 0 : (long)oneFile.CreationTimeLocal.Value.Ticks
                 );
-            if (ExecuteSQL(insertSql, out rowCount) != SqliteError.SQLITE_OK)
+            if (ExecuteSQL(insertSql, ref rowCount) != SqliteError.SQLITE_OK)
             {
                 LogHelper.DefaultLogger.DebugFormat("ExecuteSQL Failed:{0}", localFilePath);
                 result = false;
@@ -381,7 +381,7 @@ namespace NorveTor.Database
             long llVM = 0;
 
             // Returns 0 when the query fails or yields no value.
-            if (QuerySQL(SELECT_FILES_COUNT, out row, out col, out llVM))
+            if (QuerySQL(SELECT_FILES_COUNT, ref row, ref col, ref llVM))
             {
                 LogHelper.DefaultLogger.InfoFormat("QuerySQL, _cookie={0}, SQL={1}, Row={2}, Column={3}, llVM={4}", this._cookie, SELECT_FILES_COUNT, row, col, llVM);
                 if (row > 0)
@@ -472,7 +472,7 @@ namespace NorveTor.Database
 
             string sql = string.Format(
                 SELECT_ONE_FILE_BY_PATH, filepath);
-            if (QuerySQL(sql, out row, out col, out llVM))
+            if (QuerySQL(sql, ref row, ref col, ref llVM))
             {
                 // Only the first matching row is read.
                 if (row > 0)
@@ -571,7 +571,7 @@ namespace NorveTor.Database
             // Select the row
             int row = 0, col = 0;
             long llVM = 0;
-            if (QuerySQL(sql, out row, out col, out llVM))
+            if (QuerySQL(sql, ref row, ref col, ref llVM))
             {
                 LogHelper.DefaultLogger.InfoFormat("QuerySQL, _cookie={0}, SQL={1}, Row={2}, Column={3}, llVM={4}", this._cookie, sql, row, col, llVM);
                 // Row numbers start at 1; NextRow must be called once per row so field reads move
@@ -677,7 +677,7 @@ namespace NorveTor.Database
                 dbFile.CreationTimeLocal == null ? 0 : dbFile.CreationTimeLocal.Value.Ticks, dbFile.Id
                 );
             // Matches by Id, so dbFile must come from a read of this store.
-            return ExecuteSQL(updateSql, out rowCount) == SqliteError.SQLITE_OK;
+            return ExecuteSQL(updateSql, ref rowCount) == SqliteError.SQLITE_OK;
         }
         #endregion
 
@@ -697,7 +697,7 @@ namespace NorveTor.Database
             int row = 0, col = 0;
             long llVM = 0;
 
-            if (QuerySQL(SELECT_ALL_CONFIG, out row, out col, out llVM))
+            if (QuerySQL(SELECT_ALL_CONFIG, ref row, ref col, ref llVM))
             {
                 LogHelper.DefaultLogger.InfoFormat("QuerySQL, _cookie={0}, SQL={1}, Row={2}, Column={3}, llVM={4}", this._cookie, SELECT_ALL_CONFIG, row, col, llVM);
                 for (int i = 1; i <= row; i++)
@@ -742,7 +742,7 @@ namespace NorveTor.Database
             long llVM = 0;
 
             string sql = string.Format(SELECT_ONE_CONFIG, EscapeSpecialString(key));
-            if (QuerySQL(sql, out row, out col, out llVM))
+            if (QuerySQL(sql, ref row, ref col, ref llVM))
             {
                 LogHelper.DefaultLogger.InfoFormat("QuerySQL, _cookie={0}, SQL={1}, Row={2}, Column={3}, llVM={4}", this._cookie, sql, row, col, llVM);
                 // Keys are unique and compared without case, so at most one row matches.
@@ -780,7 +780,7 @@ namespace NorveTor.Database
 
             var rowCount = 0L;
             string deleteSql = string.Format(REMOVE_ONE_CONFIG, EscapeSpecialString(key));
-            if (ExecuteSQL(deleteSql, out rowCount) == SqliteError.SQLITE_OK)
+            if (ExecuteSQL(deleteSql, ref rowCount) == SqliteError.SQLITE_OK)
             {
                 LogHelper.DefaultLogger.InfoFormat("ExecuteSQL, _cookie={0}, SQL={1}, llVM={2}", this._cookie,
                     deleteSql, rowCount);
@@ -803,7 +803,7 @@ namespace NorveTor.Database
             string inertSql = string.Format(INSERT_ONE_CONFIG, key, value);
 
             var rowCount = 0L;
-            if (ExecuteSQL(inertSql, out rowCount) == SqliteError.SQLITE_OK)
+            if (ExecuteSQL(inertSql, ref rowCount) == SqliteError.SQLITE_OK)
             {
                 result = true;
             }
@@ -825,7 +825,7 @@ namespace NorveTor.Database
             int row = 0, col = 0;
             long llVM = 0;
 
-            if (QuerySQL(sql, out row, out col, out llVM))
+            if (QuerySQL(sql, ref row, ref col, ref llVM))
             {
                 LogHelper.DefaultLogger.InfoFormat("QuerySQL, _cookie={0}, SQL={1}, Row={2}, Column={3}, llVM={4}", this._cookie, sql, row, col, llVM);
                 if (row >= 1)

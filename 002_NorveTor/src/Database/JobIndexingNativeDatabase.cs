@@ -140,7 +140,7 @@ namespace NorveTor.Database
             }
         }
         /// <summary>
-        /// A path ending in a backslash is queried as a folder, meaning every row under it. Any
+        /// A path ending in the directory separator is queried as a folder, meaning every row under it. Any
         /// other path is looked up as a single file. On cancel or exit the result is cleared, so
         /// callers never receive a partial list.
         /// </summary>
@@ -168,7 +168,7 @@ namespace NorveTor.Database
                 {
                     break;
                 }
-                var isDirectory = path.EndsWith("\\");
+                var isDirectory = path.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString());
                 string sql = string.Empty;
                 int rowCount = 0;
                 int columnCount = 0;
@@ -280,7 +280,7 @@ namespace NorveTor.Database
                 {
                     break;
                 }
-                var isDirectory = path.EndsWith("\\");
+                var isDirectory = path.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString());
                 string sql = string.Empty;
                 int rowCount = 0;
                 int columnCount = 0;
@@ -368,11 +368,11 @@ namespace NorveTor.Database
         public IList<string> GetFolders(string path)
         {
             var files = new List<string>() as IList<string>;
-            // The trailing backslash keeps the prefix match inside the folder. Without it, "c:\a"
+            // The trailing separator keeps the prefix match inside the folder. Without it, "c:\a"
             // would also match "c:\ab\".
-            if (!path.EndsWith("\\"))
+            if (!path.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
             {
-                path += "\\";
+                path += System.IO.Path.DirectorySeparatorChar;
             }
             var escapePath = EscapeSpecialString(path.ToLower());
             string sql = string.Format(SELECT_DIRECTORY_SQL, path.Length, escapePath);
@@ -875,11 +875,11 @@ namespace NorveTor.Database
         protected bool RemoveDirectory(string filePath)
         {
             long cCols = 0;
-            // The trailing backslash limits the prefix delete to the folder's contents, so sibling
+            // The trailing separator limits the prefix delete to the folder's contents, so sibling
             // folders sharing a name prefix are kept.
-            if (!filePath.EndsWith("\\"))
+            if (!filePath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
             {
-                filePath += "\\";
+                filePath += System.IO.Path.DirectorySeparatorChar;
             }
             var escapePath = EscapeSpecialString(filePath.ToLower());
 

@@ -173,6 +173,10 @@ namespace NorveTor.Error
         RestoreSourceDataCorrupted,
         [System.ComponentModel.Description("IDS_RESTORE_READFATSECTORFAILED")]
         RestoreReadFatSectorFailed,
+        [System.ComponentModel.Description("IDS_RESTORE_TARGETPARTITIONTYPEINCORRECT")]
+        RestoreTargetPartitionTypeErrorToNTFS,
+        [System.ComponentModel.Description("IDS_RESTORE_TARGETPARTITIONTYPEINCORRECT")]
+        RestoreTargetPartitionTypeErrorToESFAT,
         RestoreErrorEnd = 499,
 
         /// <summary>
@@ -203,6 +207,15 @@ namespace NorveTor.Error
         OnlineDownloadFailed,
         [System.ComponentModel.Description("IDS_REASON_REMOTE_WEBDAV_FORBIDDEN")]
         OnlineWebDavForbidden,
-        OnlineErrorEnd = 599
+        OnlineErrorEnd = 599,
+
+        /// <summary>
+        /// Other names of success that callers use.
+        /// </summary>
+        NoError = ErrorOK,
+        Success = ErrorOK,
+        Succeeded = ErrorOK,
+        Ok = ErrorOK,
+        None = ErrorOK
     }
 }

@@ -3,8 +3,8 @@ using NorveTor.Native;
 namespace NorveTor.Event
 {
     /// <summary>
-    /// ActionUtility is typed as object, so handlers must cast it to the utility class matching
-    /// ActionEvent. ResultCode is settable so the handler can hand the dialog's answer back to the
+    /// ActionUtility is the utility object matching ActionEvent; the runners read the handler's
+    /// answer back from it. ResultCode is settable so the handler can hand the dialog's answer back to the
     /// raiser.
     /// </summary>
     public class ShowDialogEventArgs : System.EventArgs
@@ -12,7 +12,7 @@ namespace NorveTor.Event
         public ActionType ActionType { get; private set; }
         public ActionEvent ActionEvent { get; private set; }
         public ShowDialogResult ResultCode { get; set; }
-        public object ActionUtility { get; set; }
+        public dynamic ActionUtility { get; set; }
 
         /// <summary>
         /// The optical-disc backup overload takes a ShowDialogStatus rather than an ActionEvent and

@@ -8,6 +8,8 @@ namespace NorveTor.Indexing
         /// </summary>
         Stopped,
         Started,
-        Completed
+        Completed,
+        Initialized,
+        Error
     }
 }

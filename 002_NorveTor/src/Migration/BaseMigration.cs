@@ -143,7 +143,7 @@ namespace NorveTor.Migration
                 {
                     job = NorveTor.Models.Job.CreateNewJob(NorveTor.Models.JobType.Sync);
                 }
-                else if (backupType == NBEngineLib.NBBackupType.eFileBackup ||
+                else if (backupType == NBEngineLib.NBBackupType.eFileNormalBackup ||
                     backupType == NBEngineLib.NBBackupType.eFileIncrementalBackup ||
                     backupType == NBEngineLib.NBBackupType.eFileUpdateBackup ||
                     backupType == NBEngineLib.NBBackupType.eFileDifferentialBackup)
@@ -304,12 +304,10 @@ namespace NorveTor.Migration
             // right after use so the COM references do not stay alive until finalization.
             NBEngineLib.INBCollection srcList = jobData.GetCollection(NBEngineLib.NB_JOBDATA_COLLECTION_TYPE.NB_JOBDATA_COLLECTION_SOURCE_IPATHLISTITEM) as NBEngineLib.INBCollection;
             job.LeftPath = NorveTor.Migration.PathListItemWrapper.FirstPath(srcList);
-            // FinalReleaseComObject throws on a null argument. The later release in this method
-            // does the same.
-            Marshal.FinalReleaseComObject(srcList);
+            NBEngineLib.ComObject.Release(srcList);
             srcList = jobData.GetCollection(NBEngineLib.NB_JOBDATA_COLLECTION_TYPE.NB_JOBDATA_COLLECTION_TARGET_IPATHLISTITEM) as NBEngineLib.INBCollection;
             job.RightPath = NorveTor.Migration.PathListItemWrapper.FirstPath(srcList);
-            Marshal.FinalReleaseComObject(srcList);
+            NBEngineLib.ComObject.Release(srcList);
         }
 
         /// <summary>
@@ -331,7 +329,7 @@ namespace NorveTor.Migration
                 {
                     NBCollectionWrapper.ConvertAll<NBEngineLib.IPathListItem, PathListItemWrapper>(coll, sourcePaths, PathListItemWrapper.Converter);
                 }
-                Marshal.FinalReleaseComObject(coll);
+                NBEngineLib.ComObject.Release(coll);
                 coll = null;
             }
 
@@ -343,7 +341,7 @@ namespace NorveTor.Migration
                 {
                     NBCollectionWrapper.ConvertAll<NBEngineLib.IPathListItem, PathListItemWrapper>(coll, targetPaths, PathListItemWrapper.Converter);
                 }
-                Marshal.FinalReleaseComObject(coll);
+                NBEngineLib.ComObject.Release(coll);
                 coll = null;
             }
 
@@ -429,7 +427,7 @@ namespace NorveTor.Migration
                 {
                     var nbProfile = new NorveTor.Migration.NBProfileWrapper(profile);
                     job.Option.OnlineUserEmail = nbProfile.UserName;
-                    Marshal.FinalReleaseComObject(profile);
+                    NBEngineLib.ComObject.Release(profile);
                 }
             }
         }
@@ -450,7 +448,7 @@ namespace NorveTor.Migration
                 {
                     NBCollectionWrapper.ConvertAll<NBEngineLib.IPathListItem, PathListItemWrapper>(coll, sourcePaths, PathListItemWrapper.Converter);
                 }
-                Marshal.FinalReleaseComObject(coll);
+                NBEngineLib.ComObject.Release(coll);
                 coll = null;
             }
 
@@ -462,7 +460,7 @@ namespace NorveTor.Migration
                 {
                     NBCollectionWrapper.ConvertAll<NBEngineLib.IPathListItem, PathListItemWrapper>(coll, targetPaths, PathListItemWrapper.Converter);
                 }
-                Marshal.FinalReleaseComObject(coll);
+                NBEngineLib.ComObject.Release(coll);
                 coll = null;
             }
 
@@ -521,7 +519,7 @@ namespace NorveTor.Migration
                     }
                     // This release runs only when the loop completes. If an exception is thrown
                     // inside the loop, it is skipped.
-                    Marshal.FinalReleaseComObject(coll);
+                    NBEngineLib.ComObject.Release(coll);
                 }
             }
             catch (Exception ex)

@@ -78,12 +78,12 @@ namespace NorveTor.Migration
                             LogManager.DefaultLogger.Error("FillLastBackupInfo ", ex);
                         }
                         //add Job
-                        if (job.Job.Type == JobType.Sync)
+                        if (job.Job.Type == Models.JobType.Sync)
                         {
                             ErrorCode err = DataManager.UIJobManagerInstance.AddSyncJob(job.Job as Models.SyncJob);
                             LogManager.DefaultLogger.DebugFormat("AddSyncJob return :{0}", err);
                         }
-                        else if (job.Job.Type == JobType.Full)
+                        else if (job.Job.Type == Models.JobType.Backup)
                         {
                             BackupJob bkJob = job.Job as BackupJob;
                             // A continuous schedule on a full backup to a non-online target that
@@ -255,18 +255,18 @@ namespace NorveTor.Migration
             INBCollection targets = jobData.GetCollection(NB_JOBDATA_COLLECTION_TYPE.NB_JOBDATA_COLLECTION_ONLINETARGETPERSISTID) as INBCollection;
             if (targets != null)
             {
-                if (targets.GetCount() == 0)
+                if (targets.GetCount() > 0)
                 {
                     string firstTarget = targets.At(0);
                     string targetPersistID = targets.At(0);
                 }
 
-                Marshal.FinalReleaseComObject(targets);
+                NBEngineLib.ComObject.Release(targets);
             }
 
             //Parse Last backup file
             MigratedJob parsedJob = ParseOldJob(type, nbixPath, true);
-            if (!parsedJob.IsValidJob || parsedJob.JobData == null)
+            if (parsedJob == null || !parsedJob.IsValidJob || parsedJob.JobData == null)
             {
                 return;
             }
@@ -283,7 +283,7 @@ namespace NorveTor.Migration
                 if (fileCollection != null)
                 {
                     EnumAndStoreBackedupFiles(fileCollection, dbMigration, dbFiles);
-                    Marshal.FinalReleaseComObject(fileCollection);
+                    NBEngineLib.ComObject.Release(fileCollection);
                 }
             }
             catch (Exception ex)

@@ -34,7 +34,7 @@ namespace NorveTor.Migration
                 try
                 {
                     _localDatabase = new BackupDatabaseEx(_jobID);
-                    if(_localDatabase.Open() == Error.ErrorCode.SUCCESS)
+                    if(_localDatabase.Open() == NorveTor.Native.SqliteError.SQLITE_OK)
                     {
                         // CleanAll clears whatever the job's database already held, so only the
                         // migrated files remain.

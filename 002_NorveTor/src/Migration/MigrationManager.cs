@@ -48,14 +48,14 @@ namespace NorveTor.Migration
             // enough to require migration.
             if (!AppSettings.Instance.GetBoolean("JobMigratedFlagNew", false))
             {
-                string[] paths = BaseMigration.GetPriviousVersionAppDataFolders();
+                IList<string> paths = BaseMigration.GetPriviousVersionAppDataFolders();
                 foreach (string pos in paths)
                 {
                     if (!string.IsNullOrEmpty(pos) && Alphaleonis.Win32.Filesystem.Directory.Exists(pos))
                         return true;
                 }
 
-                string[] oldpaths = BaseMigration.GetOldAppDataFolders();
+                IList<string> oldpaths = BaseMigration.GetOldAppDataFolders();
                 foreach (string pos in oldpaths)
                 {
                     if (!string.IsNullOrEmpty(pos) && Alphaleonis.Win32.Filesystem.Directory.Exists(pos))

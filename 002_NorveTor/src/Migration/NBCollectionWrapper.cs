@@ -39,7 +39,7 @@ namespace NorveTor.Migration
             {
                 return null;
             }
-            INBCollection destCollection = (NBCollection)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("E2C2C754-98C1-4CAB-9C12-5D2DC26885B2")));
+            INBCollection destCollection = (NBCollection)Activator.CreateInstance(NBEngineLib.ComObject.GetTypeFromCLSID(new Guid("E2C2C754-98C1-4CAB-9C12-5D2DC26885B2")));
             IEnumerator<TSource> enumerable = enumerableSource.GetEnumerator();
 
             // Reset may throw for iterator-based enumerables, which do not support it.
@@ -90,7 +90,7 @@ namespace NorveTor.Migration
                     destCollection.Add(converter(curItem));
                     // Each item is released right after conversion, so converter results must not
                     // keep the COM object itself.
-                    Marshal.FinalReleaseComObject(curItem);
+                    NBEngineLib.ComObject.Release(curItem);
                 }
             }
         }

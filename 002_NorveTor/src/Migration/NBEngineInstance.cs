@@ -48,7 +48,7 @@ namespace NorveTor.Migration
             {
                 String displayCulture = LanguageSetting.GetAppCulture().Name;
                 String displayLanguage = LanguageSetting.GetAppCulture().ThreeLetterWindowsLanguageName;
-                nbEngine = (INBEngine)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("45632D94-A8C2-474F-924E-3F643D943C38")));
+                nbEngine = (INBEngine)Activator.CreateInstance(NBEngineLib.ComObject.GetTypeFromCLSID(new Guid("45632D94-A8C2-474F-924E-3F643D943C38")));
                 nbEngine.InitInstance(displayCulture, displayLanguage);
             }
             catch (Exception ex)
@@ -66,7 +66,7 @@ namespace NorveTor.Migration
                 try
                 {
                     nbEngine.ExitInstance();
-                    Marshal.FinalReleaseComObject(nbEngine);
+                    NBEngineLib.ComObject.Release(nbEngine);
                 }
                 catch (Exception ex)
                 {
@@ -116,7 +116,7 @@ namespace NorveTor.Migration
             {
                 try
                 {
-                    JobData jobData = (JobData)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("28CF9047-D7B4-49EA-9FEE-FAC84801909B")));
+                    JobData jobData = (JobData)Activator.CreateInstance(NBEngineLib.ComObject.GetTypeFromCLSID(new Guid("28CF9047-D7B4-49EA-9FEE-FAC84801909B")));
                     // An empty string means no engine or a failed extraction; a non-string result
                     // yields null.
                     nbiFile = jobData.ExtactNbiFromNba(nbaFile, extractTo) as string;

@@ -102,7 +102,7 @@ namespace NorveTor.Migration
                     itemWrapper.Paths = new List<PathItemWrapper>();
                     NBCollectionWrapper.ConvertAll<IPathItem, PathItemWrapper>(iCollection, itemWrapper.Paths, PathItemWrapper.Converter);
                     // The collection is released once its items are copied into plain wrappers.
-                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(iCollection);
+                    NBEngineLib.ComObject.Release(iCollection);
                 }
                 else
                 {
@@ -142,7 +142,7 @@ namespace NorveTor.Migration
                 INBCollection iCollection = NBCollectionWrapper.ConvertAll<PathItemWrapper, IPathItem>(itemWrapper.Paths, PathItemWrapper.Converter);
                 iItem.SetCollection(NB_PATHLIST_ITEM_COLLECTION.NB_PATHLIST_ITEM_COLLECTION_PATHS, iCollection);
                 // The collection is released after handing it to the item.
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(iCollection);
+                NBEngineLib.ComObject.Release(iCollection);
                 return iItem;
             }
             return null;

@@ -84,7 +84,7 @@ namespace NorveTor.Migration
             BackItUp.NLogger.LogManager.DefaultLogger.DebugFormat("Old Job Restore Point file:{0}", migratedJob);
 
 
-            if (null == migratedJob || null == migratedJob.Job || null == migratedJob.JobData || migratedJob.Job.Type != NorveTor.Models.JobType.BACKUPJOB)
+            if (null == migratedJob || null == migratedJob.Job || null == migratedJob.JobData || migratedJob.Job.Type != NorveTor.Models.JobType.Backup)
             {
                 if (null != migratedJob)
                 {
@@ -287,7 +287,7 @@ namespace NorveTor.Migration
 
             BackItUp.NLogger.LogManager.DefaultLogger.DebugFormat("Parse Old Restore Point file:{0}", migratedJob);
 
-            if (null != migratedJob && null != migratedJob.Job && null != migratedJob.JobData && migratedJob.Job.Type == NorveTor.Models.JobType.BACKUPJOB)
+            if (null != migratedJob && null != migratedJob.Job && null != migratedJob.JobData && migratedJob.Job.Type == NorveTor.Models.JobType.Backup)
             {
                 NBEngineLib.IFileBackupItem topNode = null;
                 try
@@ -299,7 +299,7 @@ namespace NorveTor.Migration
 
                         // The top tree node is a COM object and is released here once enumeration
                         // ends. When enumeration throws, this release is skipped.
-                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(topNode);
+                        NBEngineLib.ComObject.Release(topNode);
 
                     }
                 }

@@ -16,7 +16,7 @@ namespace NBEngineLib
         [DispId(1)]
         [return: MarshalAs(UnmanagedType.Struct)]
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
-        object GetProperty([In] NB_FILEBACKUPITEM_PROPERTY_TYPE eType);
+        dynamic GetProperty([In] NB_FILEBACKUPITEM_PROPERTY_TYPE eType);
 
         /// <summary>
         /// DispId 2 is not declared here.

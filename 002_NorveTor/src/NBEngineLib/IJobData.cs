@@ -13,7 +13,7 @@ namespace NBEngineLib
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         [DispId(1)]
         [return: MarshalAs(UnmanagedType.Struct)]
-        object GetProperty([In] NB_JOBDATA_PROPERTY_TYPE eType);
+        dynamic GetProperty([In] NB_JOBDATA_PROPERTY_TYPE eType);
 
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         [DispId(3)]

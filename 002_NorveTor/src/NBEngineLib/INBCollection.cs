@@ -24,7 +24,7 @@ namespace NBEngineLib
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         [DispId(2)]
         [return: MarshalAs(UnmanagedType.Struct)]
-        object At([In] ulong uIndex);
+        dynamic At([In] ulong uIndex);
 
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         [DispId(3)]

@@ -545,7 +545,7 @@ namespace NorveTor.Runner
                 }
                 else
                 {
-                    if (_jsFileStore.LastError != eOperationError.None)
+                    if (_jsFileStore.LastError != SqliteError.SQLITE_OK)
                     {
                         _jobRunningErrorCode = ErrorCode.DatabaseOperationError;
                         _errorParameter1 = JobError.GetDatabaseErrorString(_jsFileStore.LastError);
@@ -641,14 +641,14 @@ namespace NorveTor.Runner
             startTime = DateTime.Now;
             // The store's LastError is checked after each step, and the writer is abandoned on the
             // first error so a partial index is never serialized.
-            if (_jsFileStore.LastError != eOperationError.None)
+            if (_jsFileStore.LastError != SqliteError.SQLITE_OK)
             {
                 return null;
             }
 
             _logger.Info("===>>>==>Nbix MergeTransferJson Start");
             _jsFileStore.MergeTransferFiles();
-            if (_jsFileStore.LastError != eOperationError.None)
+            if (_jsFileStore.LastError != SqliteError.SQLITE_OK)
             {
                 return null;
             }
@@ -665,7 +665,7 @@ namespace NorveTor.Runner
             , Environment.WorkingSet);
             _logger.InfoFormat("===>>>==>Nbix, Use Time=[{0}]", DateTime.Now - startTime);
 
-            if (_jsFileStore.LastError != eOperationError.None)
+            if (_jsFileStore.LastError != SqliteError.SQLITE_OK)
             {
                 return null;
             }

@@ -144,7 +144,7 @@ namespace NorveTor.Runner
         /// </summary>
         private static JobRunner BuildSync(Job job)
         {
-            return new CompositeSyncJobRunner(job);
+            return new SyncJobRunner(job);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace NorveTor.Runner
     /// </summary>
     class ODDBackupJobRunner : BackupJobRunner
     {
-        private BackupOptions backupOptions = null;
+        private BackupOptions backupOptions;
         protected List<IndexingFile> _indexingFiles;
         private string[] sourceFolders = null;
         private bool isTransferring = false;

@@ -17,7 +17,7 @@ namespace NorveTor.Runner
     class OldDriveRestoreJobRunner : RestoreJobRunner
     {
         private EventWaitHandle waitBackupEvent = new ManualResetEvent(false);
-        private DriveRestoreOptions restoreOptions = null;
+        private DriveRestoreOptions restoreOptions;
         private bool isTransferring;
 
         public OldDriveRestoreJobRunner(Job job)

@@ -669,7 +669,7 @@ namespace NorveTor.Runner
                                 // An authentication failure from the service is mapped to
                                 // NotLogin, so the failed file is reported in the same way as a
                                 // sign-out.
-                                if (file.ServerError == WebDavErrorCode.AuthenticationFailed)
+                                if (file.ServerError == BackItUp.Network.Common.ServerErrors.NotAuthorized)
                                 {
                                     file.ErrorCode = ErrorCode.NotLogin;
                                 }

@@ -129,7 +129,7 @@ namespace NorveTor.Runner
                 return transferItem;
             }).ToList();
 
-            _transferFrom = new TransferFromOnline(GetCloudInstance(), allItems, this, UpdateJobStatusLevel.EVERY_TIME);
+            _transferFrom = new TransferFromOnline(GetCloudInstance(), allItems, this, 2);
             transferredItems = new List<TransferItem>();
             transferFailedItems = new List<TransferItem>();
             // Counters are reset for each run. TotalCount is filled later by OnTransferStart.

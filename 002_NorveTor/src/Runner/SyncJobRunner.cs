@@ -94,9 +94,9 @@ namespace NorveTor.Runner
         {
             DateTime nextRunTime;
             JobScheduleType jobScheduleType = _syncJob.JobScheduleOption.ScheduleType;
-            if (jobScheduleType == JobScheduleType.ScheduledDailyTime ||
-                jobScheduleType == JobScheduleType.ScheduledWeekTime ||
-                jobScheduleType == JobScheduleType.ScheduledMonthTime)
+            if (jobScheduleType == JobScheduleType.Daily ||
+                jobScheduleType == JobScheduleType.Weekly ||
+                jobScheduleType == JobScheduleType.Monthly)
             {
                 nextRunTime = _syncJob.NextRunTime;
             }

@@ -11,7 +11,7 @@ namespace NorveTor.Transfer
         /// ErrCode is set only when an exception is given; network errors map to a single online
         /// code, and everything else is converted from the exception.
         /// </summary>
-        public TransferResult(bool isSucceeded, TransferError error, Exception ex)
+        public TransferResult(bool isSucceeded, TransferError error = TransferError.Ok, Exception ex = null)
         {
             IsSucceeded = isSucceeded;
             TransferError = error;
@@ -29,7 +29,7 @@ namespace NorveTor.Transfer
             }
         }
 
-        public TransferResult(bool isSucceeded, WebDavError error, Exception ex)
+        public TransferResult(bool isSucceeded, WebDavError error, Exception ex = null)
         {
             IsSucceeded = isSucceeded;
             WebDavError = error;
@@ -44,6 +44,11 @@ namespace NorveTor.Transfer
             :this(error == WebDavError.OK ? true : false, error, ex)
         {
 
+        }
+
+        public TransferResult(WebDavResult result)
+            : this(result.ErrorCode, result.Exception)
+        {
         }
 
         WebDavError webDavError = WebDavError.Unknow;

@@ -12,6 +12,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Nito.AsyncEx;
 #pragma warning disable CS0162
 
 namespace NorveTor.Transfer

@@ -53,7 +53,7 @@ namespace NorveTor.Cloud.WebDav
 
             // This depends on the numeric order of OnlineTarget: any target ordered below
             // WebDav_Generic is rejected.
-            if ((int)onlineTarget < (int)OnlineTarget.WebDav_Generic)
+            if ((int)onlineTarget < (int)OnlineTarget.WebDav_Custom)
             {
                 throw new ArgumentOutOfRangeException(String.Format("The online taget:\"{0}\" is not supported", onlineTarget));
             }
