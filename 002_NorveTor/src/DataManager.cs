@@ -147,14 +147,14 @@ namespace NorveTor
                 _uiJobManager.IsAppExit = true;
             }
 
-            //unint the IndexingService
-            IndexingService.SharedInstance.Close();
-
             if (_uiJobManager != null)
             {
                 _uiJobManager.Destory();
                 _uiJobManager = null;
             }
+
+            //unint the IndexingService
+            IndexingService.SharedInstance.Close();
 
             Utilities.Common.FolderDefine.CleanTempFolder();
             Utilities.Common.FolderDefine.CleanFileStoreFolder();

@@ -703,7 +703,10 @@ namespace NorveTor.Core
 
         public void Destory()
         {
-            NorveTor.Instance.Destory();
+            INorveTor core = NorveTor.Instance;
+            core.ShowDialog -= OnShowDialog;
+            core.JobRunningStateChanged -= OnJobRunningStateChanged;
+            core.Destory();
         }
 
         public bool DeactiveJob(Job job)

@@ -4,6 +4,11 @@ using System;
 namespace NorveTor.Event
 {
     /// <summary>
+    /// Raised when the job list changes.
+    /// </summary>
+    public delegate void JobListModifiedEventHandler(object sender, JobListModifiedEventArgs e);
+
+    /// <summary>
     /// Tells listeners that a job was added to or removed from the job list. AttachedJob is not set
     /// by the constructor.
     /// </summary>

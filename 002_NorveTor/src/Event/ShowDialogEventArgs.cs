@@ -3,6 +3,11 @@ using NorveTor.Native;
 namespace NorveTor.Event
 {
     /// <summary>
+    /// Raised to ask the UI to show a dialog.
+    /// </summary>
+    public delegate void ShowDialogEventHandler(object sender, ShowDialogEventArgs e);
+
+    /// <summary>
     /// ActionUtility is the utility object matching ActionEvent; the runners read the handler's
     /// answer back from it. ResultCode is settable so the handler can hand the dialog's answer back to the
     /// raiser.

@@ -18,16 +18,16 @@ namespace NorveTor.Event
         private static TimerEventObserver s_sharedInstance = null;
 
         /// <summary>
-        /// Lazy singleton without locking; Init runs once on creation, so the timer starts at first
-        /// use.
+        /// Lazy singleton without locking; Init runs on every call and does nothing once started, so
+        /// the timer starts at first use and again after UnInit.
         /// </summary>
         public static TimerEventObserver GetInstance()
         {
             if (s_sharedInstance == null)
             {
                 s_sharedInstance = new TimerEventObserver();
-                s_sharedInstance.Init();
             }
+            s_sharedInstance.Init();
             return s_sharedInstance;
         }
 

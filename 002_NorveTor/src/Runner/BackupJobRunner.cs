@@ -178,6 +178,7 @@ namespace NorveTor.Runner
             _indexingService = IndexingService.SharedInstance;
             _indexingTask = _indexingService.NewTask(_bkJob);
             _indexingTask.Callback = this;
+            _indexingTask.WatchingCallback = this;
             _evtDispatcher.addEventHandler(_indexingTask.FileChanged, FileChangedEventHandler);
 
             // The task is fully wired (callback and FileChanged handler) before it is added, so no

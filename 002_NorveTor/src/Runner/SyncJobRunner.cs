@@ -159,6 +159,7 @@ namespace NorveTor.Runner
             _indexingService = IndexingService.SharedInstance;
             _indexingTask = _indexingService.NewTask(_syncJob);
             _indexingTask.Callback = this;
+            _indexingTask.WatchingCallback = this;
 
             _evtDispatcher.addEventHandler(_indexingTask.FileChanged, FileChangedEventHandler);
             _indexingService.AddTask(_indexingTask);

@@ -100,10 +100,10 @@ namespace NorveTor.Indexing.Internal
             if (this.Attributes != info.Attributes)
                 this.Attributes = info.Attributes;
 
-            if (this.CreationTime.Ticks != info.CreationTime.ToFileTimeUtc())
+            if (this.CreationTime != info.CreationTime)
                 this.CreationTime = info.CreationTime;
 
-            if (this.ModificationTime.Ticks != info.ModificationTime.ToFileTimeUtc())
+            if (this.ModificationTime != info.ModificationTime)
                 this.ModificationTime = info.ModificationTime;
         }
     }
