@@ -57,6 +57,11 @@ namespace NorveTor.Models
 
     public class ScheduleMonthly
     {
+        public ScheduleMonthly()
+        {
+            NthWeekOfMonth = WeekOfMonth.First;
+        }
+
         public DateTime StartTime { get; set; }
         public MonthlyMode MonthlyMode { get; set; }
         /// <summary>The day of the month; -1 is the last day.</summary>
