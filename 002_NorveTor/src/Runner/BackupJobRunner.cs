@@ -222,7 +222,7 @@ namespace NorveTor.Runner
 
             // Signals the indexing event so a run blocked in WaitIndexFinished can return after a
             // stop.
-            _indexingEvent.Set();
+            _indexingEvent?.Set();
 
             return ret;
         }
@@ -303,7 +303,7 @@ namespace NorveTor.Runner
             {
                 _logger.Debug("HasProFeature BUT IsProFeatureEnable == false");
 
-                if (!GetCloudInstance().IsSignedIn)
+                if (GetCloudInstance()?.IsSignedIn != true)
                 {   // Display log in link for not logged in
                     _jobRunningErrorCode = ErrorCode.NotLogin;
                 }

@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using DeviceManage.Helper;
+using NorveTor.Event;
+using NorveTor.Migration;
+using Utilities;
+using Utilities.Common;
+using Xunit;
+
+namespace BackItUp.Tests
+{
+    public class HelperTests
+    {
+        [Fact]
+        public void FoldersHangFromTheDataRootApartFromOldData()
+        {
+            string root = TestEnvironment.NewDataRoot();
+            string[] current = { FolderDefine.SaveJobFolder, FolderDefine.DatabaseFolder, FolderDefine.RestorePointFolder, FolderDefine.IndexFolder, FolderDefine.TempFolder };
+            Assert.All(current, folder => Assert.True(folder.StartsWith(root) && Directory.Exists(folder)));
+            var oldFolders = BaseMigration.GetOldAppDataFolders().Concat(BaseMigration.GetPriviousVersionAppDataFolders()).ToList();
+            Assert.Empty(current.Intersect(oldFolders));
+            Assert.False(MigrationManager.IsNeedMigration());
+            Assert.True(AppSettings.Instance.GetBoolean("JobMigratedFlagNew", false));
+        }
+
+        [Fact]
+        public void SettingsSurviveAReloadButCachedOnesDoNot()
+        {
+            TestEnvironment.NewDataRoot();
+            AppSettings.Instance.Load();
+            AppSettings.Instance.SetSetting("DefaultBackupJob", "job-1");
+            AppSettings.Instance.SetCachedSetting("IsShutdownAutomatically", true);
+            Assert.True(AppSettings.Instance.GetBoolean("IsShutdownAutomatically", false));
+            AppSettings.Instance.Load();
+            Assert.Equal("job-1", AppSettings.Instance.GetString("DefaultBackupJob", string.Empty));
+            Assert.False(AppSettings.Instance.GetBoolean("IsShutdownAutomatically", false));
+            Assert.False(AppSettings.Instance.IsFreemiumVersion);
+        }
+
+        [Fact]
+        public void NetworkEventReportsTheNetworkAlive()
+        {
+            using (new EngineSession())
+            {
+                Assert.True(NetworkEvent.IsNetworkReady());
+                DateTime until = DateTime.Now.AddSeconds(15);
+                while (!((NetworkEventArgs)NetworkEvent.SharedInstance.LastEventArgs).Alive && DateTime.Now < until)
+                {
+                    Thread.Sleep(200);
+                }
+                Assert.True(((NetworkEventArgs)NetworkEvent.SharedInstance.LastEventArgs).Alive);
+            }
+        }
+
+        [Fact]
+        public void DriveListHoldsTheRootVolume()
+        {
+            var disks = LogicalDiskHelper.GetAllLogicalDisk();
+            Assert.True(disks.ContainsKey("/"));
+            Assert.Equal("/", disks["/"]["Name"]);
+        }
+    }
+}
