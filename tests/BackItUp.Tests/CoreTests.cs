@@ -60,5 +60,85 @@ namespace BackItUp.Tests
                 Assert.NotNull(loadedSync.Error);
             }
         }
-    }
+    
+        private static BackupJob NewDailyJob(string source, string target, DateTime startTime)
+        {
+            BackupJob job = NewCopyBackupJob(source, target, "daily");
+            job.ExtendJobTarget.IsCopyBackup = false;
+            job.JobScheduleOption.ScheduleType = JobScheduleType.Daily;
+            job.JobScheduleOption.Daily.StartTime = startTime;
+            return job;
+        }
+
+        [Fact]
+        public void SchedulerStartsADueJobOnlyWhileTheLicenceIsValid()
+        {
+            string source = TestEnvironment.NewFolder("src");
+            using (var engine = new EngineSession(isLicenseExpired: true, supportScheduleBackup: true))
+            {
+                BackupJob job = NewDailyJob(source, TestEnvironment.NewFolder("dst"), DateTime.Now.AddDays(-1));
+                int events = 0;
+                engine.Jobs.JobRunningStateChanged += (s, j) => Interlocked.Increment(ref events);
+                engine.Jobs.AddBackupJob(job);
+                Thread.Sleep(5000);
+                Assert.Equal(0, events);
+                Assert.Equal(DateTime.MinValue, job.LastRunTime);
+            }
+            using (var engine = new EngineSession(supportScheduleBackup: true))
+            {
+                BackupJob job = NewDailyJob(source, TestEnvironment.NewFolder("dst"), DateTime.Now.AddDays(-1));
+                var states = new System.Collections.Concurrent.ConcurrentQueue<JobState>();
+                var ended = new ManualResetEventSlim();
+                engine.Jobs.JobRunningStateChanged += (s, j) =>
+                {
+                    states.Enqueue(j.JobStatus.RunningState);
+                    if (j.JobStatus.RunningState == JobState.Pending) ended.Set();
+                };
+                engine.Jobs.AddBackupJob(job);
+                Assert.True(ended.Wait(20000), "the scheduler did not run the due job");
+                Assert.Equal(new[] { JobState.Running, JobState.Pending }, states.ToArray());
+                Assert.True(job.LastRunTime > DateTime.MinValue);
+            }
+        }
+
+        [Fact]
+        public void ForceStopEndsARunningJobWithUserAbort()
+        {
+            using (var engine = new EngineSession())
+            {
+                BackupJob job = NewCopyBackupJob(TestEnvironment.NewFolder("src"), TestEnvironment.NewFolder("dst"));
+                engine.Jobs.AddBackupJob(job);
+                engine.Jobs.JobRunningStateChanged += (s, j) =>
+                {
+                    if (j.JobStatus.RunningState == JobState.Running) engine.Jobs.ForceStop(j);
+                };
+                Assert.Equal(ErrorCode.UserAbort, engine.Run(job));
+                Assert.Null(engine.Jobs.RunningJob);
+            }
+        }
+
+        [Fact]
+        public void ShowDialogOfARunnerReachesTheHostAndTakesItsAnswer()
+        {
+            string blocker = Path.Combine(TestEnvironment.NewFolder("nas"), "file");
+            File.WriteAllText(blocker, "not a folder");
+            using (var engine = new EngineSession())
+            {
+                engine.SignInCloud("dialog@example.org", "secret", paid: true);
+                BackupJob job = NewCopyBackupJob(TestEnvironment.NewFolder("src"), Path.Combine(blocker, "share"), "nas");
+                job.ExtendJobTarget.IsCopyBackup = false;
+                job.JobTarget = JobTarget.LocalNetworkStorage;
+                engine.Jobs.AddBackupJob(job);
+                var answer = ShowDialogResult.SDR_Cancel;
+                ShowDialogEventArgs asked = null;
+                engine.Jobs.ShowDialog += (s, e) => { asked = e; e.ResultCode = answer; };
+
+                Assert.Equal(ErrorCode.NASCannotAccessed, engine.Run(job));
+                Assert.Equal(ActionEvent.ConnectToRemote, asked.ActionEvent);
+                Assert.Equal(job.TargetPath, asked.ActionUtility.RemoteUNC);
+                answer = ShowDialogResult.SDR_Ok;
+                Assert.Equal(ErrorCode.DirectoryCreatedFailed, engine.Run(job));
+            }
+        }
+}
 }

@@ -5,6 +5,8 @@ using System.Threading;
 using DeviceManage.Helper;
 using NorveTor.Event;
 using NorveTor.Migration;
+using NorveTor.Models;
+using NorveTor.TaskScheduler;
 using Utilities;
 using Utilities.Common;
 using Xunit;
@@ -61,5 +63,22 @@ namespace BackItUp.Tests
             Assert.True(disks.ContainsKey("/"));
             Assert.Equal("/", disks["/"]["Name"]);
         }
-    }
+    
+        [Fact]
+        public void WakeUpTaskFollowsTheNextScheduledBackup()
+        {
+            using (var engine = new EngineSession(supportScheduleBackup: true))
+            {
+                var job = (BackupJob)Job.CreateNewJob(JobType.Backup);
+                job.TargetPath = TestEnvironment.NewFolder("dst");
+                job.JobTarget = JobTarget.HardDisk;
+                job.JobScheduleOption.ScheduleType = JobScheduleType.Daily;
+                job.JobScheduleOption.Daily.StartTime = DateTime.Today.AddDays(2).AddHours(3);
+                engine.Jobs.AddBackupJob(job);
+                Assert.Equal(job.NextRunTime, TaskScheduleManager.Instance.GetWakeupTriggerTimeFromSystemTaskSchedule());
+                engine.Jobs.DeleteBackupJob(job);
+                Assert.Equal(DateTime.MinValue, TaskScheduleManager.Instance.GetWakeupTriggerTimeFromSystemTaskSchedule());
+            }
+        }
+}
 }

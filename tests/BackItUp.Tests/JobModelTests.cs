@@ -62,7 +62,6 @@ namespace BackItUp.Tests
             {
                 var job = (BackupJob)Job.CreateNewJob(JobType.Backup);
                 job.TargetPath = TestEnvironment.NewFolder("dst");
-                job.Error = new NorveTor.Error.JobError();
                 engine.Jobs.AddBackupJob(job);
                 var setting = new JobSetting();
                 setting.SetSetting("Non-Clean-Folder", "x");

@@ -38,6 +38,7 @@ namespace NorveTor.Core
         private static readonly NorveTor instance = new NorveTor();
 
         private readonly object _lock = new object();
+        private readonly object _wakeupLock = new object();
         private readonly Dictionary<string, JobRunner> _runners = new Dictionary<string, JobRunner>();
         private readonly List<JobRunner> _forcedRunners = new List<JobRunner>();
         private readonly List<JobRunner> _removedWhileRunning = new List<JobRunner>();
@@ -391,7 +392,10 @@ namespace NorveTor.Core
         {
             try
             {
-                TaskScheduleManager.Instance.UpdateWakeupTaskSchedule();
+                lock (_wakeupLock)
+                {
+                    TaskScheduleManager.Instance.UpdateWakeupTaskSchedule();
+                }
             }
             catch (Exception ex)
             {

@@ -14,6 +14,11 @@ namespace NorveTor.Models
     [XmlInclude(typeof(DriveBackupJob))]
     public abstract class Job
     {
+        protected Job()
+        {
+            Error = new JobError();
+        }
+
         public string JobID { get; set; }
         public string JobName { get; set; }
 
