@@ -66,6 +66,7 @@ namespace NorveTor.Models
             job.CreatedTime = DateTime.Now;
             job.LastRunTime = DateTime.MinValue;
             job.IsActived = true;
+            job.Error = new JobError();
             return job;
         }
 
