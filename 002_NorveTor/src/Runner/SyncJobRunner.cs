@@ -36,6 +36,7 @@ namespace NorveTor.Runner
         protected IList<TransferItem> _allItems = new List<TransferItem>();     // Being transfer, or being prepared to transfer.
         protected IList<TransferItem> _transferredItems = new List<TransferItem>();
         protected IList<TransferItem> _transferFailedItems = new List<TransferItem>();
+        protected IList<TransferItem> _itemsToDelete = new List<TransferItem>();      // Master/slave only: slave items the master lacks.
 
         // lock the collection
         private object _collectionLock = new object();
@@ -112,12 +113,12 @@ namespace NorveTor.Runner
 
         private void UpdateLeftRightPath()
         {
-            // This ensures that both cached roots end in a backslash. With the trailing backslash,
+            // This ensures that both cached roots end in a separator. With the trailing separator,
             // "C:\A" cannot also match "C:\AB\x" in the Contains filters, and
             // Substring(lPath.Length) leaves a clean relative path. The configured path must not
             // be empty, or Substring throws.
-            lPath = (_syncJob.LeftPath.Substring(_syncJob.LeftPath.Length - 1) != "\\" ? _syncJob.LeftPath + "\\" : _syncJob.LeftPath);
-            rPath = (_syncJob.RightPath.Substring(_syncJob.RightPath.Length - 1) != "\\" ? _syncJob.RightPath + "\\" : _syncJob.RightPath);
+            lPath = (_syncJob.LeftPath.Substring(_syncJob.LeftPath.Length - 1) != Path.DirectorySeparatorChar.ToString() ? _syncJob.LeftPath + Path.DirectorySeparatorChar : _syncJob.LeftPath);
+            rPath = (_syncJob.RightPath.Substring(_syncJob.RightPath.Length - 1) != Path.DirectorySeparatorChar.ToString() ? _syncJob.RightPath + Path.DirectorySeparatorChar : _syncJob.RightPath);
 
         }
         
@@ -188,6 +189,7 @@ namespace NorveTor.Runner
             _allItems.Clear();
             _transferredItems.Clear();
             _transferFailedItems.Clear();
+            _itemsToDelete.Clear();
 
             if (_timerEvent != null)
             {
@@ -382,9 +384,10 @@ namespace NorveTor.Runner
         {
             // The transfer runs asynchronously. This thread blocks on _transferEvent until
             // OnTransferEnd sets it.
-            _transferTo = new TransferToHDDForSync(_allItems, this);
+            // A master/slave sync also deletes what the slave holds beyond the master.
+            _transferTo = _syncJob.SyncOption.SyncType == NorveTor.Models.SyncType.MasterSlave ? new TransferToHDDForMSSync(_allItems, _itemsToDelete, this) : new TransferToHDDForSync(_allItems, this);
             _transferEvent = new ManualResetEvent(false);
-            _job.JobStatus.TotalCount = _allItems.Count;
+            _job.JobStatus.TotalCount = _allItems.Count + _itemsToDelete.Count;
             _job.JobStatus.FinishedCount = 0;
             // The totals are taken from the queued items before the transfer starts. RemainingSize
             // then goes down per item in OnItemTransferEnd.
@@ -444,7 +447,7 @@ namespace NorveTor.Runner
                 return false;
             }
 
-            List<IndexingFile> lIndexingFiles_All = _indexingService.GetFiles(_indexingTask,supportSyncEmptyDirectory);
+            List<IndexingFile> lIndexingFiles_All = _indexingService.GetFiles(_indexingTask,supportSyncEmptyDirectory || _syncJob.SyncOption.SyncType == NorveTor.Models.SyncType.MasterSlave);
             if (lIndexingFiles_All != null)
             {
                 // The combined index is split by path prefix. An entry that lies under neither
@@ -460,7 +463,7 @@ namespace NorveTor.Runner
                 }
 
                 _indexingRightFiles = lIndexingFiles_All.Where(value => value.FullName.Contains(rPath)).ToList();
-                if (_indexingLeftFiles != null)
+                if (_indexingRightFiles != null)
                 {
                     _logger.DebugFormat("[Sync][SyncJobRunner]JobRunning_GetFiles. Right File Count = {0}", _indexingRightFiles.Count);
                 }
@@ -494,6 +497,7 @@ namespace NorveTor.Runner
             _allItems.Clear();
             _transferredItems.Clear();
             _transferFailedItems.Clear();
+            _itemsToDelete.Clear();
             _indexingLeftFiles = null;
             _indexingRightFiles = null;
             _job.LastRunTime = dtLastRunTime;
@@ -828,7 +832,7 @@ namespace NorveTor.Runner
             if (leftIndex != null && rightIndex != null)
             {
                 _job.JobStatus.IndexedFiles = leftIndex.Count + rightIndex.Count;
-                foreach (IndexingFile value in leftIndex)
+                foreach (IndexingFile value in _syncJob.SyncOption.SyncType == NorveTor.Models.SyncType.RightToLeft ? new List<IndexingFile>() : leftIndex)
                 {
                     string pathFrom = value.FullName;
                     // The mirror path keeps the relative part after the source root. For example,
@@ -843,8 +847,8 @@ namespace NorveTor.Runner
                     }
                 }
 
-                // Right-to-left changes are checked only for two-way sync.
-                if (_syncJob.SyncOption.SyncType == NorveTor.Models.SyncType.SyncBothSide)
+                // Right-to-left changes are checked only for two-way and right-to-left sync.
+                if (_syncJob.SyncOption.SyncType == NorveTor.Models.SyncType.SyncBothSide || _syncJob.SyncOption.SyncType == NorveTor.Models.SyncType.RightToLeft)
                 {
                     foreach (IndexingFile value in rightIndex)
                     {
@@ -859,6 +863,11 @@ namespace NorveTor.Runner
                         }
                     }
                 }
+                // A slave file the master lacks is to be deleted.
+                else if (_syncJob.SyncOption.SyncType == NorveTor.Models.SyncType.MasterSlave)
+                {
+                    lastHasFileChanged |= rightIndex.Any(value => !Alphaleonis.Win32.Filesystem.File.Exists(lPath + value.FullName.Substring(rPath.Length)));
+                }
             }
 
             return lastHasFileChanged;
@@ -871,10 +880,11 @@ namespace NorveTor.Runner
                 // The list is rebuilt from scratch on every compare, so items from an earlier run
                 // never carry over.
                 _allItems.Clear();
+                _itemsToDelete.Clear();
 
                 if (_indexingLeftFiles != null && _indexingRightFiles != null)
                 {
-                    foreach (IndexingFile value in _indexingLeftFiles)
+                    foreach (IndexingFile value in _syncJob.SyncOption.SyncType == NorveTor.Models.SyncType.RightToLeft ? new List<IndexingFile>() : _indexingLeftFiles)
                     {
                         TransferItem item = new TransferItem()
                         {
@@ -883,7 +893,7 @@ namespace NorveTor.Runner
                             CloudId = "",
                             Name = Path.GetFileName(value.FullName),
                             Size = value.Length,
-                            IsDir = false,
+                            IsDir = value.IsDirectory,
                             ItemModifyTime = value.ModificationTime,
                             ItemCreationTime = value.CreationTime
                         };
@@ -897,7 +907,7 @@ namespace NorveTor.Runner
                         }
                     }
 
-                    if (_syncJob.SyncOption.SyncType == NorveTor.Models.SyncType.SyncBothSide)
+                    if (_syncJob.SyncOption.SyncType == NorveTor.Models.SyncType.SyncBothSide || _syncJob.SyncOption.SyncType == NorveTor.Models.SyncType.RightToLeft)
                     {
                         foreach (IndexingFile file in _indexingRightFiles)
                         {
@@ -917,6 +927,19 @@ namespace NorveTor.Runner
                                 || _syncJob.Overwritefile(item.PathFrom, item.PathTo))
                             {
                                 _allItems.Add(item);
+                            }
+                        }
+                    }
+                    else if (_syncJob.SyncOption.SyncType == NorveTor.Models.SyncType.MasterSlave)
+                    {
+                        // Slave files and folders with no master counterpart are deleted (PathFrom is
+                        // the slave item the transfer deletes).
+                        foreach (IndexingFile file in _indexingRightFiles)
+                        {
+                            string masterPath = lPath + file.FullName.Substring(rPath.Length);
+                            if (!Directory.Exists(masterPath) && !File.Exists(masterPath))
+                            {
+                                _itemsToDelete.Add(new TransferItem() { PathFrom = file.FullName, PathTo = masterPath, CloudId = "", Name = Path.GetFileName(file.FullName), IsDir = file.IsDirectory });
                             }
                         }
                     }

@@ -190,10 +190,7 @@ namespace NorveTor.Transfer
                 }
                 else
                 {
-                    // The path is kept up to and including its last backslash, so "D:\a\b.txt"
-                    // gives "D:\a\". With no backslash at all, the index is -1 and the result is
-                    // an empty string, which makes Exists false and CreateDirectory throw.
-                    ParentDir = transferItem.PathTo.Substring(0, transferItem.PathTo.LastIndexOf("\\") + 1);
+                    ParentDir = Alphaleonis.Win32.Filesystem.Path.GetDirectoryName(transferItem.PathTo);
                     if (!Alphaleonis.Win32.Filesystem.Directory.Exists(ParentDir))
                     {
                         Alphaleonis.Win32.Filesystem.Directory.CreateDirectory(ParentDir);

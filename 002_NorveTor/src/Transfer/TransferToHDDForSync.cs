@@ -105,9 +105,7 @@ namespace NorveTor.Transfer
             try
             {
                 string ParentDir = string.Empty;
-                // Same parent-folder rule as in the subclass: a path with no backslash gives an
-                // empty string.
-                ParentDir = transferItem.PathTo.Substring(0, transferItem.PathTo.LastIndexOf("\\") + 1);
+                ParentDir = Path.GetDirectoryName(transferItem.PathTo);
                 if (!Directory.Exists(ParentDir))
                 {
                     Directory.CreateDirectory(ParentDir);
