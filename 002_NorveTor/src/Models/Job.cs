@@ -71,7 +71,6 @@ namespace NorveTor.Models
             job.CreatedTime = DateTime.Now;
             job.LastRunTime = DateTime.MinValue;
             job.IsActived = true;
-            job.Error = new JobError();
             return job;
         }
 
