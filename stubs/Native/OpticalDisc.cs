@@ -1,28 +1,261 @@
-// Stand-in for the optical-disc backup and restore modules (a device).
+// Stand-in for the optical-disc backup and restore modules (a device): one simulated drive whose
+// disc is the folder "OpticalDisc" under the data root; the drive is named by the root of that
+// folder ('/' here). There is a disc in the drive while the folder exists. A burn copies the files
+// onto the disc under their paths without the volume separator ("C\Data\a.txt", "/home/a.txt" ->
+// "home/a.txt") and writes a catalogue "<backup id>.nbi" listing them; compression and password are
+// not applied. A restore reads catalogued entries back; catalogues of other formats are unreadable.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using NBEngineLib;
+using Utilities.Common;
+
 namespace NorveTor.Native
 {
     public class ODDBackupNativeManager
     {
         public static readonly ODDBackupNativeManager Singleton = new ODDBackupNativeManager();
-        public bool Initialize() { return false; }
+        public bool Initialize() { return true; }
         public void Dispose() { }
     }
 
     public static class ODDBackupMethods
     {
-        public static bool BackupFiles(BackupFile[] files, int count, ref BackupOptions options, string[] sourceFolders, int sourceCount) { return false; }
-        public static void CancelBackup() { }
+        internal const string CatalogueHeader = "OpticalDiscCatalogue";
+        private static volatile bool isCancelled;
+
+        internal static string DiscFolder
+        {
+            get { return Path.Combine(FolderDefine.DataRoot, "OpticalDisc"); }
+        }
+
+        internal static string DiscPath(string entry)
+        {
+            return Path.Combine(DiscFolder, entry.Replace(":", "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+        }
+
+        /// <summary>Starts the burn on its own thread; its end comes through BackupFinishedCallback, once.</summary>
+        public static bool BackupFiles(BackupFile[] files, int count, ref BackupOptions options, string[] sourceFolders, int sourceCount)
+        {
+            BackupOptions burnOptions = options;
+            isCancelled = false;
+            new Thread(() => Burn(files.Take(count).ToArray(), burnOptions)) { IsBackground = true }.Start();
+            return true;
+        }
+
+        public static void CancelBackup()
+        {
+            isCancelled = true;
+        }
+
+        private static void Burn(BackupFile[] files, BackupOptions options)
+        {
+            NB_ERROR_CODE code = NB_ERROR_CODE.EC_SUCCESS;
+            EllemexBurnResult burnResult = EllemexBurnResult.NBR_BURN_OK;
+            try
+            {
+                if (options.TargetDrive != Path.GetPathRoot(DiscFolder)[0])
+                {
+                    code = NB_ERROR_CODE.EC_FAILED;
+                    burnResult = EllemexBurnResult.NBR_BURN_INVALID_DRIVE;
+                }
+                while (burnResult == EllemexBurnResult.NBR_BURN_OK && !Directory.Exists(DiscFolder))
+                {
+                    var messages = new ShowDialogMessages { Message1 = "Insert a writable disc into drive " + options.TargetDrive };
+                    ShowDialogResult answer = options.ShowDialogCallback(1, ShowDialogStatus.SDS_WaitCDStart, messages);
+                    if (answer != ShowDialogResult.SDR_Ok && answer != ShowDialogResult.SDR_Retry)
+                    {
+                        code = NB_ERROR_CODE.EC_ABORT_BY_USER;
+                        burnResult = EllemexBurnResult.NBR_BURN_USER_ABORT;
+                    }
+                }
+                if (burnResult == EllemexBurnResult.NBR_BURN_OK)
+                {
+                    code = WriteDisc(files, options);
+                    if (code == NB_ERROR_CODE.EC_ABORT_BY_USER)
+                    {
+                        burnResult = EllemexBurnResult.NBR_BURN_USER_ABORT;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                code = NB_ERROR_CODE.EC_FAILED;
+                burnResult = EllemexBurnResult.NBR_BURN_FAILED;
+            }
+            options.BackupFinishedCallback((int)code, burnResult);
+        }
+
+        private static NB_ERROR_CODE WriteDisc(BackupFile[] files, BackupOptions options)
+        {
+            options.BackupStepCallback(ODDBackupStep.Burning);
+            long total = Math.Max(1, files.Sum(f => f.Size));
+            long written = 0;
+            var catalogue = new List<string> { CatalogueHeader };
+            bool isAnyFailed = false;
+            foreach (BackupFile file in files)
+            {
+                if (isCancelled)
+                {
+                    return NB_ERROR_CODE.EC_ABORT_BY_USER;
+                }
+                string discPath = DiscPath(file.FilePath);
+                try
+                {
+                    if (file.IsDirectory != 0)
+                    {
+                        Directory.CreateDirectory(discPath);
+                    }
+                    else
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(discPath));
+                        File.Copy(file.FilePath, discPath, true);
+                        long fileTime = ((long)file.ModificationTime.dwHighDateTime << 32) | (uint)file.ModificationTime.dwLowDateTime;
+                        File.SetLastWriteTimeUtc(discPath, DateTime.FromFileTimeUtc(fileTime));
+                    }
+                    catalogue.Add(file.FilePath.Replace(":", ""));
+                    options.ProgressCallback(BkProgressAvailableInfo.BkPAI_File, 1, file.Size, file.FilePath, (int)NB_ERROR_CODE.EC_SUCCESS);
+                }
+                catch (Exception ex)
+                {
+                    isAnyFailed = true;
+                    NB_ERROR_CODE fileCode = ex is FileNotFoundException || ex is DirectoryNotFoundException ? NB_ERROR_CODE.EC_SOURCE_NOT_AVAILABLE
+                        : ex is UnauthorizedAccessException ? NB_ERROR_CODE.EC_ACCESS_DENIED : NB_ERROR_CODE.EC_IO_ISSUE;
+                    options.ProgressCallback(BkProgressAvailableInfo.BkPAI_File, 0, 0, file.FilePath, (int)fileCode);
+                }
+                written += file.Size;
+                int percent = (int)(written * 100 / total);
+                options.BurningProgressCallback("Burning", percent);
+                options.ProgressCallback(BkProgressAvailableInfo.BkPAI_Progress, percent, 0, null, (int)NB_ERROR_CODE.EC_SUCCESS);
+            }
+            File.WriteAllLines(Path.Combine(DiscFolder, options.BackupId + ".nbi"), catalogue);
+            return isAnyFailed ? NB_ERROR_CODE.EC_SUCCESS_WITH_WARNING : NB_ERROR_CODE.EC_SUCCESS;
+        }
     }
 
     public class ODDRestoreNativeManager
     {
         public static readonly ODDRestoreNativeManager Singleton = new ODDRestoreNativeManager();
-        public bool Initialize() { return false; }
+        public bool Initialize() { return true; }
     }
 
     public static class ODDRestoreMethods
     {
-        public static bool RestoreFiles(RestoreFileEntry[] files, int count, ref RestoreOptions options) { return false; }
-        public static void CancelRestoreFiles() { }
+        private static volatile bool isCancelled;
+
+        /// <summary>
+        /// Restores the entries (paths without the volume separator) from the disc into the target
+        /// folder, or to their original places when it is empty; ends through RestoreEndCallback, once.
+        /// </summary>
+        public static bool RestoreFiles(RestoreFileEntry[] files, int count, ref RestoreOptions options)
+        {
+            isCancelled = false;
+            NB_ERROR_CODE code;
+            try
+            {
+                code = Restore(files.Take(count).ToArray(), options);
+            }
+            catch (Exception)
+            {
+                code = NB_ERROR_CODE.EC_IO_ISSUE;
+            }
+            options.RestoreEndCallback((int)code);
+            return true;
+        }
+
+        public static void CancelRestoreFiles()
+        {
+            isCancelled = true;
+        }
+
+        private static NB_ERROR_CODE Restore(RestoreFileEntry[] files, RestoreOptions options)
+        {
+            if (!File.Exists(options.RetoreDataPath))
+            {
+                return NB_ERROR_CODE.EC_INVALID_FILE_PATH;
+            }
+            string[] catalogue = File.ReadAllLines(options.RetoreDataPath);
+            if (catalogue.FirstOrDefault() != ODDBackupMethods.CatalogueHeader)
+            {
+                return NB_ERROR_CODE.EC_INVALID_BACKUP_FILE;
+            }
+            if (files.Length == 0)
+            {
+                return NB_ERROR_CODE.EC_SUCCESS_BUT_DO_NOTHING;
+            }
+            ConflictProcess conflictProcess = options.ConflictProcess;
+            for (int i = 0; i < files.Length; i++)
+            {
+                options.RestoreProgressCallback(ProgressAvailableInfo.PAI_Progress, i * 100 / files.Length, 0, null, (int)NB_ERROR_CODE.EC_SUCCESS);
+                if (isCancelled)
+                {
+                    options.StopRestoreCallback();
+                    return NB_ERROR_CODE.EC_ABORT_BY_USER;
+                }
+                string entry = files[i].FilePath;
+                string discPath = ODDBackupMethods.DiscPath(entry);
+                string relative = entry.TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                string target = Path.Combine(string.IsNullOrEmpty(options.TargetPath) ? Path.DirectorySeparatorChar.ToString() : options.TargetPath, relative);
+                if (!catalogue.Contains(entry) || !File.Exists(discPath))
+                {
+                    options.RestoreProgressCallback(ProgressAvailableInfo.PAI_File, 0, 0, entry, (int)NB_ERROR_CODE.EC_SOURCE_NOT_AVAILABLE);
+                    continue;
+                }
+                if (File.Exists(target))
+                {
+                    var discFile = new FileInfo(discPath);
+                    var oldFile = new FileInfo(target);
+                    if (conflictProcess == ConflictProcess.CP_AskMe)
+                    {
+                        var conflict = new FileConflict
+                        {
+                            Name = oldFile.Name, Folder = oldFile.DirectoryName,
+                            NewFileSize = discFile.Length, NewFileModificationTime = Utility.DateTimeToFiletime(discFile.LastWriteTimeUtc),
+                            OldFileSize = oldFile.Length, OldFileModificationTime = Utility.DateTimeToFiletime(oldFile.LastWriteTimeUtc)
+                        };
+                        switch (options.FileConflictCallback(conflict))
+                        {
+                            case FileConflictAction.FCA_ReplaceAll:
+                                conflictProcess = ConflictProcess.CP_AlwaysReplace;
+                                break;
+                            case FileConflictAction.FCA_Cancel:
+                                options.StopRestoreCallback();
+                                return NB_ERROR_CODE.EC_ABORT_BY_USER;
+                            case FileConflictAction.FCA_NotReplace:
+                                continue;
+                        }
+                    }
+                    else if (conflictProcess == ConflictProcess.CP_DoNotReplace
+                        || (conflictProcess == ConflictProcess.CP_ReplaceOld && discFile.LastWriteTimeUtc <= oldFile.LastWriteTimeUtc))
+                    {
+                        continue;
+                    }
+                    else if (conflictProcess == ConflictProcess.CP_RenameKeepBoth)
+                    {
+                        string name = Path.Combine(oldFile.DirectoryName, Path.GetFileNameWithoutExtension(target));
+                        for (int n = 1; File.Exists(target); n++)
+                        {
+                            target = name + "(" + n + ")" + oldFile.Extension;
+                        }
+                    }
+                }
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(discPath, target, true);
+                    File.SetLastWriteTimeUtc(target, File.GetLastWriteTimeUtc(discPath));
+                    options.RestoreProgressCallback(ProgressAvailableInfo.PAI_File, 1, new FileInfo(target).Length, entry, (int)NB_ERROR_CODE.EC_SUCCESS);
+                }
+                catch (Exception ex)
+                {
+                    NB_ERROR_CODE fileCode = ex is UnauthorizedAccessException ? NB_ERROR_CODE.EC_ACCESS_DENIED : NB_ERROR_CODE.EC_IO_ISSUE;
+                    options.RestoreProgressCallback(ProgressAvailableInfo.PAI_File, 0, 0, entry, (int)fileCode);
+                }
+            }
+            options.RestoreProgressCallback(ProgressAvailableInfo.PAI_Progress, 100, 0, null, (int)NB_ERROR_CODE.EC_SUCCESS);
+            return NB_ERROR_CODE.EC_SUCCESS;
+        }
     }
 }

@@ -26,6 +26,11 @@ namespace NorveTor.Migration
             // time.
             lock (migrationContentList)
             {
+                // The cloud account comes first, so that migrated online jobs find it.
+                if (isSupportOnlineJob)
+                {
+                    migrationContentList.Add(new CloudMigration());
+                }
                 migrationContentList.Add(new GenerationMigration(isSupportOnlineJob, isSupportWebDav, isSupportODD, isSupportSnapshot));
                 migrationContentList.Add(new JobMigration());
                 migrationContentList.Add(new RestorePointMigration());

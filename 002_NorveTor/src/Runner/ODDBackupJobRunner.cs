@@ -76,7 +76,7 @@ namespace NorveTor.Runner
                              select bs.SourcePath).ToArray<string>();
 
             // GetDriveLetterFromPath returns the default char when the target root has no leading
-            // letter, such as a UNC path; that target cannot be burned to.
+            // letter and is not the '/' root, such as a UNC path; that target cannot be burned to.
             if (backupOptions.TargetDrive == default(char))
             {
                 _logger.Error("Target drive is not correct");
@@ -466,7 +466,7 @@ namespace NorveTor.Runner
         private char GetDriveLetterFromPath(string path)
         {
             string str = Path.GetPathRoot(path);
-            if ((str.Any()) && char.IsLetter(str[0]))
+            if ((str.Any()) && (char.IsLetter(str[0]) || str == Path.DirectorySeparatorChar.ToString()))
             {
                 return str[0];
             }

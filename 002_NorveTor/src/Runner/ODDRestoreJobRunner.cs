@@ -56,6 +56,7 @@ namespace NorveTor.Runner
             if (!ODDRestoreNativeManager.Singleton.Initialize())
             {
                 _logger.Error("Can not load ODD Restore Module");
+                _jobRunningErrorCode = ErrorCode.Failed;
                 return false;
             }
 

@@ -52,6 +52,7 @@ namespace NorveTor.Runner
             if (!ODDRestoreNativeManager.Singleton.Initialize())
             {
                 this._logger.Error("Can not load ODD Restore Module");
+                _jobRunningErrorCode = ErrorCode.Failed;
                 return false;
             }
 
