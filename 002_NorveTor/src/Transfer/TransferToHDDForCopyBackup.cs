@@ -338,8 +338,8 @@ namespace NorveTor.Transfer
             {
                 // If no volume identity was found, the source path is used with its colons
                 // removed. For example, C:\a\b.txt becomes <root>\C\a\b.txt.
-                string diskLetter = item.PathFrom.Replace(":", "");
-                pathTo = Alphaleonis.Win32.Filesystem.Path.Combine(_rootFolder, diskLetter).Replace('/', '\\');
+                string diskLetter = item.PathFrom.Replace(":", "").TrimStart('/', '\\');
+                pathTo = Alphaleonis.Win32.Filesystem.Path.Combine(_rootFolder, diskLetter).Replace(System.IO.Path.AltDirectorySeparatorChar, System.IO.Path.DirectorySeparatorChar);
             }
             else
             {
@@ -352,7 +352,7 @@ namespace NorveTor.Transfer
                 folderName = folderName + SPLITTER + volNameOrNetworkIp;
                 pathTo = Alphaleonis.Win32.Filesystem.Path.Combine(_rootFolder, folderName);
                 pathTo = Alphaleonis.Win32.Filesystem.Path.Combine(pathTo, pathchop);
-                pathTo = pathTo.Replace('/', '\\');
+                pathTo = pathTo.Replace(System.IO.Path.AltDirectorySeparatorChar, System.IO.Path.DirectorySeparatorChar);
             }
             return pathTo;
         }
