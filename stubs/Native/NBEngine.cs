@@ -58,9 +58,10 @@ namespace NBEngineLib
             return File.Exists(vValue as string) ? NB_ERROR_CODE.EC_INVALID_BACKUP_FILE : NB_ERROR_CODE.EC_INVALID_FILE_PATH;
         }
 
+        /// <summary>The .nbi an archive of the HDD backup stand-in holds, copied out; "" when it holds none.</summary>
         public object ExtactNbiFromNba(string bstrNbaFilePath, string bstrExtratTo)
         {
-            return string.Empty;
+            return NorveTor.Native.HDDArchive.ExtractIndexFile(bstrNbaFilePath, ".nbi", bstrExtratTo);
         }
     }
 
