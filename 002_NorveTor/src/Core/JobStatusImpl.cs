@@ -505,7 +505,7 @@ namespace NorveTor.Core
             set
             {
                 lastEstimatedTimeOnUI = value;
-                OnPropertyChanged("LastEstimatedUpdateTime");
+                OnPropertyChanged("LastEstimatedTimeOnUI");
             }
         }
 

@@ -316,7 +316,7 @@ namespace NorveTor.Runner
                         action = FileConflictAction.FCA_Replace;
                         break;
                     case ConflictOption.ReplaceOld:
-                        if (source.ItemModifyTime > target.ItemModifyTime)
+                        if (target.ItemModifyTime > source.ItemModifyTime)
                         {
                             action = FileConflictAction.FCA_Replace;
                         }

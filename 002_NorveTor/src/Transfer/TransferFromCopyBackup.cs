@@ -320,14 +320,14 @@ namespace NorveTor.Transfer
 
            //strip off root path
             string subPath = filePath.Substring(_backupRootFolder.Length);
-            if (subPath.StartsWith("\\"))
+            if (subPath.StartsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
             {
                 subPath = subPath.Substring(1);
             }
 
             //right now, subpath equals like blow:
             // H_@#@\M64newM1E4A\Documents\111.txt
-            int location = subPath.IndexOf('\\');
+            int location = subPath.IndexOf(System.IO.Path.DirectorySeparatorChar);
             if (location == -1)
             {
                 return targetPath;
@@ -337,7 +337,7 @@ namespace NorveTor.Transfer
             string subsubPath = subPath.Substring(location+1);
 
             //strip off drive char
-            string[] drives = root.Split(drive_split_string, StringSplitOptions.RemoveEmptyEntries);
+            string[] drives = root.Split(drive_split_string, StringSplitOptions.None);
             if (drives != null && drives.Length > 0)
             {
                 root = drives[0];
@@ -352,6 +352,11 @@ namespace NorveTor.Transfer
                     // A one-character root is a drive letter; a longer root is a network device
                     // name, restored under a UNC path.
                     targetPath = root + @":\";
+                }
+                else if (root.Length == 0)
+                {
+                    // An empty volume part is the root of a '/' path.
+                    targetPath = System.IO.Path.DirectorySeparatorChar.ToString();
                 }
                 else
                 {

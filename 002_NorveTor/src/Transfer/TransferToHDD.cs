@@ -418,7 +418,8 @@ namespace NorveTor.Transfer
                         // result.
                         if (_lastError != 0)
                         {
-                            result.ErrCode = result.ErrCode;
+                            result.ErrCode = _lastError;
+                            result.IsSucceeded = false;
                             result.ExtraErrMsg = _extraErrMsg;
                         }
 
