@@ -24,7 +24,7 @@ namespace BackItUp.Tests
             return job;
         }
 
-        /// <summary>A source tree: two files at the top, one below, one empty.</summary>
+        /// <summary>A source tree: two files at the top, and a file and an empty file below.</summary>
         private static string NewSourceTree()
         {
             string source = TestEnvironment.NewFolder("src");
@@ -182,7 +182,7 @@ namespace BackItUp.Tests
                     TestEnvironment.WriteFile(source, "a.txt", "changed", changedTime);
                     return Restore(engine, NewRestoreJob(point, string.Empty, option, file));
                 };
-                var answers = new Queue<FileConflictAction>(new[] { FileConflictAction.FCA_NotReplace, FileConflictAction.FCA_Replace });
+                var answers = new Queue<FileConflictAction>(new[] { FileConflictAction.FCA_NotReplace, FileConflictAction.FCA_Replace, FileConflictAction.FCA_Cancel });
                 var asked = new List<string>();
                 ShowDialogEventHandler answer = (sender, e) =>
                 {
@@ -203,7 +203,9 @@ namespace BackItUp.Tests
                 Assert.Equal("changed", File.ReadAllText(file));
                 Assert.Equal(ErrorCode.ErrorOK, restore(ConflictOption.AskMe));
                 Assert.Equal("alpha", File.ReadAllText(file));
-                Assert.Equal(new[] { file, file }, asked);
+                Assert.Equal(ErrorCode.UserAbort, restore(ConflictOption.AskMe));
+                Assert.Equal("changed", File.ReadAllText(file));
+                Assert.Equal(new[] { file, file, file }, asked);
                 engine.Jobs.ShowDialog -= answer;
             }
         }
