@@ -229,10 +229,16 @@ namespace NorveTor.Native
                                 throw new FileNotFoundException("backup data missing", fullPath);
                             }
                             Stream source = container.Archive ?? File.OpenRead(Path.Combine(container.Folder, HDDArchive.MapPath(fullPath)));
-                            crc = HDDArchive.CopyWithCrc(HDDArchive.OpenBlob(source, data.Pos, data.Size, container.Key, data.Flag == 1), output, crc);
-                            if (container.Archive == null)
+                            try
                             {
-                                source.Dispose();
+                                crc = HDDArchive.CopyWithCrc(HDDArchive.OpenBlob(source, data.Pos, data.Size, container.Key, data.Flag == 1), output, crc);
+                            }
+                            finally
+                            {
+                                if (container.Archive == null)
+                                {
+                                    source.Dispose();
+                                }
                             }
                         }
                     }
@@ -257,7 +263,10 @@ namespace NorveTor.Native
             }
             finally
             {
-                File.Delete(temp);
+                if (File.Exists(temp))
+                {
+                    File.Delete(temp);
+                }
             }
             param.llTransferredSize = entry.Size;
             Raise(HDDRestoreCallbackEvent.HDDRestoreCallbackEvent_ItemEnd, param);
