@@ -108,6 +108,15 @@ namespace BackItUp.Tests
 
         public void Dispose()
         {
+            if (DataManager.MyCloudInstance.IsSignedIn)
+            {
+                DataManager.MyCloudInstance.SignOut();
+                DateTime until = DateTime.Now.AddSeconds(30);
+                while ((DataManager.MyCloudInstance.IsSignedIn || DataManager.MyCloudInstance.IsBusy) && DateTime.Now < until)
+                {
+                    Thread.Sleep(100);
+                }
+            }
             DataManager.GlobalUninit();
         }
     }
