@@ -285,7 +285,7 @@ namespace NorveTor.Runner
                     lock (this)
                     {
                         isResuming = true;
-                        (_transferTo as TransferToOnline).IgnoreError();
+                        (_transferTo as TransferToWebDav).IgnoreError();
                     }
                 }
                 else if (powerEvent.PowerMode == Microsoft.Win32.PowerModes.Resume)
@@ -318,7 +318,7 @@ namespace NorveTor.Runner
                         _logger.Debug("Resume period is end");
                         resumeTimerDuration = 0;
                         isResuming = false;
-                        (_transferTo as TransferToOnline)?.RecognizeError();
+                        (_transferTo as TransferToWebDav)?.RecognizeError();
                     }
                 }
             }
@@ -498,7 +498,7 @@ namespace NorveTor.Runner
                     else
                     {
                         //cancelled by user ctrl-c
-                        if (result.TransferError == TransferError.Cancelled)
+                        if (result.TransferError == TransferError.Cancelled || result.WebDavError == BackItUp.OnlineService.WebDav.WebDavError.Cancelled)
                         {
                             return;
                         }

@@ -137,7 +137,6 @@ namespace NorveTor.Runner
                 {
                     PathFrom = rf.RelatedPath,
                     PathTo = _restoreJob.TargetPath,
-                    CloudId = rf.FilePath,
                     Size = rf.FileSize,
                     ItemModifyTime = rf.ModifiedTimeUTC,
                     ItemCreationTime = rf.CreateTimeUTC,
@@ -220,7 +219,7 @@ namespace NorveTor.Runner
                     lock (this)
                     {
                         isResuming = true;
-                        (_transferFrom as TransferFromOnline).IgnoreError();
+                        (_transferFrom as TransferFromWebDav).IgnoreError();
                     }
                 }
                 else if (powerEvent.PowerMode == Microsoft.Win32.PowerModes.Resume)
@@ -250,7 +249,7 @@ namespace NorveTor.Runner
                         _logger.Debug("Resume period is end");
                         resumeTimerDuration = 0;
                         isResuming = false;
-                        (_transferFrom as TransferFromOnline)?.RecognizeError();
+                        (_transferFrom as TransferFromWebDav)?.RecognizeError();
                     }
                 }
             }
@@ -496,7 +495,7 @@ namespace NorveTor.Runner
                 else
                 {
                     //cancelled by user ctrl-c
-                    if (result.TransferError == TransferError.Cancelled)
+                    if (result.TransferError == TransferError.Cancelled || result.WebDavError == BackItUp.OnlineService.WebDav.WebDavError.Cancelled)
                     {
                         return;
                     }

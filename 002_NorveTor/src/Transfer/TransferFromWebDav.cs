@@ -42,6 +42,16 @@ namespace NorveTor.Transfer
             return transferFromWebDav.Stop();
         }
 
+        public void IgnoreError()
+        {
+            transferFromWebDav.IgnoreError();
+        }
+
+        public void RecognizeError()
+        {
+            transferFromWebDav.RecognizeError();
+        }
+
         private IWebDavCloud GetWebDavCloudInstance(RestoreJob restoreJob)
         {
             IWebDavCloud cloud = null;
@@ -156,8 +166,8 @@ namespace NorveTor.Transfer
                         return new TransferResult(false, WebDavError.IOError, null);
                     }
 
-                    // Timestamps are set to now because the local file's real times are not read
-                    // here; Size stays unset when no local file exists.
+                    // Times and size of an existing local file are read for the conflict
+                    // decision; without a local file the times stay now and Size stays unset.
                     var localTransferItem = new TransferItem()
                     {
                         PathTo = Path.GetDirectoryName(localFilePath),
@@ -169,6 +179,10 @@ namespace NorveTor.Transfer
                     if (Alphaleonis.Win32.Filesystem.File.Exists(localFilePath))
                     {
                         localTransferItem.Size = Alphaleonis.Win32.Filesystem.File.GetSize(localFilePath);
+                        DateTime creationTime = localTransferItem.ItemCreationTime, modifyTime = localTransferItem.ItemModifyTime;
+                        FileAPI.GetFileTime(localFilePath, ref creationTime, ref modifyTime);
+                        localTransferItem.ItemCreationTime = creationTime;
+                        localTransferItem.ItemModifyTime = modifyTime;
                     }
                     FileConflictAction conflictAction = FileConflictAction.FCA_Replace;
                     if (!transferCallback.IsNull())

@@ -37,6 +37,16 @@ namespace NorveTor.Transfer
             return transferWebDavMachine.Stop();
         }
 
+        public void IgnoreError()
+        {
+            transferWebDavMachine.IgnoreError();
+        }
+
+        public void RecognizeError()
+        {
+            transferWebDavMachine.RecognizeError();
+        }
+
         private IWebDavCloud GetWebDavCloudInstance(BackupJob backupJob)
         {
             IWebDavCloud webDavCloudInstance = null;

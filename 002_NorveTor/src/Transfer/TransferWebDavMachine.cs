@@ -15,11 +15,14 @@ namespace NorveTor.Transfer
     /// The base of the WebDAV transfers: worker tasks take items from the queue (asking
     /// GetNextItems for more once it is drained), transfer each with retries, and report every
     /// item. OnTransferStart and OnTransferEnd are raised exactly once, also after Stop; Stop
-    /// only asks the workers to end.
+    /// only asks the workers to end. While errors are ignored (around a system sleep) a worker
+    /// pauses after each failed item.
     /// </summary>
     internal abstract class TransferWebDavMachine
     {
         protected const int RETRY_COUNT_SINGLE_FILE = 3;
+        private const int IGNORE_ERROR_PAUSE = 30000;
+        private const int IGNORE_ERROR_PAUSE_SLICE = 300;
 
         protected readonly ConcurrentQueue<TransferItem> queue = new ConcurrentQueue<TransferItem>();
         protected readonly ILog logger = LogHelper.OnlineLogger;
@@ -29,6 +32,7 @@ namespace NorveTor.Transfer
         protected readonly ITransferCallback transferCallback;
         protected readonly WebDavFolderManager folderManager = new WebDavFolderManager();
         protected volatile bool isCanceled;
+        private volatile bool isIgnoreError;
 
         private readonly ConcurrentQueue<TransferItem> failedItems = new ConcurrentQueue<TransferItem>();
         private readonly CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
@@ -77,6 +81,18 @@ namespace NorveTor.Transfer
             isCanceled = true;
             cancellationTokenSource.Cancel();
             return true;
+        }
+
+        public void IgnoreError()
+        {
+            logger.Debug("Start ignoring errors");
+            isIgnoreError = true;
+        }
+
+        public void RecognizeError()
+        {
+            logger.Debug("End ignoring errors");
+            isIgnoreError = false;
         }
 
         private async Task RunAsync()
@@ -177,6 +193,10 @@ namespace NorveTor.Transfer
             {
                 stopResult = result;
                 Stop();
+            }
+            for (int paused = 0; !result.IsSucceeded && isIgnoreError && !isCanceled && paused < IGNORE_ERROR_PAUSE; paused += IGNORE_ERROR_PAUSE_SLICE)
+            {
+                await Task.Delay(IGNORE_ERROR_PAUSE_SLICE);
             }
         }
     }

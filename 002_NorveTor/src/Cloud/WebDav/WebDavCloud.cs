@@ -52,7 +52,7 @@ namespace NorveTor.Cloud.WebDav
             this.webDavCustomType = webDavCustomType;
 
             // This depends on the numeric order of OnlineTarget: any target ordered below
-            // WebDav_Generic is rejected.
+            // WebDav_Custom is rejected.
             if ((int)onlineTarget < (int)OnlineTarget.WebDav_Custom)
             {
                 throw new ArgumentOutOfRangeException(String.Format("The online taget:\"{0}\" is not supported", onlineTarget));
@@ -197,6 +197,7 @@ namespace NorveTor.Cloud.WebDav
             catch (Exception e1)
             {
                 _logger.Debug(e1);
+                return false;
             }
 
             return true;
