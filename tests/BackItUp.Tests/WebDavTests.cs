@@ -28,14 +28,6 @@ namespace BackItUp.Tests
 
         public WebDavServer()
         {
-            // The runner shadow-copies the assemblies, but not the sensapi stand-in that Mono looks
-            // for beside the engine (the network check of the WebDAV runners calls it).
-            string engineFolder = Path.GetDirectoryName(typeof(NorveTor.DataManager).Assembly.Location);
-            string sensapi = Path.Combine(engineFolder, "libsensapi.so");
-            if (!File.Exists(sensapi))
-            {
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libsensapi.so"), sensapi);
-            }
             Url = Environment.GetEnvironmentVariable(UrlVariable);
             if (string.IsNullOrEmpty(Url))
             {
