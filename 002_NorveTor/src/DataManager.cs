@@ -86,6 +86,11 @@ namespace NorveTor
             }
 
             CloudManager.Instance.Load();
+            // A kept sign-in of the program's own account joins the account list again.
+            if (_myCloudInstance.IsAuthorized)
+            {
+                _myCloudInstance.RefreshSubscriptionASyncMode();
+            }
 
             //load webdav
             WebDavCloudManager.Instance.Load();
@@ -209,10 +214,11 @@ namespace NorveTor
             {
                 CloudStorageProvider cloudStorageProvider = Cloud.CloudHelper.ConvertOnlineTargetToProvider(job.ExtendJobTarget.OnlineTarget);
                 string cacheRootFolder = Cloud.CloudHelper.GetDirRootPathWithCloudLevel(cloudStorageProvider);
-                cacheRootFolder = Path.Combine(cacheRootFolder, job.Option.OnlineUserEmail);
+                // Providers without account folders (Ellemex) cache their one account in the user data folder.
+                cacheRootFolder = string.IsNullOrEmpty(cacheRootFolder) ? FolderDefine.UserDataFolder : Path.Combine(cacheRootFolder, job.Option.OnlineUserEmail);
                 CachedAccountInfo cachedAccountInfo = new CachedAccountInfo(cacheRootFolder, cloudStorageProvider);
                 
-                if (cachedAccountInfo.Load(false))
+                if (cachedAccountInfo.Load(false) && string.Compare(cachedAccountInfo.AccountUser.Email, job.Option.OnlineUserEmail, true) == 0)
                 {
                     if (job.CloudUser == null)
                     {

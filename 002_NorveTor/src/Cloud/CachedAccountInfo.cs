@@ -134,7 +134,8 @@ namespace NorveTor.Cloud
 
         /// <summary>
         /// Moves RootPath to a per-provider folder named after the account e-mail, creating it if
-        /// needed. Later Load and Save calls use it. Does nothing until a user is set.
+        /// needed. Later Load and Save calls use it. Does nothing until a user is set, nor for a
+        /// provider without an account folder (Ellemex keeps its cache in the user data folder).
         /// </summary>
         public void UpdateRootPath()
         {
@@ -155,6 +156,11 @@ namespace NorveTor.Cloud
             else if (this.cloudProvider == CloudStorageProvider.OneDrive)
             {
                 accountFolderRoot = FolderDefine.OneDriveCloudFolder;
+            }
+
+            if (string.IsNullOrEmpty(accountFolderRoot))
+            {
+                return;
             }
 
             accountFolderRoot = Path.Combine(accountFolderRoot, this.AccountUser.Email);

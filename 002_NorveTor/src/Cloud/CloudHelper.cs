@@ -308,7 +308,7 @@ namespace NorveTor.Cloud
             switch (onlineTarget)
             {
                 case OnlineTarget.EllemexCloud:
-                    name = ResourceProvider.LoadString("IDS_SOURCE_PARTITION_WARNING_TITLE");
+                    name = ResourceProvider.LoadString("IDS_ELLEMEX_CLOUD_NAME");
                     break;
                 case OnlineTarget.AmazonCloud:
                     name = ResourceProvider.LoadString("IDS_ONLINE_AMAZONDRIVE");

@@ -40,6 +40,8 @@ namespace NorveTor.Cloud
         public const string BackUpRootName = "Ellemex BackItUp";
         //only applicable to whole drive backups in the setup.ini
         private const string driveSuffix = "";
+        // Drive part of a root without a name ("/"), so such paths keep their drive level.
+        private const string namelessRootDrivePart = "root";
 
         /// <summary>
         /// Convert a local file path to cloud path
@@ -57,7 +59,7 @@ namespace NorveTor.Cloud
             }
 
             //format        /Ellemex BackItUp/<JOBNAME/USERNAME>/<PHYSICALDRIVE>+<ENCODED_FOLDER_PATH>
-            var drivePart = rootDirOnly.Replace(":", driveSuffix);
+            var drivePart = rootDirOnly.Length == 0 ? namelessRootDrivePart : rootDirOnly.Replace(":", driveSuffix);
             // Everything after the drive, with separators turned into '/', e.g. "\Data\.git"
             // becomes "/Data/.git".
             var folderPart = localPath.Substring(rootDirOnly.Length)

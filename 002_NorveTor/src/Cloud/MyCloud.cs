@@ -699,9 +699,9 @@ namespace NorveTor.Cloud
                     waitEvent.Set();
                 };
 
-                _cloudService.UserService.RequestSubscriptions();
                 _cloudService.UserService.SubscriptionsReady += partFinHandle;
-                waitEvent.WaitOne();
+                _cloudService.UserService.RequestSubscriptions();
+                waitEvent.WaitOne(30000);
                 _cloudService.UserService.SubscriptionsReady -= partFinHandle;
 
             }

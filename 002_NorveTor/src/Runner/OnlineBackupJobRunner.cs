@@ -90,7 +90,7 @@ namespace NorveTor.Runner
                 return false;
             }
 
-            GetCloudInstance().CheckAndRefreshSubscriptionSyncMode();
+            GetCloudInstance()?.CheckAndRefreshSubscriptionSyncMode();
 
             _logger.Debug("OnlineAccountCheck");
             bool isNotTheSameUser = false;
@@ -219,6 +219,10 @@ namespace NorveTor.Runner
             isNotTheSameUser = false;
 
             IMyCloud cloud = GetCloudInstance();
+            if (cloud == null)
+            {
+                return false;
+            }
 
             // When the cloud instance is busy, this waits up to 15 seconds for a Notify before
             // reading the sign-in state; the second IsBusy check covers an operation that finishes
@@ -429,7 +433,7 @@ namespace NorveTor.Runner
                 case ErrorCode.CurrentUserNotCreatedUser:
                     {
                         IMyCloud cloud = GetCloudInstance();
-                        if (cloud.IsSignedIn
+                        if (cloud != null && cloud.IsSignedIn
                             && cloud.User != null
                             && !string.IsNullOrEmpty(cloud.User.Email)
                             && (string.Compare(cloud.User.Email, _bkJob.Option.OnlineUserEmail, true) == 0))

@@ -210,6 +210,10 @@ namespace NorveTor.Runner
             isNotTheSameUser = false;
 
             IMyCloud cloud = GetCloudInstance();
+            if (cloud == null)
+            {
+                return false;
+            }
             if (cloud.IsBusy)
             {
                 // OneDrive SDK need time to complete the sign in action. The thread will be blocked here until it completes.
@@ -360,8 +364,8 @@ namespace NorveTor.Runner
                                 }
                             }
 
-                            // Remember the conflict option since user choose ReplaceAlways or DonnotReplace
-                            if (action == FileConflictAction.FCA_NotReplace)
+                            // Remember the conflict option since user choose replace all
+                            if (action == FileConflictAction.FCA_ReplaceAll)
                             {
                                 _restoreJob.RestoreOption.ConflictOpt = ConflictOption.ReplaceAlways;
                             }
