@@ -218,7 +218,7 @@ namespace NorveTor
                 cacheRootFolder = string.IsNullOrEmpty(cacheRootFolder) ? FolderDefine.UserDataFolder : Path.Combine(cacheRootFolder, job.Option.OnlineUserEmail);
                 CachedAccountInfo cachedAccountInfo = new CachedAccountInfo(cacheRootFolder, cloudStorageProvider);
                 
-                if (cachedAccountInfo.Load(false) && string.Compare(cachedAccountInfo.AccountUser.Email, job.Option.OnlineUserEmail, true) == 0)
+                if (cachedAccountInfo.Load(false) && string.Compare(cachedAccountInfo.AccountUser?.Email, job.Option.OnlineUserEmail, true) == 0)
                 {
                     if (job.CloudUser == null)
                     {

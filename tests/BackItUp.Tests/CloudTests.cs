@@ -14,7 +14,7 @@ using Xunit;
 namespace BackItUp.Tests
 {
     /// <summary>Jobs to and from the program's own cloud (the cloud stand-in under the data root).</summary>
-    public class CloudTests : IDisposable
+    public class CloudTests
     {
         private const string Email = "cloud.user@example.org";
         private const string Password = "secret";
@@ -55,16 +55,6 @@ namespace BackItUp.Tests
                 Thread.Sleep(100);
             }
             Assert.True(condition(), "timed out");
-        }
-
-        /// <summary>The program's cloud object lives as long as the process: sign it out for the next test.</summary>
-        public void Dispose()
-        {
-            if (DataManager.MyCloudInstance != null && DataManager.MyCloudInstance.IsSignedIn)
-            {
-                DataManager.MyCloudInstance.SignOut();
-                WaitUntil(() => !DataManager.MyCloudInstance.IsBusy);
-            }
         }
 
         [Fact]

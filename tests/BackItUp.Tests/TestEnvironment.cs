@@ -52,6 +52,7 @@ namespace BackItUp.Tests
         {
             if (dataRoot == null)
             {
+                SignOutCloud();
                 DataRoot = TestEnvironment.NewDataRoot();
             }
             else
@@ -90,6 +91,22 @@ namespace BackItUp.Tests
         }
 
         /// <summary>
+        /// The program's cloud object outlives a session: a new data root starts signed out.
+        /// </summary>
+        private static void SignOutCloud()
+        {
+            if (DataManager.MyCloudInstance != null && DataManager.MyCloudInstance.IsSignedIn)
+            {
+                DataManager.MyCloudInstance.SignOut();
+                DateTime until = DateTime.Now.AddSeconds(30);
+                while ((DataManager.MyCloudInstance.IsSignedIn || DataManager.MyCloudInstance.IsBusy) && DateTime.Now < until)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+
+        /// <summary>
         /// Configures an account of the cloud stand-in, with a paid or unpaid subscription, and
         /// signs the program's cloud in to it.
         /// </summary>
@@ -108,15 +125,6 @@ namespace BackItUp.Tests
 
         public void Dispose()
         {
-            if (DataManager.MyCloudInstance.IsSignedIn)
-            {
-                DataManager.MyCloudInstance.SignOut();
-                DateTime until = DateTime.Now.AddSeconds(30);
-                while ((DataManager.MyCloudInstance.IsSignedIn || DataManager.MyCloudInstance.IsBusy) && DateTime.Now < until)
-                {
-                    Thread.Sleep(100);
-                }
-            }
             DataManager.GlobalUninit();
         }
     }
