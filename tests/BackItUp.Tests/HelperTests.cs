@@ -38,7 +38,6 @@ namespace BackItUp.Tests
             AppSettings.Instance.Load();
             Assert.Equal("job-1", AppSettings.Instance.GetString("DefaultBackupJob", string.Empty));
             Assert.False(AppSettings.Instance.GetBoolean("IsShutdownAutomatically", false));
-            Assert.False(AppSettings.Instance.IsFreemiumVersion);
         }
 
         [Fact]

@@ -28,10 +28,13 @@ namespace Utilities
             get { return Path.Combine(FolderDefine.DataRoot, "Settings.xml"); }
         }
 
-        /// <summary>Whether this copy is the freemium edition: false unless the setting says so.</summary>
+        /// <summary>
+        /// Whether this copy is the freemium edition, whose pro features need no subscription. This
+        /// build is the subscription edition; no setting changes that.
+        /// </summary>
         public bool IsFreemiumVersion
         {
-            get { return GetBoolean("IsFreemiumVersion", false); }
+            get { return false; }
         }
 
         public void Load()
