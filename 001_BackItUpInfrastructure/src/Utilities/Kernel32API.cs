@@ -1,13 +1,24 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace Utilities.WindowsAPI
 {
     public static class Kernel32API
     {
-        /// <summary>The last error a platform call of this thread left.</summary>
+        [DllImport("kernel32.dll", EntryPoint = "GetLastError")]
+        private static extern int Win32GetLastError();
+
+        [DllImport("libc", EntryPoint = "__errno_location")]
+        private static extern IntPtr ErrnoLocation();
+
+        /// <summary>The error the last native call of this thread left: Windows' last error, else errno.</summary>
         public static int GetLastError()
         {
-            return Marshal.GetLastWin32Error();
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                return Win32GetLastError();
+            }
+            return Marshal.ReadInt32(ErrnoLocation());
         }
     }
 }

@@ -366,7 +366,6 @@ namespace NorveTor.Core
         public void OnJobEnd(JobRunner jbr)
         {
             _logger.InfoFormat("Job ended: {0}, {1}", jbr.Job, jbr.Job.Error != null ? jbr.Job.Error.ErrorCode.ToString() : string.Empty);
-            jbr.Job.JobStatus.OnEnd();
             bool isDropped;
             lock (_lock)
             {
@@ -379,6 +378,7 @@ namespace NorveTor.Core
                     isDropped = true;
                 }
             }
+            jbr.Job.JobStatus.OnEnd();
             if (isDropped)
             {
                 jbr.Uninit();
