@@ -16,7 +16,7 @@ namespace Nero.License
     public enum NeroProductGroupId { NeroProductGroup_BackItUp_ID = 1 }
 
     [Flags]
-    public enum NeroApplicationFlags { ApplicationFlag_None = 0, ApplicationFlag_UseNeroWebLink = 1 }
+    public enum NeroApplicationFlags { ApplicationFlag_UseNeroWebLink = 1 }
 
     public enum LicenseInitFlags { Default = 0 }
 
@@ -46,7 +46,7 @@ namespace Nero.License
 
     public enum GetLimitation_Flag { GetLimitation_Flag_None = 0, GetLimitation_Flag_ShowDialog = 1, GetLimitation_Flag_ShowMessage = 2 }
 
-    public enum MultipleLimitationCombination_Flag { MultipleLimitationCombination_And, MultipleLimitationCombination_Or }
+    public enum MultipleLimitationCombination_Flag { MultipleLimitationCombination_And }
 
     public enum WebLinkId { }
 

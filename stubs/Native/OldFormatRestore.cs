@@ -28,18 +28,17 @@ namespace NorveTor.Native
         }
     }
 
+    /// <summary>The module of the oldest drive images: it behaves as the drive-image module.</summary>
     public static class OldDriveRestoreNative
     {
         public static IntPtr Initialize()
         {
-            return new IntPtr(1);
+            return DriveRestoreNative.Initialize();
         }
 
         public static int RestoreFilesWithResult(IntPtr mgt, RestoreFileEntry[] files, int count, ref DriveRestoreOptions options, ref ExtensionErrorNative.Extension_ErrorInfo errorInfo)
         {
-            errorInfo.nErrorCode = (int)ExtensionErrorNative.Extension_Errorcode.ERRORCODE_UNKNOWN;
-            errorInfo.szExtensionString1 = "Old drive images are not supported";
-            return 1;
+            return DriveRestoreNative.RestoreFilesWithResult(mgt, files, count, ref options, ref errorInfo);
         }
 
         public static void CancelRestoreFiles(IntPtr mgt)

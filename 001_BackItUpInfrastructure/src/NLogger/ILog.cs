@@ -11,7 +11,6 @@ namespace BackItUp.NLogger
         void Info(object message, Exception exception);
         void InfoFormat(string format, params object[] args);
         void Warn(object message);
-        void Warn(object message, Exception exception);
         void WarnFormat(string format, params object[] args);
         void Error(object message);
         void Error(object message, Exception exception);

@@ -83,7 +83,6 @@ namespace BackItUp.NLogger
             public void Info(object message, Exception exception) { Write("INFO", message, exception); }
             public void InfoFormat(string format, params object[] args) { WriteFormat("INFO", format, args); }
             public void Warn(object message) { Write("WARN", message, null); }
-            public void Warn(object message, Exception exception) { Write("WARN", message, exception); }
             public void WarnFormat(string format, params object[] args) { WriteFormat("WARN", format, args); }
             public void Error(object message) { Write("ERROR", message, null); }
             public void Error(object message, Exception exception) { Write("ERROR", message, exception); }

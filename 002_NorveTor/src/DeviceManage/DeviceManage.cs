@@ -49,8 +49,8 @@ namespace DeviceManage.Helper
     public static class LogicalDiskHelper
     {
         /// <summary>
-        /// The ready volumes keyed by lower-case root, each with Name, Description, DriveType,
-        /// ProviderName (the network source of a network drive), VolumeName and VolumeSerialNumber.
+        /// The ready volumes keyed by lower-case root, each with Name, ProviderName (the network
+        /// source of a network drive) and VolumeSerialNumber.
         /// </summary>
         public static Dictionary<string, Dictionary<string, string>> GetAllLogicalDisk()
         {
@@ -60,10 +60,7 @@ namespace DeviceManage.Helper
                 disks[device.DeviceID.ToLower()] = new Dictionary<string, string>
                 {
                     { "Name", device.DeviceID },
-                    { "Description", device.Description },
-                    { "DriveType", device.DriveType.ToString() },
                     { "ProviderName", device.ProviderName },
-                    { "VolumeName", device.VolumeName },
                     { "VolumeSerialNumber", device.VolumeSerialNumber }
                 };
             }

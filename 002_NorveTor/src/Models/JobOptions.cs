@@ -234,7 +234,7 @@ namespace NorveTor.Models
     /// </summary>
     public static class ProFeatureHelper
     {
-        public static ProFeature GetProFeatures(Job job)
+        private static ProFeature GetProFeatures(Job job)
         {
             ProFeature features = ProFeature.FeatureNone;
             JobScheduleOption schedule = null;

@@ -30,7 +30,6 @@ namespace NBEngineLib
 
     public enum FILE_PROGRESS_NOTIFICATION_STATE
     {
-        FPN_STATE_NONE = 0,
         FPN_STATE_DONE = 1
     }
 
@@ -109,9 +108,7 @@ namespace NBEngineLib
 
     public enum NB_PATHLIST_ITEM_COLLECTION
     {
-        NB_PATHLIST_ITEM_COLLECTION_BEGIN = 0,
-        NB_PATHLIST_ITEM_COLLECTION_PATHS = 1,
-        NB_PATHLIST_ITEM_COLLECTION_END = 2
+        NB_PATHLIST_ITEM_COLLECTION_PATHS = 1
     }
 
     public enum NB_DRIVEBACKUPITEM_PROPERTY_TYPE
