@@ -1,10 +1,11 @@
 // Stand-in for the vendor cloud server: its accounts, tokens and stored files, kept in a local
 // folder <data root>/CloudStandIn with one sub-folder per account e-mail:
-//   <e-mail>/account.dat   the account record (Properties): e-mail, password hash, quota, plan, tokens
+//   <e-mail>/account.dat   the account record (Properties): e-mail, password hash, quota, tokens
 //   <e-mail>/<provider>/   the cloud's folders and files (Ellemex, Google, Amazon, OneDrive)
 //   <e-mail>/Uploading/    uploads in progress
 // An account exists only after ConfigureAccount; its subscription is unpaid unless SetSubscription
-// says otherwise. Nothing in the service changes either.
+// says otherwise in this process (kept in memory only: nothing on disk makes an account paid).
+// Nothing in the service changes either.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,10 +27,10 @@ namespace BackItUp.OnlineService
         private const string KeyEmail = "email";
         private const string KeyPassword = "password.sha256";
         private const string KeyQuota = "quota";
-        private const string KeyPaid = "paid";
         private const string KeyTokens = "tokens";
         private const string KeyCreated = "created";
         private static readonly object accountLock = new object();
+        private static readonly HashSet<string> paidAccounts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>The stand-in's folder under the program's data root.</summary>
         public static string Folder
@@ -55,14 +56,14 @@ namespace BackItUp.OnlineService
                 record.SetProperty(KeyEmail, email);
                 record.SetProperty(KeyPassword, Hash(password));
                 record.SetProperty(KeyQuota, quotaBytes.ToString());
-                record.SetProperty(KeyPaid, bool.FalseString);
+                paidAccounts.Remove(email);
                 record.SetProperty(KeyTokens, string.Empty);
                 record.SetProperty(KeyCreated, DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture));
                 record.Save();
             }
         }
 
-        /// <summary>Sets the account's subscription to paid or unpaid.</summary>
+        /// <summary>Sets the account's subscription to paid or unpaid, for this process only.</summary>
         public static void SetSubscription(string email, bool paid)
         {
             lock (accountLock)
@@ -72,8 +73,14 @@ namespace BackItUp.OnlineService
                 {
                     throw new InvalidOperationException("No stand-in cloud account " + email);
                 }
-                record.SetProperty(KeyPaid, paid.ToString());
-                record.Save();
+                if (paid)
+                {
+                    paidAccounts.Add(email);
+                }
+                else
+                {
+                    paidAccounts.Remove(email);
+                }
             }
         }
 
@@ -170,7 +177,11 @@ namespace BackItUp.OnlineService
             {
                 return null;
             }
-            bool paid = record.LoadProperty(KeyPaid) == bool.TrueString;
+            bool paid;
+            lock (accountLock)
+            {
+                paid = paidAccounts.Contains(email);
+            }
             var plan = new Newtonsoft.Json.Linq.JObject();
             plan["id"] = paid ? "premium" : "free";
             plan["is_paid"] = paid;
