@@ -2,13 +2,16 @@
 // disc is the folder "OpticalDisc" under the data root; the drive is named by the root of that
 // folder ('/' here). There is a disc in the drive while the folder exists. A burn copies the files
 // onto the disc under their paths without the volume separator ("C\Data\a.txt", "/home/a.txt" ->
-// "home/a.txt") and writes a catalogue "<backup id>.nbi" listing them; compression and password are
-// not applied. A restore reads catalogued entries back; catalogues of other formats are unreadable.
+// "home/a.txt") and writes a catalogue "<backup id>.nbi" listing them, in the outer form of the old
+// engine's catalogues, which the old engine's loader (NBEngine.cs) reads back as the disc's restore
+// point; compression and password are not applied. A restore reads catalogued entries back;
+// catalogues of other formats are unreadable.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using NBEngineLib;
 using Utilities.Common;
 
@@ -23,7 +26,6 @@ namespace NorveTor.Native
 
     public static class ODDBackupMethods
     {
-        internal const string CatalogueHeader = "OpticalDiscCatalogue";
         private static volatile bool isCancelled;
 
         internal static string DiscFolder
@@ -41,7 +43,8 @@ namespace NorveTor.Native
         {
             BackupOptions burnOptions = options;
             isCancelled = false;
-            new Thread(() => Burn(files.Take(count).ToArray(), burnOptions)) { IsBackground = true }.Start();
+            string[] sources = sourceFolders.Take(sourceCount).ToArray();
+            new Thread(() => Burn(files.Take(count).ToArray(), burnOptions, sources)) { IsBackground = true }.Start();
             return true;
         }
 
@@ -50,7 +53,7 @@ namespace NorveTor.Native
             isCancelled = true;
         }
 
-        private static void Burn(BackupFile[] files, BackupOptions options)
+        private static void Burn(BackupFile[] files, BackupOptions options, string[] sources)
         {
             NB_ERROR_CODE code = NB_ERROR_CODE.EC_SUCCESS;
             EllemexBurnResult burnResult = EllemexBurnResult.NBR_BURN_OK;
@@ -73,7 +76,7 @@ namespace NorveTor.Native
                 }
                 if (burnResult == EllemexBurnResult.NBR_BURN_OK)
                 {
-                    code = WriteDisc(files, options);
+                    code = WriteDisc(files, options, sources);
                     if (code == NB_ERROR_CODE.EC_ABORT_BY_USER)
                     {
                         burnResult = EllemexBurnResult.NBR_BURN_USER_ABORT;
@@ -88,12 +91,16 @@ namespace NorveTor.Native
             options.BackupFinishedCallback((int)code, burnResult);
         }
 
-        private static NB_ERROR_CODE WriteDisc(BackupFile[] files, BackupOptions options)
+        private static NB_ERROR_CODE WriteDisc(BackupFile[] files, BackupOptions options, string[] sources)
         {
             options.BackupStepCallback(ODDBackupStep.Burning);
             long total = Math.Max(1, files.Sum(f => f.Size));
             long written = 0;
-            var catalogue = new List<string> { CatalogueHeader };
+            var catalogue = new DiscCatalogue
+            {
+                BackupId = options.BackupId, JobId = options.JobId, Name = options.BackupName, Date = DateTime.Now,
+                Target = Path.GetPathRoot(DiscFolder), Sources = sources.ToList()
+            };
             bool isAnyFailed = false;
             foreach (BackupFile file in files)
             {
@@ -112,10 +119,9 @@ namespace NorveTor.Native
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(discPath));
                         File.Copy(file.FilePath, discPath, true);
-                        long fileTime = ((long)file.ModificationTime.dwHighDateTime << 32) | (uint)file.ModificationTime.dwLowDateTime;
-                        File.SetLastWriteTimeUtc(discPath, DateTime.FromFileTimeUtc(fileTime));
+                        File.SetLastWriteTimeUtc(discPath, FileTimeUtc(file.ModificationTime));
                     }
-                    catalogue.Add(file.FilePath.Replace(":", ""));
+                    catalogue.Entries.Add(new DiscCatalogue.Entry { Path = file.FilePath, IsFolder = file.IsDirectory != 0, CreatedUtc = FileTimeUtc(file.CreationTime) });
                     options.ProgressCallback(BkProgressAvailableInfo.BkPAI_File, 1, file.Size, file.FilePath, (int)NB_ERROR_CODE.EC_SUCCESS);
                 }
                 catch (Exception ex)
@@ -130,8 +136,13 @@ namespace NorveTor.Native
                 options.BurningProgressCallback("Burning", percent);
                 options.ProgressCallback(BkProgressAvailableInfo.BkPAI_Progress, percent, 0, null, (int)NB_ERROR_CODE.EC_SUCCESS);
             }
-            File.WriteAllLines(Path.Combine(DiscFolder, options.BackupId + ".nbi"), catalogue);
+            catalogue.Save(Path.Combine(DiscFolder, options.BackupId + ".nbi"));
             return isAnyFailed ? NB_ERROR_CODE.EC_SUCCESS_WITH_WARNING : NB_ERROR_CODE.EC_SUCCESS;
+        }
+
+        private static DateTime FileTimeUtc(System.Runtime.InteropServices.ComTypes.FILETIME time)
+        {
+            return DateTime.FromFileTimeUtc(((long)time.dwHighDateTime << 32) | (uint)time.dwLowDateTime);
         }
     }
 
@@ -176,8 +187,8 @@ namespace NorveTor.Native
             {
                 return NB_ERROR_CODE.EC_INVALID_FILE_PATH;
             }
-            string[] catalogue = File.ReadAllLines(options.RetoreDataPath);
-            if (catalogue.FirstOrDefault() != ODDBackupMethods.CatalogueHeader)
+            DiscCatalogue catalogue = DiscCatalogue.Load(options.RetoreDataPath);
+            if (catalogue == null)
             {
                 return NB_ERROR_CODE.EC_INVALID_BACKUP_FILE;
             }
@@ -198,7 +209,7 @@ namespace NorveTor.Native
                 string discPath = ODDBackupMethods.DiscPath(entry);
                 string relative = entry.TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 string target = Path.Combine(string.IsNullOrEmpty(options.TargetPath) ? Path.DirectorySeparatorChar.ToString() : options.TargetPath, relative);
-                if (!catalogue.Contains(entry) || !File.Exists(discPath))
+                if (!catalogue.Entries.Any(e => e.Path.Replace(":", "") == entry) || !File.Exists(discPath))
                 {
                     options.RestoreProgressCallback(ProgressAvailableInfo.PAI_File, 0, 0, entry, (int)NB_ERROR_CODE.EC_SOURCE_NOT_AVAILABLE);
                     continue;
@@ -256,6 +267,67 @@ namespace NorveTor.Native
             }
             options.RestoreProgressCallback(ProgressAvailableInfo.PAI_Progress, 100, 0, null, (int)NB_ERROR_CODE.EC_SUCCESS);
             return NB_ERROR_CODE.EC_SUCCESS;
+        }
+    }
+
+    /// <summary>
+    /// The disc's catalogue "&lt;backup id&gt;.nbi": an XML declaration, then &lt;BackupCatalog&gt; on the
+    /// second line (the outer form RestorePointManager.IsOldJobFormat recognises), holding the
+    /// backup, its sources and each catalogued entry under its source path.
+    /// </summary>
+    internal class DiscCatalogue
+    {
+        internal string BackupId;
+        internal string JobId;
+        internal string Name;
+        internal DateTime Date;
+        internal string Target;
+        internal List<string> Sources = new List<string>();
+        internal List<Entry> Entries = new List<Entry>();
+
+        internal class Entry
+        {
+            internal string Path;
+            internal bool IsFolder;
+            internal DateTime CreatedUtc;
+        }
+
+        internal void Save(string path)
+        {
+            new XDocument(new XElement("BackupCatalog",
+                new XElement("Backup", new XAttribute("Id", BackupId), new XAttribute("JobId", JobId ?? string.Empty),
+                    new XAttribute("Name", Name ?? string.Empty), new XAttribute("Date", Date), new XAttribute("Target", Target)),
+                Sources.Select(source => new XElement("Source", new XAttribute("Path", source))),
+                Entries.Select(e => new XElement("Entry", new XAttribute("Path", e.Path), new XAttribute("Folder", e.IsFolder), new XAttribute("Created", e.CreatedUtc)))))
+                .Save(path);
+        }
+
+        /// <summary>The catalogue a burn wrote; null for any other file.</summary>
+        internal static DiscCatalogue Load(string path)
+        {
+            try
+            {
+                XElement root = XDocument.Load(path).Root;
+                XElement backup = root.Name == "BackupCatalog" ? root.Element("Backup") : null;
+                if (backup == null)
+                {
+                    return null;
+                }
+                return new DiscCatalogue
+                {
+                    BackupId = (string)backup.Attribute("Id"), JobId = (string)backup.Attribute("JobId"), Name = (string)backup.Attribute("Name"),
+                    Date = (DateTime)backup.Attribute("Date"), Target = (string)backup.Attribute("Target"),
+                    Sources = root.Elements("Source").Select(e => (string)e.Attribute("Path")).ToList(),
+                    Entries = root.Elements("Entry").Select(e => new Entry
+                    {
+                        Path = (string)e.Attribute("Path"), IsFolder = (bool)e.Attribute("Folder"), CreatedUtc = (DateTime)e.Attribute("Created")
+                    }).ToList()
+                };
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
     }
 }

@@ -26,7 +26,7 @@ namespace BackItUp.Tests
         }
 
         [Fact]
-        public void OpticalBackupBurnsTheTreeAfterAskingForADiscAndItsRestoreEndsCleanly()
+        public void OpticalBackupBurnsTheTreeAfterAskingForADiscAndItsRestoreBringsBackTheSelection()
         {
             string source = TestEnvironment.NewFolder("odd-src");
             TestEnvironment.WriteFile(source, "a.txt", "alpha");
@@ -56,15 +56,30 @@ namespace BackItUp.Tests
                 Assert.Equal(2, backup.JobStatus.SucceededCount);
                 Assert.Equal(100, backup.JobStatus.Progress);
 
-                // The selection goes through the old engine, which reads no catalogue here: the
-                // restore resolves it to no file and ends without restoring anything.
+                // The disc's catalogue is found as a restore point, and restores a selected folder
+                // or a single file through the old engine's reading of it.
+                BackupJob onDisc;
+                IList<RestorePoint> restorePoints;
                 string catalogue = Directory.GetFiles(disc, "*.nbi").Single();
+                Assert.Equal(ErrorCode.ErrorOK, NorveTor.DataManager.RestorePointManager.LoadRestorePointFromLocalFile(catalogue, true, out onDisc, out restorePoints));
+                Assert.Equal(JobTarget.OpticalDisk, onDisc.JobTarget);
+                Assert.Equal(backup.JobID, onDisc.JobID);
+                Assert.Equal(source, onDisc.SourceList.Single().SourcePath);
                 string restoreTo = TestEnvironment.NewFolder("odd-restore");
-                RestoreJob restore = NewRestoreJob(JobTarget.OpticalDisk, catalogue, source, restoreTo);
+                RestoreJob restore = NewRestoreJob(onDisc.JobTarget, onDisc.JobFilePath, source, restoreTo);
                 engine.Jobs.AddRestoreJob(restore);
                 Assert.Equal(ErrorCode.ErrorOK, engine.Run(restore));
-                Assert.Empty(restore.SelectedFileList);
-                Assert.Empty(Directory.GetFileSystemEntries(restoreTo));
+                string restored = Path.Combine(restoreTo, source.TrimStart(Path.DirectorySeparatorChar));
+                Assert.Equal("alpha", File.ReadAllText(Path.Combine(restored, "a.txt")));
+                Assert.Equal("beta", File.ReadAllText(Path.Combine(restored, "sub", "b.txt")));
+                Assert.Equal(File.GetLastWriteTimeUtc(Path.Combine(source, "a.txt")), File.GetLastWriteTimeUtc(Path.Combine(restored, "a.txt")));
+
+                restoreTo = TestEnvironment.NewFolder("odd-restore-one");
+                restore = NewRestoreJob(JobTarget.OpticalDisk, catalogue, Path.Combine(source, "sub", "b.txt"), restoreTo);
+                engine.Jobs.AddRestoreJob(restore);
+                Assert.Equal(ErrorCode.ErrorOK, engine.Run(restore));
+                Assert.Equal(new[] { Path.Combine(restoreTo, source.TrimStart(Path.DirectorySeparatorChar), "sub", "b.txt") },
+                    Directory.GetFiles(restoreTo, "*", SearchOption.AllDirectories));
             }
         }
 

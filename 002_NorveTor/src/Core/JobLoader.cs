@@ -25,15 +25,23 @@ namespace NorveTor.Core
             {
                 return null;
             }
-            using (XmlReader reader = XmlReader.Create(path))
+            try
             {
-                reader.MoveToContent();
-                if (reader.LocalName == "ArrayOfBackupJob")
+                using (XmlReader reader = XmlReader.Create(path))
                 {
-                    var jobs = (List<BackupJob>)new XmlSerializer(typeof(List<BackupJob>)).Deserialize(reader);
-                    return jobs.Count > 0 ? jobs[0] : null;
+                    reader.MoveToContent();
+                    if (reader.LocalName == "ArrayOfBackupJob")
+                    {
+                        var jobs = (List<BackupJob>)new XmlSerializer(typeof(List<BackupJob>)).Deserialize(reader);
+                        return jobs.Count > 0 ? jobs[0] : null;
+                    }
+                    return (Job)jobSerializer.Deserialize(reader);
                 }
-                return (Job)jobSerializer.Deserialize(reader);
+            }
+            catch (Exception ex) when (ex is XmlException || ex is InvalidOperationException)
+            {
+                LogHelper.DefaultLogger.Error("JobLoader Load " + path, ex);
+                return null;
             }
         }
 
