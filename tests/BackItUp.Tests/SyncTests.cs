@@ -55,6 +55,27 @@ namespace BackItUp.Tests
         }
 
         [Fact]
+        public void SyncIntoARootHoldingTheLeftPathCopiesEachFileOnce()
+        {
+            string left = TestEnvironment.NewFolder("data");
+            string right = Path.Combine(TestEnvironment.NewFolder("mirror"), left.TrimStart(Path.DirectorySeparatorChar));
+            Directory.CreateDirectory(right);
+            TestEnvironment.WriteFile(left, "a.txt", "a");
+            TestEnvironment.WriteFile(left, Path.Combine("sub", "b.txt"), "b");
+            using (var engine = new EngineSession())
+            {
+                SyncJob job = NewSyncJob(left, right, SyncType.LeftToRight, SyncMode.OverwriteIfNewer);
+                engine.Jobs.AddSyncJob(job);
+                Assert.Equal(ErrorCode.ErrorOK, engine.Run(job));
+                Assert.Equal(2, job.JobStatus.SucceededCount);
+                Assert.Equal(ErrorCode.ErrorOK, engine.Run(job));
+                Assert.Equal(0, job.JobStatus.SucceededCount);
+                Assert.Equal("b", Read(right, Path.Combine("sub", "b.txt")));
+                Assert.Equal(2, Directory.GetFiles(right, "*", SearchOption.AllDirectories).Length);
+            }
+        }
+
+        [Fact]
         public void TwoWaySyncDecidesBySyncMode()
         {
             using (var engine = new EngineSession())

@@ -114,7 +114,7 @@ namespace NorveTor.Runner
         private void UpdateLeftRightPath()
         {
             // This ensures that both cached roots end in a separator. With the trailing separator,
-            // "C:\A" cannot also match "C:\AB\x" in the Contains filters, and
+            // "C:\A" cannot also match "C:\AB\x" in the StartsWith filters, and
             // Substring(lPath.Length) leaves a clean relative path. The configured path must not
             // be empty, or Substring throws.
             lPath = (_syncJob.LeftPath.Substring(_syncJob.LeftPath.Length - 1) != Path.DirectorySeparatorChar.ToString() ? _syncJob.LeftPath + Path.DirectorySeparatorChar : _syncJob.LeftPath);
@@ -452,7 +452,7 @@ namespace NorveTor.Runner
             {
                 // The combined index is split by path prefix. An entry that lies under neither
                 // cached root is dropped.
-                _indexingLeftFiles = lIndexingFiles_All.Where(value => value.FullName.Contains(lPath)).ToList();
+                _indexingLeftFiles = lIndexingFiles_All.Where(value => value.FullName.StartsWith(lPath, StringComparison.Ordinal)).ToList();
                 if (_indexingLeftFiles != null)
                 {
                     _logger.DebugFormat("[Sync][SyncJobRunner]JobRunning_GetFiles. Left File Count = {0}", _indexingLeftFiles.Count);
@@ -462,7 +462,7 @@ namespace NorveTor.Runner
                     _logger.Debug("[Sync][SyncJobRunner]JobRunning_GetFiles. _indexingLeftFiles == null");
                 }
 
-                _indexingRightFiles = lIndexingFiles_All.Where(value => value.FullName.Contains(rPath)).ToList();
+                _indexingRightFiles = lIndexingFiles_All.Where(value => value.FullName.StartsWith(rPath, StringComparison.Ordinal)).ToList();
                 if (_indexingRightFiles != null)
                 {
                     _logger.DebugFormat("[Sync][SyncJobRunner]JobRunning_GetFiles. Right File Count = {0}", _indexingRightFiles.Count);
@@ -825,8 +825,8 @@ namespace NorveTor.Runner
             List<IndexingFile> lastIndex = _indexingService.GetFiles(_indexingTask, false);
             // Leaf files only, since empty directories are excluded. The loops stop at the first
             // file that needs copying, because one is enough to mark the job dirty.
-            List<IndexingFile> leftIndex = lastIndex.Where(value => value.FullName.Contains(lPath)).ToList();
-            List<IndexingFile> rightIndex = lastIndex.Where(value => value.FullName.Contains(rPath)).ToList();
+            List<IndexingFile> leftIndex = lastIndex.Where(value => value.FullName.StartsWith(lPath, StringComparison.Ordinal)).ToList();
+            List<IndexingFile> rightIndex = lastIndex.Where(value => value.FullName.StartsWith(rPath, StringComparison.Ordinal)).ToList();
 
             bool lastHasFileChanged = false;
             if (leftIndex != null && rightIndex != null)
@@ -1262,9 +1262,9 @@ namespace NorveTor.Runner
 
                 string oldPath;
                 string newPath;
-                // The side is picked by substring match on the raw configured path. Any path that
-                // does not contain the left path is treated as being on the right side.
-                if (fullPath.Contains(_syncJob.LeftPath))
+                // The side is picked by the cached left root as the path's start. Any path that
+                // does not start with it is treated as being on the right side.
+                if (fullPath.StartsWith(lPath, StringComparison.Ordinal))
                 {
                     oldPath = _syncJob.LeftPath;
                     newPath = _syncJob.RightPath;
