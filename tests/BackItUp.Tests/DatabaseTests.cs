@@ -1,7 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using NorveTor.Database;
 using NorveTor.Event;
@@ -98,6 +100,34 @@ namespace BackItUp.Tests
                 string missing = null;
                 Assert.Equal(NorveTor.Error.ErrorCode.BackupSourceMissing, service.GetLastErrorCode(ref missing));
                 Assert.Equal(source, missing);
+                service.RemoveTask(task);
+            }
+        }
+
+        [Fact]
+        public void IndexKeepsAFileWhoseDeleteArrivesAfterItsCreate()
+        {
+            string source = TestEnvironment.NewFolder("index");
+            string file = TestEnvironment.WriteFile(source, "a.txt", "saved again");
+            using (new EngineSession())
+            {
+                var job = (BackupJob)Job.CreateNewJob(JobType.Backup);
+                job.SourceList.Add(new BackupSource { SourcePath = source });
+                IndexingService service = IndexingService.SharedInstance;
+                IndexingTask task = service.NewTask(job);
+                var recorder = new StateRecorder();
+                task.Callback = recorder;
+                service.AddTask(task);
+                Assert.True(recorder.Completed.Wait(10000));
+
+                // A replaced file's events, with the Deleted arriving after the Created.
+                const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Instance;
+                object watch = ((IDictionary)service.GetType().GetField("_tasks", hidden).GetValue(service))[task];
+                var watcher = ((List<FileSystemWatcher>)watch.GetType().GetField("Watchers").GetValue(watch)).Single();
+                typeof(FileSystemWatcher).GetMethod("OnCreated", hidden).Invoke(watcher, new object[] { new FileSystemEventArgs(WatcherChangeTypes.Created, source, "a.txt") });
+                typeof(FileSystemWatcher).GetMethod("OnDeleted", hidden).Invoke(watcher, new object[] { new FileSystemEventArgs(WatcherChangeTypes.Deleted, source, "a.txt") });
+
+                Assert.Equal(new[] { file }, service.GetFiles(task).Select(f => f.FullName));
                 service.RemoveTask(task);
             }
         }

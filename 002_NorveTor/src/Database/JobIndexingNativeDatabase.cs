@@ -823,8 +823,9 @@ namespace NorveTor.Database
         /// <summary>
         /// Collapses events to one final kind per path. Created then Changed stays Created. Deleted
         /// then Changed becomes Changed. A rename becomes Deleted for the old path plus Created for
-        /// the new path. The cache is cleared under the same lock, so no event is lost or applied
-        /// twice.
+        /// the new path. A path reported deleted that exists on disk is taken as Changed, since its
+        /// Deleted can arrive after its Created. The cache is cleared under the same lock, so no
+        /// event is lost or applied twice.
         /// </summary>
         void MergeCachedFileEvents(Dictionary<string, System.IO.WatcherChangeTypes> merged)
         {
@@ -845,7 +846,7 @@ namespace NorveTor.Database
                             merged[e.FullPath] = System.IO.WatcherChangeTypes.Created;
                             break;
                         case System.IO.WatcherChangeTypes.Deleted:
-                            merged[e.FullPath] = System.IO.WatcherChangeTypes.Deleted;
+                            merged[e.FullPath] = File.Exists(e.FullPath) || Directory.Exists(e.FullPath) ? System.IO.WatcherChangeTypes.Changed : System.IO.WatcherChangeTypes.Deleted;
                             break;
                         case System.IO.WatcherChangeTypes.Renamed:
                             merged[(e as System.IO.RenamedEventArgs).OldFullPath] = System.IO.WatcherChangeTypes.Deleted;
