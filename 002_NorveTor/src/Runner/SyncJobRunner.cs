@@ -1306,14 +1306,14 @@ namespace NorveTor.Runner
             // can make a one-way job dirty.
             if(_syncJob.SyncOption.SyncType == Models.SyncType.LeftToRight)
             {
-                if(fsArgs.FullPath.Contains(_syncJob.RightPath))
+                if(fsArgs.FullPath.StartsWith(rPath, StringComparison.Ordinal))
                 {
                     return;
                 }
             }
             if (_syncJob.SyncOption.SyncType == Models.SyncType.RightToLeft)
             {
-                if (fsArgs.FullPath.Contains(_syncJob.LeftPath))
+                if (fsArgs.FullPath.StartsWith(lPath, StringComparison.Ordinal))
                 {
                     return;
                 }
