@@ -279,6 +279,8 @@ namespace NorveTor.Native
             {
                 case HDDRestoreConflictDecision.HDDRestoreConflictDecision_Replace:
                     return target;
+                case HDDRestoreConflictDecision.HDDRestoreConflictDecision_ReplaceOld:
+                    return File.GetLastWriteTimeUtc(target) < lastWriteUtc ? target : null;
                 case HDDRestoreConflictDecision.HDDRestoreConflictDecision_Rename:
                     string renamed = target;
                     for (int n = 2; File.Exists(renamed); n++)

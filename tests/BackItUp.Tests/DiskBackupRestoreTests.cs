@@ -207,6 +207,12 @@ namespace BackItUp.Tests
                 Assert.Equal("changed", File.ReadAllText(file));
                 Assert.Equal(new[] { file, file, file }, asked);
                 engine.Jobs.ShowDialog -= answer;
+                // Replace-older keeps the newer local file and replaces an older one.
+                Assert.Equal(ErrorCode.ErrorOK, restore(ConflictOption.ReplaceOld));
+                Assert.Equal("changed", File.ReadAllText(file));
+                changedTime = new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                Assert.Equal(ErrorCode.ErrorOK, restore(ConflictOption.ReplaceOld));
+                Assert.Equal("alpha", File.ReadAllText(file));
             }
         }
 

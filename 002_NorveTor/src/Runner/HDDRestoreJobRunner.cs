@@ -376,8 +376,8 @@ namespace NorveTor.Runner
         #region Private methods
 
         /// <summary>
-        /// Maps the job's conflict option to the native decision. ReplaceOld and ReplaceAlways both
-        /// become Replace. Any unlisted value falls back to AskUser.
+        /// Maps the job's conflict option to the native decision. Any unlisted value falls back to
+        /// AskUser.
         /// </summary>
         private HDDRestoreConflictDecision ConvertConflictOption(ConflictOption opt)
         {
@@ -392,7 +392,7 @@ namespace NorveTor.Runner
                     decison = HDDRestoreConflictDecision.HDDRestoreConflictDecision_Replace;
                     break;
                 case ConflictOption.ReplaceOld:
-                    decison = HDDRestoreConflictDecision.HDDRestoreConflictDecision_Replace;
+                    decison = HDDRestoreConflictDecision.HDDRestoreConflictDecision_ReplaceOld;
                     break;
                 case ConflictOption.Rename:
                     decison = HDDRestoreConflictDecision.HDDRestoreConflictDecision_Rename;
