@@ -136,6 +136,13 @@ namespace BackItUp.Tests
                     Assert.Equal(1, asked);
                     Assert.Equal("cloud a", File.ReadAllText(Path.Combine(restored, "a.txt")));
                     Assert.Equal("cloud b", File.ReadAllText(Path.Combine(restored, "b.txt")));
+
+                    TestEnvironment.WriteFile(restored, "a.txt", "local");
+                    answer = FileConflictAction.FCA_Cancel;
+                    restore = NewCloudRestoreJob(source, target, Email);
+                    restore.RestoreOption.ConflictOpt = ConflictOption.AskMe;
+                    engine.Jobs.AddRestoreJob(restore);
+                    Assert.Equal(ErrorCode.UserAbort, engine.Run(restore));
                 }
                 finally
                 {

@@ -242,6 +242,12 @@ namespace BackItUp.Tests
                 Assert.Equal(ErrorCode.ErrorOK, Restore(engine, NewRestoreJob(point, string.Empty, ConflictOption.ReplaceOld, backupRoot)));
                 Assert.Equal("newer", File.ReadAllText(Path.Combine(source, "a.txt")));
                 Assert.Equal("gamma", File.ReadAllText(Path.Combine(source, "sub", "c.txt")));
+
+                // Cancel in the conflict dialog ends the restore as aborted.
+                ShowDialogEventHandler cancel = (sender, e) => ((ConflictActionUtility)e.ActionUtility).SelectedAction = FileConflictAction.FCA_Cancel;
+                engine.Jobs.ShowDialog += cancel;
+                Assert.Equal(ErrorCode.UserAbort, Restore(engine, NewRestoreJob(point, string.Empty, ConflictOption.AskMe, backupRoot)));
+                engine.Jobs.ShowDialog -= cancel;
             }
         }
 

@@ -359,8 +359,8 @@ namespace NorveTor.Runner
                                 {
                                     _logger.Debug("_transferFrom.Stop");
                                     // Cancel in the dialog stops the whole transfer, not just this
-                                    // file.
-                                    StopImpl();
+                                    // file, and ends the job as aborted.
+                                    Stop(false);
                                 }
                             }
 

@@ -79,7 +79,7 @@ namespace NorveTor.Transfer
 
         /// <summary>
         /// Counting first lets OnTransferStart report the final totals before any copying begins.
-        /// OnTransferEnd always reports success, even after a cancel or failed items.
+        /// OnTransferEnd reports success even after failed items, and UserAbort after a cancel.
         /// </summary>
         private void RestoreCopyFileThreadProc()
         {
@@ -96,6 +96,7 @@ namespace NorveTor.Transfer
 
             //step 2, finish transfer
             TransferResult finalResult = new TransferResult(true, TransferError.Ok, null);
+            finalResult.ErrCode = _isCancelled ? NorveTor.Error.ErrorCode.UserAbort : NorveTor.Error.ErrorCode.ErrorOK;
             _transferCallback.OnTransferEnd(finalResult);
         }
 
