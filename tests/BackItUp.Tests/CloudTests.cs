@@ -63,6 +63,7 @@ namespace BackItUp.Tests
             string source = TestEnvironment.NewFolder("src");
             TestEnvironment.WriteFile(source, "a.txt", "alpha");
             TestEnvironment.WriteFile(source, Path.Combine("sub", "b.txt"), "beta");
+            TestEnvironment.WriteFile(source, Path.Combine(".settings", "c.txt"), "gamma");
             string dataRoot;
             BackupJob job = NewCloudBackupJob(source, Email);
             using (var engine = new EngineSession())
@@ -71,7 +72,7 @@ namespace BackItUp.Tests
                 engine.SignInCloud(Email, Password, false);
                 engine.Jobs.AddBackupJob(job);
                 Assert.Equal(ErrorCode.ErrorOK, engine.Run(job));
-                Assert.Equal(9, job.CloudUser.UsedSpace);
+                Assert.Equal(14, job.CloudUser.UsedSpace);
                 Assert.False(Directory.Exists(Email), "the account cache went to the current folder");
             }
 
@@ -87,6 +88,7 @@ namespace BackItUp.Tests
             string restored = Path.Combine(target, Path.GetFileName(source));
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(restored, "a.txt")));
             Assert.Equal("beta", File.ReadAllText(Path.Combine(restored, "sub", "b.txt")));
+            Assert.Equal("gamma", File.ReadAllText(Path.Combine(restored, ".settings", "c.txt")));
         }
 
         [Fact]

@@ -209,13 +209,14 @@ namespace BackItUp.Tests
             TestEnvironment.WriteFile(source, "a.txt", "alpha");
             TestEnvironment.WriteFile(source, Path.Combine("sub dir", "b.txt"), "beta");
             TestEnvironment.WriteFile(source, Path.Combine("sub dir", "deep", "c.bin"), new string('c', 100000));
+            TestEnvironment.WriteFile(source, Path.Combine(".settings", "d.txt"), "delta");
             string target = TestEnvironment.NewFolder("restore");
             using (var engine = new EngineSession())
             {
                 BackupJob backup = NewBackupJob(source, Account());
                 engine.Jobs.AddBackupJob(backup);
                 Assert.Equal(ErrorCode.ErrorOK, engine.Run(backup));
-                Assert.Equal(3, backup.JobStatus.SucceededCount);
+                Assert.Equal(4, backup.JobStatus.SucceededCount);
 
                 TestEnvironment.WriteFile(source, Path.Combine("sub dir", "b.txt"), "beta, changed", new DateTime(2021, 1, 2, 3, 4, 5, DateTimeKind.Utc));
                 Assert.Equal(ErrorCode.ErrorOK, engine.Run(backup));

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Utilities.Extensions;
 using System.Net;
+using System.Text.RegularExpressions;
 
 using Path = Alphaleonis.Win32.Filesystem.Path;
 
@@ -174,6 +175,7 @@ namespace NorveTor.Cloud
              * A/    Get Root Folder
              * A     Get Root Folder
              */
+            restOfPath = DecodeCloudPath(restOfPath);
             restOfPath = restOfPath.Replace('/',Path.DirectorySeparatorChar);
             if (localBasePath == null)
             {
@@ -222,8 +224,17 @@ namespace NorveTor.Cloud
         private static string EncodeLocalPath(string folderPath)
         {
             // Prefixes every segment that starts with a dot, e.g. "/Data/.git/" becomes
-            // "/Data/_.git/". ConvertFrom does not undo this.
+            // "/Data/_.git/". DecodeCloudPath undoes this.
             return folderPath.Replace("/.", "/_.");
+        }
+
+        /// <summary>
+        /// Undoes EncodeLocalPath on the folders of a cloud path, the segments a '/' follows, e.g.
+        /// "/Data/_.git/a.txt" becomes "/Data/.git/a.txt"; a file's own name was not encoded.
+        /// </summary>
+        public static string DecodeCloudPath(string cloudPath)
+        {
+            return Regex.Replace(cloudPath, "(^|/)_(?=\\.[^/]*/)", "$1");
         }
     }
 }

@@ -87,7 +87,7 @@ namespace NorveTor.Transfer
                                 ItemCreationTime = file.CreationTime
                             };
                             FileConflictAction conflictAction = FileConflictAction.FCA_Replace;
-                            string filePathTo = FileAPI.CombimePath(current.PathTo, file.Name);
+                            string filePathTo = FileAPI.CombimePath(current.PathTo, file.IsDir ? CloudPathMapper.DecodeCloudPath(file.Name + "/") : file.Name);
                             LogHelper.UILogger.Debug("Restore File to: " + filePathTo);
                             // The cloud name comes from the remote store, so a name with ".." or a
                             // rooted path could resolve outside the target folder; such items fail

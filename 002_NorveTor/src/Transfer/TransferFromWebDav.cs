@@ -151,6 +151,7 @@ namespace NorveTor.Transfer
             // The WebDAV root prefix is cut off so the local path mirrors only the part below the
             // root directory.
             if (pathTo.StartsWith(rootWebCloudUri.AbsolutePath)) pathTo = pathTo.Remove(0, rootWebCloudUri.AbsolutePath.Length);
+            pathTo = NorveTor.Cloud.CloudPathMapper.DecodeCloudPath(pathTo);
             #region Start restore
             if (!transferItem.IsDir)
             {
