@@ -207,6 +207,12 @@ namespace BackItUp.Tests
                 Assert.Equal("changed", File.ReadAllText(file));
                 Assert.Equal(new[] { file, file, file }, asked);
                 engine.Jobs.ShowDialog -= answer;
+                // Replace-older keeps the newer local file and replaces an older one.
+                Assert.Equal(ErrorCode.ErrorOK, restore(ConflictOption.ReplaceOld));
+                Assert.Equal("changed", File.ReadAllText(file));
+                changedTime = new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                Assert.Equal(ErrorCode.ErrorOK, restore(ConflictOption.ReplaceOld));
+                Assert.Equal("alpha", File.ReadAllText(file));
             }
         }
 
@@ -236,6 +242,12 @@ namespace BackItUp.Tests
                 Assert.Equal(ErrorCode.ErrorOK, Restore(engine, NewRestoreJob(point, string.Empty, ConflictOption.ReplaceOld, backupRoot)));
                 Assert.Equal("newer", File.ReadAllText(Path.Combine(source, "a.txt")));
                 Assert.Equal("gamma", File.ReadAllText(Path.Combine(source, "sub", "c.txt")));
+
+                // Cancel in the conflict dialog ends the restore as aborted.
+                ShowDialogEventHandler cancel = (sender, e) => ((ConflictActionUtility)e.ActionUtility).SelectedAction = FileConflictAction.FCA_Cancel;
+                engine.Jobs.ShowDialog += cancel;
+                Assert.Equal(ErrorCode.UserAbort, Restore(engine, NewRestoreJob(point, string.Empty, ConflictOption.AskMe, backupRoot)));
+                engine.Jobs.ShowDialog -= cancel;
             }
         }
 
