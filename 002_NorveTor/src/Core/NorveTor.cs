@@ -257,6 +257,8 @@ namespace NorveTor.Core
 
         private void WorkerLoop()
         {
+            JobRunner last = null;
+            bool isAfterRun = false;
             while (true)
             {
                 _wakeUp.WaitOne(SchedulerInterval);
@@ -267,13 +269,15 @@ namespace NorveTor.Core
                     {
                         return;
                     }
-                    next = PickNextRunner();
+                    next = PickNextRunner(last, isAfterRun);
                     _runningRunner = next;
                 }
+                isAfterRun = next != null;
                 if (next == null)
                 {
                     continue;
                 }
+                last = next;
                 try
                 {
                     next.Run();
@@ -290,8 +294,11 @@ namespace NorveTor.Core
             }
         }
 
-        /// <summary>Forced jobs first; then, once the scheduler runs, the first job that is ready.</summary>
-        private JobRunner PickNextRunner()
+        /// <summary>
+        /// Forced jobs first; then, once the scheduler runs, the first ready job after the one run
+        /// last. The job that just ended is not started again in the pass right after its run.
+        /// </summary>
+        private JobRunner PickNextRunner(JobRunner last, bool isAfterRun)
         {
             if (_forcedRunners.Count > 0)
             {
@@ -303,9 +310,11 @@ namespace NorveTor.Core
             {
                 return null;
             }
-            foreach (JobRunner runner in _runners.Values.ToList())
+            List<JobRunner> runners = _runners.Values.ToList();
+            int first = runners.IndexOf(last) + 1;
+            foreach (JobRunner runner in runners.Skip(first).Concat(runners.Take(first)))
             {
-                if (!_supportScheduleBackup && runner.Job.Type != JobType.Restore)
+                if (!_supportScheduleBackup && runner.Job.Type != JobType.Restore || (isAfterRun && runner == last))
                 {
                     continue;
                 }

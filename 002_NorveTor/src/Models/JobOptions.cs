@@ -111,8 +111,8 @@ namespace NorveTor.Models
                 default:
                     return DateTime.MinValue;
             }
-            DateTime after = lastRunTime > start ? lastRunTime : start.AddTicks(-1);
-            for (DateTime day = after.Date; day <= after.Date.AddYears(1); day = day.AddDays(1))
+            DateTime after = lastRunTime >= start ? lastRunTime : start.AddTicks(-1);
+            for (DateTime day = after.Date; day.Year < DateTime.MaxValue.Year && day <= after.Date.AddYears(1); day = day.AddDays(1))
             {
                 DateTime slot = day + start.TimeOfDay;
                 if (slot > after && isRunDay(day))

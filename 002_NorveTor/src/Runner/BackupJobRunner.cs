@@ -108,7 +108,7 @@ namespace NorveTor.Runner
                         }
                         break;
                     case JobScheduleType.DeviceConnected:
-                        // _isTargetConnected is maintained by LogicalDiskChangedEventHandler.
+                        // _isTargetConnected: set by LogicalDiskChangedEventHandler, cleared when a run starts.
                         isTimeOk = _isTargetConnected;
                         break;
                 }

@@ -494,7 +494,7 @@ namespace NorveTor.Runner
 
             if (null != result && !result.IsSucceeded)
             {
-                _jobRunningErrorCode = result.ErrCode;
+                _jobRunningErrorCode = _isCancelled ? _jobRunningErrorCode : result.ErrCode;
                 // Any failed overall result resets the success counters to zero, so partial
                 // progress is not reported as backed up.
                 _job.JobStatus.SucceededCount = 0;

@@ -96,6 +96,7 @@ namespace NorveTor.Runner
         public void Run()
         {
             _isCancelled = false;
+            _isTargetConnected = false;
             _jobRunningErrorCode = ErrorCode.ErrorOK;
             _errorParameter1 = null;
             _errorParameter2 = null;

@@ -401,7 +401,7 @@ namespace NorveTor.Runner
                 {
                     _jobRunningErrorCode = databaseError;
                 }
-                else if (!result.IsNull())
+                else if (!result.IsNull() && !_isCancelled)
                 {
                     _jobRunningErrorCode = result.ErrCode;
                 }

@@ -183,9 +183,9 @@ namespace NorveTor.Transfer
         }
 
         /// <summary>
-        /// Queues up to one batch of items. Once the store reports read end it signals end of input
-        /// together with the index file paths, and after that it does nothing. Any exception makes
-        /// it return false.
+        /// Queues up to one batch of items. Once the store reports read end, or once cancelled, it
+        /// signals end of input together with the index file paths, and after that it does nothing.
+        /// Any exception makes it return false.
         /// </summary>
         private bool InsertItemToHDDBackupNative()
         {
@@ -240,7 +240,7 @@ namespace NorveTor.Transfer
 
                 }
 
-                if (_transferFileStore.IsReadEnd)
+                if (_transferFileStore.IsReadEnd || _isCancelled)
                 {
                     isAllItemsInserted = true;
                     HDDBackupNativeMethods.HDDBackup_AddTransferItemEnd(_mgtHandle, _nbiFilePath, _nbixFilePath);
