@@ -90,11 +90,16 @@ namespace NorveTor.Core
                 if (_runners.TryGetValue(job.JobID, out old))
                 {
                     RemoveRunner(old);
+                    _runners.Remove(job.JobID);
                 }
+            }
+            // Initialised before it is listed, so the scheduler never runs a runner half set up.
+            runner.Init(dispatcher, this);
+            lock (_lock)
+            {
                 _runners[job.JobID] = runner;
                 EnsureWorker();
             }
-            runner.Init(dispatcher, this);
             if (_isSchedulerStarted)
             {
                 UpdateWakeupTask();

@@ -267,6 +267,8 @@ namespace NorveTor.Runner
             SaveNonCleanFolder(true);
             if (_isCancelled)
             {
+                _transferTo.Dispose();
+                _transferTo = null;
                 return false;
             }
 
