@@ -110,7 +110,7 @@ namespace NBEngineLib
         public NB_ERROR_CODE Load(READ_DATA_TYPES eType, object vValue, object vCreateThread, object vReadTree)
         {
             string path = vValue as string;
-            catalogue = File.Exists(path) ? DiscCatalogue.Load(path) : null;
+            catalogue = DiscCatalogue.Load(path);
             return catalogue != null ? NB_ERROR_CODE.EC_SUCCESS
                 : File.Exists(path) ? NB_ERROR_CODE.EC_INVALID_BACKUP_FILE : NB_ERROR_CODE.EC_INVALID_FILE_PATH;
         }

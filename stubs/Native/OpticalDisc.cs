@@ -98,7 +98,7 @@ namespace NorveTor.Native
             long written = 0;
             var catalogue = new DiscCatalogue
             {
-                BackupId = options.BackupId, JobId = options.JobId, Name = options.BackupName, Date = DateTime.Now,
+                JobId = options.JobId, Name = options.BackupName, Date = DateTime.Now,
                 Target = Path.GetPathRoot(DiscFolder), Sources = sources.ToList()
             };
             bool isAnyFailed = false;
@@ -277,7 +277,6 @@ namespace NorveTor.Native
     /// </summary>
     internal class DiscCatalogue
     {
-        internal string BackupId;
         internal string JobId;
         internal string Name;
         internal DateTime Date;
@@ -295,7 +294,7 @@ namespace NorveTor.Native
         internal void Save(string path)
         {
             new XDocument(new XElement("BackupCatalog",
-                new XElement("Backup", new XAttribute("Id", BackupId), new XAttribute("JobId", JobId ?? string.Empty),
+                new XElement("Backup", new XAttribute("JobId", JobId ?? string.Empty),
                     new XAttribute("Name", Name ?? string.Empty), new XAttribute("Date", Date), new XAttribute("Target", Target)),
                 Sources.Select(source => new XElement("Source", new XAttribute("Path", source))),
                 Entries.Select(e => new XElement("Entry", new XAttribute("Path", e.Path), new XAttribute("Folder", e.IsFolder), new XAttribute("Created", e.CreatedUtc)))))
@@ -315,7 +314,7 @@ namespace NorveTor.Native
                 }
                 return new DiscCatalogue
                 {
-                    BackupId = (string)backup.Attribute("Id"), JobId = (string)backup.Attribute("JobId"), Name = (string)backup.Attribute("Name"),
+                    JobId = (string)backup.Attribute("JobId"), Name = (string)backup.Attribute("Name"),
                     Date = (DateTime)backup.Attribute("Date"), Target = (string)backup.Attribute("Target"),
                     Sources = root.Elements("Source").Select(e => (string)e.Attribute("Path")).ToList(),
                     Entries = root.Elements("Entry").Select(e => new Entry

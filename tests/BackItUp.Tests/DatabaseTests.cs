@@ -63,6 +63,18 @@ namespace BackItUp.Tests
             }
         }
 
+        /// <summary>Adds an index task for a backup of the source and waits for its first scan.</summary>
+        private static IndexingTask IndexSource(string source, StateRecorder recorder)
+        {
+            var job = (BackupJob)Job.CreateNewJob(JobType.Backup);
+            job.SourceList.Add(new BackupSource { SourcePath = source });
+            IndexingTask task = IndexingService.SharedInstance.NewTask(job);
+            task.Callback = recorder;
+            IndexingService.SharedInstance.AddTask(task);
+            Assert.True(recorder.Completed.Wait(10000));
+            return task;
+        }
+
         [Fact]
         public void IndexingServiceScansATreeAndFollowsChanges()
         {
@@ -73,17 +85,12 @@ namespace BackItUp.Tests
             TestEnvironment.WriteFile(root, "src2/other.txt", "not a source");
             using (new EngineSession())
             {
-                var job = (BackupJob)Job.CreateNewJob(JobType.Backup);
-                job.SourceList.Add(new BackupSource { SourcePath = source });
                 IndexingService service = IndexingService.SharedInstance;
-                IndexingTask task = service.NewTask(job);
                 var recorder = new StateRecorder();
-                task.Callback = recorder;
+                IndexingTask task = IndexSource(source, recorder);
                 var changed = new ManualResetEventSlim();
                 var dispatcher = new EventDispatcher();
                 dispatcher.addEventHandler(task.FileChanged, (s, e) => { if (((FileChangedEventArgs)e).Type == FileChangedEventTypes.FileSystem) changed.Set(); });
-                service.AddTask(task);
-                Assert.True(recorder.Completed.Wait(10000));
                 Assert.Equal(IndexingState.Completed, recorder.LastState);
                 Assert.Equal(new[] { "a.txt", "b.txt" }, service.GetFiles(task).Select(f => Path.GetFileName(f.FullName)).OrderBy(n => n));
 
@@ -111,14 +118,8 @@ namespace BackItUp.Tests
             string file = TestEnvironment.WriteFile(source, "a.txt", "saved again");
             using (new EngineSession())
             {
-                var job = (BackupJob)Job.CreateNewJob(JobType.Backup);
-                job.SourceList.Add(new BackupSource { SourcePath = source });
                 IndexingService service = IndexingService.SharedInstance;
-                IndexingTask task = service.NewTask(job);
-                var recorder = new StateRecorder();
-                task.Callback = recorder;
-                service.AddTask(task);
-                Assert.True(recorder.Completed.Wait(10000));
+                IndexingTask task = IndexSource(source, new StateRecorder());
 
                 // A replaced file's events, with the Deleted arriving after the Created.
                 const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Instance;
