@@ -156,8 +156,8 @@ namespace NorveTor.Cloud
         /// <summary>
         /// Walks a slash path one segment at a time from cloudRoot, finding or creating each level
         /// and caching each prefix. It returns null when the path is "/" or shorter, does not start
-        /// with '/', or when cloudRoot is null. Missing levels are created here regardless of
-        /// createIfNonExits.
+        /// with '/', or when cloudRoot is null. Missing levels are created here only when
+        /// createIfNonExits is true.
         /// </summary>
         public ICloudFolder GetFolderFromPath(ICloudFolder cloudRoot, string path, ref bool isBreak, out bool isCreated, bool createIfNonExits = true)
         {
@@ -224,7 +224,7 @@ namespace NorveTor.Cloud
                             curFolder = GetFolder(lastFolder, dirName, ref isBreak);
                         }
 
-                        if (curFolder == null && !isBreak)
+                        if (curFolder == null && createIfNonExits && !isBreak)
                         {
                             curFolder = CreateFolder(lastFolder, dirName, ref isBreak);
                             if(curFolder != null)
