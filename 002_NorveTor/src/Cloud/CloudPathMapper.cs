@@ -165,6 +165,10 @@ namespace NorveTor.Cloud
             {
                 cloudBase = MachineCloudRootPath;
             }
+            if (cloudBase == null)
+            {
+                return null;
+            }
 
             //formmat        /DRIVEPATH/FOLDERPATH
             //to             C:\FOLDERPATH
