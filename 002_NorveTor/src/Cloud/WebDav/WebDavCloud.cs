@@ -163,6 +163,8 @@ namespace NorveTor.Cloud.WebDav
                 string usedSpaceKey = spaceKeys.Item1;
                 string totalSpaceKey = spaceKeys.Item2;
 
+                long freeSpace = -1;
+
                 foreach (var hasEnumurateComponent in item.Properties)
                 {
                     long space = 0;
@@ -183,14 +185,19 @@ namespace NorveTor.Cloud.WebDav
                         // Negative values are skipped, so the previous total stays.
                         if (space >= 0)
                         {
-                            // The server value is taken as free space and added to usedSpace as it
-                            // stands at this point, e.g. 700 free and 300 used give 1000.
-                            totalSpace = space + usedSpace;
-                            if (!CachedAccountAndServiceInfo.IsNull())
-                            {
-                                CachedAccountAndServiceInfo.TotalSpace = totalSpace;
-                            }
+                            freeSpace = space;
                         }
+                    }
+                }
+
+                if (freeSpace >= 0)
+                {
+                    // The server value is taken as free space and added to usedSpace once all
+                    // properties are read, e.g. 700 free and 300 used give 1000.
+                    totalSpace = freeSpace + usedSpace;
+                    if (!CachedAccountAndServiceInfo.IsNull())
+                    {
+                        CachedAccountAndServiceInfo.TotalSpace = totalSpace;
                     }
                 }
             }
