@@ -67,10 +67,10 @@ namespace NorveTor.Comparer
         {
             // Uses only fields that Equals also compares. ModificationTime is left out, so entries
             // that differ only in time share a hash and Equals tells them apart.
-            return String.Format("{0}{1}{2}",
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode(String.Format("{0}{1}{2}",
                 f.IndexingFile.IsDirectory,
                 f.RelatedPath,
-                f.IndexingFile.Length).GetHashCode();
+                f.IndexingFile.Length));
         }
     }
 }
