@@ -122,6 +122,10 @@ namespace BackItUp.Tests
                 Assert.Equal(firstRun, loaded.LastBackupFile.Name);
                 Assert.True(DataManager.RestorePointManager.DeleteRestorePoint(RestorePoints(backup).First()));
                 Assert.Equal(backup.LastBackupFile.Name, RestorePoints(backup).Single().LastBackupFile.Name);
+
+                // With its job deleted, the backup is still listed from its record.
+                engine.Jobs.DeleteBackupJob(backup);
+                Assert.Equal(backup.LastBackupFile.Name, RestorePoints(backup).Single().LastBackupFile.Name);
             }
         }
 

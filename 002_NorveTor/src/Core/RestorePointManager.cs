@@ -82,12 +82,9 @@ namespace NorveTor.Core
                 };
                 restorePointList.Add(restorePoint);
             });
-            if (restorePointList.Count > 0)
-            {
-                // Record files whose job ID matches none of these jobs are added as extra restore
-                // points inside this call.
-                FillRestorePointList(restorePointList, ref isCancel);
-            }
+            // Record files whose job ID matches none of these jobs are added as extra restore
+            // points inside this call.
+            FillRestorePointList(restorePointList, ref isCancel);
 
             //保存所有Online类型的job
             var onlineTypeJobs = jobs.Where(item => item.JobTarget == JobTarget.Online).ToList();
