@@ -209,7 +209,7 @@ namespace NorveTor
 
         public static void UpdateOnlineBackJobUser()
         {
-            var sourceBackupJobList = DataManager.UIJobManagerInstance.BackupJobList.Where(bJob => bJob.JobTarget == JobTarget.Online).ToList();
+            var sourceBackupJobList = DataManager.UIJobManagerInstance.BackupJobList.Where(bJob => bJob.JobTarget == JobTarget.Online && bJob.ExtendJobTarget != null).ToList();
             sourceBackupJobList.ForEach(job =>
             {
                 CloudStorageProvider cloudStorageProvider = Cloud.CloudHelper.ConvertOnlineTargetToProvider(job.ExtendJobTarget.OnlineTarget);
