@@ -502,8 +502,14 @@ namespace NorveTor.Database
         {
             IList<IndexingFile> files = null;
             // This reuses the shared _llCurrentVM handle, and GetNextFiles(0) reads to the end and
-            // frees it. Any batch read still in progress is overwritten without being freed.
+            // frees it. Any batch read still in progress is released first.
             this.IsReadEnd = false;
+
+            if (_llCurrentVM != 0)
+            {
+                FreeResultset(_llCurrentVM);
+                _llCurrentVM = 0;
+            }
 
             int lRow = 0, lColumn = 0;
             string sql = string.Format(SELECT_INDEXING_FILES_BY_FOLDERID_SQL, folderId);
