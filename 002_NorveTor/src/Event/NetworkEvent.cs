@@ -63,40 +63,50 @@ namespace NorveTor.Event
         private void OnTimer(object sender, ElapsedEventArgs e)
         {
             _timer.Enabled = false;
-            int description;
-            bool cur = IsNetworkAlive(out description);
-            // A nonzero last error makes the reading unreliable, so the tick is skipped and no
-            // state change is sent.
-            var lastErrCode = Kernel32API.GetLastError();
-            if (lastErrCode == 0)
+            try
             {
-                if ((LastEventArgs as NetworkEventArgs).Alive != cur)
+                int description;
+                bool cur = IsNetworkAlive(out description);
+                // A nonzero last error makes the reading unreliable, so the tick is skipped and no
+                // state change is sent.
+                var lastErrCode = Kernel32API.GetLastError();
+                if (lastErrCode == 0)
                 {
-                    LogHelper.UILogger.DebugFormat("====IsNetworkAlive, CurrentAlive=[{0}], ConnectionDescription=[{1}], LastError=[{2}]", cur, description, lastErrCode);
-                    // Online is reported only when the cloud service responds. Otherwise the state
-                    // stays offline and is checked again on the next tick.
-                    if (cur)
+                    if ((LastEventArgs as NetworkEventArgs).Alive != cur)
                     {
-                        int curMode = 0;
-                        var cloudState = DataManager.MyCloudInstance.CheckMaintenanceMode(out curMode);
-                        if (cloudState != CloudServiceState.NotResponse)//先确认云服务是否可用
+                        LogHelper.UILogger.DebugFormat("====IsNetworkAlive, CurrentAlive=[{0}], ConnectionDescription=[{1}], LastError=[{2}]", cur, description, lastErrCode);
+                        // Online is reported only when the cloud service responds. Otherwise the state
+                        // stays offline and is checked again on the next tick.
+                        if (cur)
                         {
-                            Send(new NetworkEventArgs(true));
+                            int curMode = 0;
+                            var cloudState = DataManager.MyCloudInstance.CheckMaintenanceMode(out curMode);
+                            if (cloudState != CloudServiceState.NotResponse)//先确认云服务是否可用
+                            {
+                                Send(new NetworkEventArgs(true));
+                            }
+                        }
+                        else
+                        {
+                            Send(new NetworkEventArgs(false));
                         }
                     }
-                    else
-                    {
-                        Send(new NetworkEventArgs(false));
-                    }
                 }
+                else
+                {
+                    LogHelper.UILogger.InfoFormat("====IsNetworkAlive, CurrentAlive=[{0}], ConnectionDescription=[{1}], LastError=[{2}]", cur, description, lastErrCode);
+                    LogHelper.UILogger.Info("****GetLasetError() is not 0, ignorent this network check!");
+                }
+
             }
-            else
+            catch (Exception ex)
             {
-                LogHelper.UILogger.InfoFormat("====IsNetworkAlive, CurrentAlive=[{0}], ConnectionDescription=[{1}], LastError=[{2}]", cur, description, lastErrCode);
-                LogHelper.UILogger.Info("****GetLasetError() is not 0, ignorent this network check!");
+                LogHelper.UILogger.Error("====Network check failed", ex);
             }
-            
-            _timer.Enabled = true;
+            finally
+            {
+                _timer.Enabled = true;
+            }
         }
 
 
