@@ -275,6 +275,8 @@ namespace NorveTor.JsonModel
         {
             Dictionary<long, SimpleTransferFile> dicTranferFilesForUpdate = new Dictionary<long, SimpleTransferFile>();
 
+            // History cached by AddHistoryFiles is written first, so the lookups below find it.
+            FlushCache();
             // Scans every indexed item in batches until the store reports the end.
             _fileStore.GetItemsStart(false);
             while (!_fileStore.IsReadEnd)
