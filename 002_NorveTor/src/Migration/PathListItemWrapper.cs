@@ -183,14 +183,13 @@ namespace NorveTor.Migration
 
             string str = null;
             // Returns the first path of the first item whose path collection converts to a
-            // non-null list.
+            // non-null, non-empty list.
             for (ulong i = 0; i < sourceNBCollection.GetCount(); ++i)
             {
                 PathListItemWrapper itemWrapper = PathListItemWrapper.Converter(sourceNBCollection.At(i) as IPathListItem);
-                if (itemWrapper != null && itemWrapper.Paths != null)
+                if (itemWrapper != null && itemWrapper.Paths != null && itemWrapper.Paths.Count > 0)
                 {                  
-                    // Paths[0] assumes the converted list is not empty; an empty collection throws
-                    // here.
+                    // Paths[0] is safe here because the converted list is not empty.
                     str = itemWrapper.Paths[0].Path;
                     break;
                 }
