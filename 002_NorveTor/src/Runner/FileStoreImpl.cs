@@ -259,9 +259,13 @@ namespace NorveTor.Runner
             }
             if (_unflushedFolderFormatFiles.Count > 0)
             {
-                // This overwrites the error from the first batch, so LastError shows only the
-                // result of the last write made.
-                error = _database.InsertFiles(_unflushedFolderFormatFiles);
+                // The error from the first batch is kept if it failed, so LastError shows the
+                // first failed write of this flush.
+                SqliteError folderError = _database.InsertFiles(_unflushedFolderFormatFiles);
+                if (error == SqliteError.SQLITE_OK)
+                {
+                    error = folderError;
+                }
                 _unflushedFolderFormatFiles.Clear();
             }
             _lastError = error;
