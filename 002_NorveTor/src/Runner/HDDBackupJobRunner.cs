@@ -35,6 +35,7 @@ namespace NorveTor.Runner
         private String _nbixTmpFilePath;
 
         private LastBackupFile _lastBackupFile;
+        private LastBackupFile _previousLastBackupFile;
         private HDDBACKUPINITINFO _backupInitInfo;
 
         private IJsonFileStore _jsFileStore;
@@ -153,6 +154,7 @@ namespace NorveTor.Runner
             //yyyyMMdd_HHmmss_xxxxxxxx.nbix
             String backupXmlFolder = _backupInitInfo.szBackupFolder + ".nbix";
 
+            _previousLastBackupFile = _bkJob.LastBackupFile;
             _lastBackupFile = new LastBackupFile();
             _lastBackupFile.Name = _backupInitInfo.szBackupFolder;
             _lastBackupFile.NbixName = backupXmlFolder;
@@ -382,7 +384,7 @@ namespace NorveTor.Runner
                     && !String.IsNullOrEmpty(_nbiTmpFilePath)
                     && !String.IsNullOrEmpty(_nbixTmpFilePath))
                 {
-                    _bkJob.LastBackupFile = _lastBackupFile;
+                    _bkJob.LastBackupFile = _previousLastBackupFile;
 
                     String nbiFilePath;
                     String nbixFilePath;
@@ -400,6 +402,7 @@ namespace NorveTor.Runner
                     // target only after the run succeeds, overwriting any same-named files.
                     File.Copy(_nbiTmpFilePath, nbiFilePath, true);
                     File.Copy(_nbixTmpFilePath, nbixFilePath, true);
+                    _bkJob.LastBackupFile = _lastBackupFile;
 
                     // History is rebuilt under a lock on this runner so that it does not overlap
                     // other code that locks the same object.
@@ -409,13 +412,15 @@ namespace NorveTor.Runner
                     }
                 }
 
-                // Any exception from the copy or the history update is logged and swallowed, so
-                // the base success handling is skipped but the job is not marked as failed here.
+                // Any exception from the copy or the history update is logged, the base success
+                // handling is skipped and the job is marked as failed here.
                 base.JobRunning_AfterSuccessfulRunning(dtLastRunTime);
             }
             catch (Exception e)
             {
                 _logger.Error("JobRunning_Finalize Failed", e);
+                _jobRunningErrorCode = ErrorCode.OutOfSpaceWithPath;
+                _errorParameter1 = Directory.GetDirectoryRoot(_bkJob.TargetPath);
             }
         }
 
@@ -563,6 +568,9 @@ namespace NorveTor.Runner
             catch (Exception e)
             {
                 _logger.Error("SerialNbixFile Failed", e);
+                _bkJob.LastBackupFile = _previousLastBackupFile;
+                _jobRunningErrorCode = ErrorCode.OutOfSpaceWithPath;
+                _errorParameter1 = Directory.GetDirectoryRoot(Environment.SystemDirectory);
             }
         }
 
