@@ -99,10 +99,8 @@ namespace NorveTor.Runner
                 {
                     runner = new OldDataRestoreJobRunner(job);
                 }
-                else
+                else if (restoreJob != null)
                 {
-                    // restoreJob is only non-null when job is a RestoreJob; this branch relies on
-                    // that.
                     switch (restoreJob.JobTarget)
                     {
                         case JobTarget.Online:
