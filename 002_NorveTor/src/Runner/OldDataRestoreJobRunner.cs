@@ -86,6 +86,12 @@ namespace NorveTor.Runner
 			}
 			//build all transfer item.
 			IList<TransferItem> allTransferItems = GetAllOldDataTransferItems();
+			if (allTransferItems == null)
+			{
+				this._jobRunningErrorCode = ErrorCode.Failed;
+				this._logger.Error("No selected file list for old data restore.");
+				return false;
+			}
 
 			// The total size comes from the selected list after GetAllOldDataTransferItems has
 			// replaced it with the migrated list.
