@@ -100,6 +100,12 @@ namespace NorveTor.Runner
                 return false;
             }
             IList<TransferItem> itemList = GetAllODDTransferItems();
+            if (itemList == null)
+            {
+                this._jobRunningErrorCode = ErrorCode.Failed;
+                _logger.Error("No selected file list for Old HDD Restore job");
+                return false;
+            }
             _job.JobStatus.TotalCount = itemList.Count();
             _job.JobStatus.FinishedCount = 0;
             // Both totals start from the same sum of selected file sizes. This relies on the call
@@ -147,8 +153,7 @@ namespace NorveTor.Runner
                         ItemCreationTime = f.CreateTimeUTC
                     }).ToList();
             }
-            // With no selection this returns null, and the Count() call in JobRunning_Transfer
-            // would then throw.
+            // With no selection this returns null, and JobRunning_Transfer then fails the job.
             return null;
         }
 
