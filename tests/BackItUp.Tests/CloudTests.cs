@@ -109,12 +109,15 @@ namespace BackItUp.Tests
                 Assert.Equal(ErrorCode.ErrorOK, engine.Run(backup));
 
                 int asked = 0;
+                long newSize = 0, oldSize = 0;
                 FileConflictAction answer = FileConflictAction.FCA_NotReplace;
                 ShowDialogEventHandler onDialog = (sender, e) =>
                 {
                     if (e.ActionEvent == ActionEvent.FileConflict)
                     {
                         asked++;
+                        newSize = e.ActionUtility.Conflict.NewFileSize;
+                        oldSize = e.ActionUtility.Conflict.OldFileSize;
                         e.ActionUtility.SelectedAction = answer;
                     }
                 };
@@ -126,6 +129,9 @@ namespace BackItUp.Tests
                     engine.Jobs.AddRestoreJob(restore);
                     Assert.Equal(ErrorCode.ErrorOK, engine.Run(restore));
                     Assert.Equal(2, asked);
+                    // The dialog shows the cloud copy as the new file and the local file as the old one.
+                    Assert.Equal("cloud b".Length, newSize);
+                    Assert.Equal("local".Length, oldSize);
                     Assert.Equal("local", File.ReadAllText(Path.Combine(restored, "a.txt")));
                     Assert.Equal("local", File.ReadAllText(Path.Combine(restored, "b.txt")));
 

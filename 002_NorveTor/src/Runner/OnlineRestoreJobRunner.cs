@@ -292,6 +292,7 @@ namespace NorveTor.Runner
                 _job.JobStatus.Progress = GetProgress();
                 _job.JobStatus.TotalCount = lTotalCount;
                 _job.JobStatus.TotalSize = llTotalSize;
+                _job.JobStatus.RemainingSize = llTotalSize;
             }
         }
 
@@ -463,8 +464,8 @@ namespace NorveTor.Runner
                 speedCalc.TransferBlock(incrementSize);
                 previousTransferredSize = progress.TransferredSize;
 
-                // RemainingSize starts at 0 in JobRunning_Init, so it goes negative here and the
-                // derived remaining time comes out negative too.
+                // RemainingSize starts at the total size set in OnTransferStart and drops by each
+                // increment, and the remaining time is derived from it.
                 _job.JobStatus.RemainingSize -= incrementSize;
                 _job.JobStatus.RemainingTime = speedCalc.CalculateRemainTime((long)_job.JobStatus.RemainingSize).TotalSeconds;
                 _job.JobStatus.CurrentSpeed = this.speedCalc.AverageSpeed;
@@ -694,12 +695,12 @@ namespace NorveTor.Runner
 
             conflict.Folder = target.PathTo;
             conflict.Name = target.Name;
-            // In the dialog, the new-file fields take the target's values and the old-file fields
-            // take the source's.
-            conflict.NewFileModificationTime = Utility.DateTimeToFiletime(target.ItemModifyTime);
-            conflict.NewFileSize = target.Size;
-            conflict.OldFileModificationTime = Utility.DateTimeToFiletime(source.ItemModifyTime);
-            conflict.OldFileSize = source.Size;
+            // In the dialog, the new-file fields take the cloud copy's values (source) and the
+            // old-file fields take the local file's (target).
+            conflict.NewFileModificationTime = Utility.DateTimeToFiletime(source.ItemModifyTime);
+            conflict.NewFileSize = source.Size;
+            conflict.OldFileModificationTime = Utility.DateTimeToFiletime(target.ItemModifyTime);
+            conflict.OldFileSize = target.Size;
 
             ConflictActionUtility actionUtilty = new ConflictActionUtility();
             actionUtilty.Conflict = conflict;
