@@ -55,6 +55,7 @@ namespace NorveTor.Runner
         /// reports it instead of the transfer's own result code.
         /// </summary>
         private ErrorCode databaseError = ErrorCode.NoError;
+        private bool databaseRebuildPending = false;
         private int resumeTimerDuration = 0;
 
 
@@ -334,6 +335,7 @@ namespace NorveTor.Runner
             // A corrupt database is told apart from other SQLite failures, because only corruption
             // triggers a rebuild in HandleDatabase.
             databaseError = dbExpcetion.ResultCode == System.Data.SQLite.SQLiteErrorCode.Corrupt ? ErrorCode.DatabaseCorrupt : ErrorCode.DatabaseError;
+            databaseRebuildPending = databaseError == ErrorCode.DatabaseCorrupt;
 
             if (shouldStop)
             {
@@ -346,8 +348,9 @@ namespace NorveTor.Runner
 
         private void HandleDatabase()
         {
-            if (databaseError == ErrorCode.DatabaseCorrupt)
+            if (databaseRebuildPending)
             {
+                databaseRebuildPending = false;
                 _database.RebuildDatabase();
             }
         }
