@@ -9,7 +9,9 @@ using System.Threading.Tasks;
 using NorveTor.Cloud;
 using NorveTor.Cloud.WebDav;
 using NorveTor.Error;
+using NorveTor.Event;
 using NorveTor.Models;
+using NorveTor.Native;
 using Xunit;
 
 namespace BackItUp.Tests
@@ -248,9 +250,37 @@ namespace BackItUp.Tests
                 RestoreJob restore = NewRestoreJob(backup, source, target, ConflictOption.ReplaceOld);
                 engine.Jobs.AddRestoreJob(restore);
                 Assert.Equal(ErrorCode.ErrorOK, engine.Run(restore));
+                Assert.Equal("backed up", File.ReadAllText(Path.Combine(restored, "old.txt")));
+                Assert.Equal("local, newer", File.ReadAllText(Path.Combine(restored, "newer.txt")));
+
+                // Asked about the newer local file, the dialog shows the server copy as the new file.
+                long newSize = 0, oldSize = 0;
+                ShowDialogEventHandler onDialog = (sender, e) =>
+                {
+                    if (e.ActionEvent == ActionEvent.FileConflict)
+                    {
+                        if (e.ActionUtility.Conflict.Name == "newer.txt")
+                        {
+                            newSize = e.ActionUtility.Conflict.NewFileSize;
+                            oldSize = e.ActionUtility.Conflict.OldFileSize;
+                        }
+                        e.ActionUtility.SelectedAction = FileConflictAction.FCA_NotReplace;
+                    }
+                };
+                engine.Jobs.ShowDialog += onDialog;
+                try
+                {
+                    restore = NewRestoreJob(backup, source, target, ConflictOption.AskMe);
+                    engine.Jobs.AddRestoreJob(restore);
+                    Assert.Equal(ErrorCode.ErrorOK, engine.Run(restore));
+                }
+                finally
+                {
+                    engine.Jobs.ShowDialog -= onDialog;
+                }
+                Assert.Equal("backed up".Length, newSize);
+                Assert.Equal("local, newer".Length, oldSize);
             }
-            Assert.Equal("backed up", File.ReadAllText(Path.Combine(restored, "old.txt")));
-            Assert.Equal("local, newer", File.ReadAllText(Path.Combine(restored, "newer.txt")));
         }
 
         [Fact]

@@ -273,6 +273,7 @@ namespace NorveTor.Runner
 
                 _job.JobStatus.TotalCount = lTotalCount;
                 _job.JobStatus.TotalSize = llTotalSize;
+                _job.JobStatus.RemainingSize = llTotalSize;
             }
         }
 
@@ -435,10 +436,10 @@ namespace NorveTor.Runner
             {
                 Folder = target.PathTo,
                 Name = target.Name,
-                NewFileModificationTime = Utilities.Common.Utility.DateTimeToFiletime(target.ItemModifyTime),
-                NewFileSize = target.Size,
-                OldFileModificationTime = Utilities.Common.Utility.DateTimeToFiletime(source.ItemModifyTime),
-                OldFileSize = source.Size,
+                NewFileModificationTime = Utilities.Common.Utility.DateTimeToFiletime(source.ItemModifyTime),
+                NewFileSize = source.Size,
+                OldFileModificationTime = Utilities.Common.Utility.DateTimeToFiletime(target.ItemModifyTime),
+                OldFileSize = target.Size,
             };
 
             ConflictActionUtility action = new ConflictActionUtility();
