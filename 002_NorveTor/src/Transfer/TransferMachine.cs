@@ -101,13 +101,12 @@ namespace NorveTor.Transfer
 					return this.isStopWhenAllItemTransferred;
 				}
             }
-            // The setter ignores value and always stores true. Assigning false has no effect, so
-            // the flag can only be switched on.
+            // The setter stores the given value under the lock.
             set
             {
                 lock (locker)
                 {
-                    this.isStopWhenAllItemTransferred = true;
+                    this.isStopWhenAllItemTransferred = value;
                 }
             }
         }
