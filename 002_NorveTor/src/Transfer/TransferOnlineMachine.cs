@@ -62,6 +62,10 @@ namespace NorveTor.Transfer
 						IList<NorveTor.Transfer.TransferItem> batchTransferItems = transferFileStore.GetNextTransferItems(transferFileBatchCount);
 						if (batchTransferItems != null && batchTransferItems.Any())
 						{
+							if (item != null)
+							{
+								PushItem(item);
+							}
 							PushItems(batchTransferItems);
                             // If the store returns nothing, item is still the failed or null item
                             // popped above. A failed item is then handed back and retried.
@@ -359,6 +363,8 @@ namespace NorveTor.Transfer
 						oneResult = (oneItem.CustomData as CloudTransferItem).Result;
 						break;
 					}
+					oneItem = GetNextItem();
+					continue;
 				}
                 if (transferCallback != null)
                 {
@@ -636,7 +642,7 @@ namespace NorveTor.Transfer
             }
             else if (results.Any())
             {
-                return results.FirstOrDefault();
+                return results.FirstOrDefault(r => r != null);
             }
             
 
