@@ -190,8 +190,8 @@ namespace NorveTor.Transfer
                                 break;
                             }
                             // Writes use 16 KB buffers, and 4 GiB is an exact multiple of that
-                            // size. Each part therefore stops at exactly 4 GiB, except the last.
-                            if (fileLength >= SIZE_4GB)
+                            // size. Each part therefore stops one buffer short of 4 GiB, except the last.
+                            if (fileLength + bytes.Length >= SIZE_4GB)
                             {
                                 break;
                             }
@@ -288,7 +288,7 @@ namespace NorveTor.Transfer
 
             //first convert path to local:\\path\file or networksrc@#@path\file
             string volumeName = Alphaleonis.Win32.Filesystem.Path.GetPathRoot(item.PathFrom);
-            string pathchop = item.PathFrom.Substring(volumeName.Length);
+            string pathchop = item.PathFrom.Substring(volumeName.Length).TrimStart('\\', '/');
 
             try
             {
