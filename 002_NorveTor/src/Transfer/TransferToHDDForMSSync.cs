@@ -49,7 +49,7 @@ namespace NorveTor.Transfer
                 return true;
             });
 
-            return await task;
+            return await task.ConfigureAwait(false);
         }
 
         /// <summary>
