@@ -107,6 +107,12 @@ namespace NorveTor.Runner
 
             // Get transfer items
             IList<TransferItem> items = GetAllODDTransferItems();
+            if (items == null)
+            {
+                _jobRunningErrorCode = ErrorCode.Failed;
+                _logger.Error("No selected file list for ODD restore job");
+                return false;
+            }
 
             // job status
             _job.JobStatus.TotalCount = items.Count();
@@ -141,8 +147,7 @@ namespace NorveTor.Runner
         /// <returns></returns>
         private IList<TransferItem> GetAllODDTransferItems()
         {
-            // A null selection yields null, and the caller's items.Count() then throws, so the
-            // selection must be set before the transfer runs.
+            // A null selection yields null, and JobRunning_Transfer then fails the job.
             if (null == _restoreJob.SelectedFileList)
             {
                 return null;
