@@ -71,7 +71,7 @@ namespace NorveTor.Cloud
             {
                 folderPart += "/";
             }
-            //Ellemex202-1008 two secret folder mapping issue
+            // Hidden (dot) folders are stored under a prefixed name; see EncodeLocalPath.
             folderPart = EncodeLocalPath(folderPart);
             // With no job name the job segment is left out entirely, so paths without a job sit
             // one level higher.
@@ -103,7 +103,7 @@ namespace NorveTor.Cloud
             {
                 folderPart += "/";
             }
-            //Ellemex202-1008 two secret folder mapping issue
+            // Hidden (dot) folders are stored under a prefixed name; see EncodeLocalPath.
             folderPart = EncodeLocalPath(folderPart);
 
             // Escapes each segment on its own so the '/' separators survive. As folderPart ends
@@ -224,7 +224,6 @@ namespace NorveTor.Cloud
                    fullPath.StartsWith(fullBase + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
-        //Ellemex202-1008 two secret folder mapping issue
         private static string EncodeLocalPath(string folderPath)
         {
             // Prefixes every segment that starts with a dot, e.g. "/Data/.git/" becomes
