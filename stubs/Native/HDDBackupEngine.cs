@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -23,7 +24,7 @@ namespace NorveTor.Native
     {
         public static IntPtr HDDBackup_Create(IntPtr pUserData, IntPtr pfnCallback)
         {
-            var callback = (HDDBackup_Callback)Marshal.GetDelegateForFunctionPointer(pfnCallback, typeof(HDDBackup_Callback));
+            var callback = Marshal.GetDelegateForFunctionPointer<HDDBackup_Callback>(pfnCallback);
             return EngineHandles<HDDBackupEngine>.Add(new HDDBackupEngine(pUserData, callback));
         }
 
@@ -366,7 +367,7 @@ namespace NorveTor.Native
         {
             key = null;
             var reader = new BinaryReader(archive);
-            if (Encoding.ASCII.GetString(reader.ReadBytes(4)) != "NBA1")
+            if (!reader.ReadBytes(4).SequenceEqual(HeaderMagic))
             {
                 throw new InvalidDataException("not an archive");
             }
@@ -378,7 +379,7 @@ namespace NorveTor.Native
             byte[] stored = reader.ReadBytes(32);
             byte[] verifier;
             key = DeriveKey(password ?? string.Empty, salt, out verifier);
-            return Convert.ToBase64String(stored) == Convert.ToBase64String(verifier);
+            return stored.SequenceEqual(verifier);
         }
 
         private static byte[] DeriveKey(string password, byte[] salt, out byte[] verifier)
@@ -466,7 +467,7 @@ namespace NorveTor.Native
                 archive.Seek(-16, SeekOrigin.End);
                 int count = reader.ReadInt32();
                 long tablePosition = reader.ReadInt64();
-                if (Encoding.ASCII.GetString(reader.ReadBytes(4)) != "NBAT")
+                if (!reader.ReadBytes(4).SequenceEqual(TableMagic))
                 {
                     return string.Empty;
                 }
@@ -481,7 +482,7 @@ namespace NorveTor.Native
                         string path = Path.Combine(toFolder, name);
                         using (var target = File.Create(path))
                         {
-                            CopyWithCrc(OpenBlob(archive, position, size, null, false), target);
+                            OpenBlob(archive, position, size, null, false).CopyTo(target);
                         }
                         return path;
                     }
@@ -504,9 +505,7 @@ namespace NorveTor.Native
             {
                 return NB_ERROR_CODE.EC_INVALID_BACKUP_FILE;
             }
-            int win32Error = ex.HResult & 0xFFFF;
-            // ERROR_HANDLE_DISK_FULL and ERROR_DISK_FULL.
-            return win32Error == 39 || win32Error == 112 ? NB_ERROR_CODE.EC_NO_ENOUGH_SPACE : NB_ERROR_CODE.EC_IO_ISSUE;
+            return Utilities.Common.FileAPI.IsDiskFull(ex) ? NB_ERROR_CODE.EC_NO_ENOUGH_SPACE : NB_ERROR_CODE.EC_IO_ISSUE;
         }
 
         /// <summary>A read-only window of the given length from the stream's position.</summary>

@@ -10,7 +10,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using FILETIME = System.Runtime.InteropServices.ComTypes.FILETIME;
 using System.Threading;
 using NBEngineLib;
 using NorveTor.JsonModel;
@@ -21,7 +20,7 @@ namespace NorveTor.Native
     {
         public static IntPtr HDDRestore_Create(IntPtr pUserData, IntPtr pfnCallback)
         {
-            var callback = (HDDRESTORECALLBACKFUNC)Marshal.GetDelegateForFunctionPointer(pfnCallback, typeof(HDDRESTORECALLBACKFUNC));
+            var callback = Marshal.GetDelegateForFunctionPointer<HDDRESTORECALLBACKFUNC>(pfnCallback);
             return EngineHandles<HDDRestoreEngine>.Add(new HDDRestoreEngine(pUserData, callback));
         }
 
@@ -301,8 +300,8 @@ namespace NorveTor.Native
             var conflict = new HDDRestoreConflictParam
             {
                 theFilePath = target,
-                oldFileTime = ToFileTime(existing.LastWriteTimeUtc),
-                newFileTime = ToFileTime(lastWriteUtc),
+                oldFileTime = Utilities.Common.Utility.DateTimeToFiletime(existing.LastWriteTimeUtc),
+                newFileTime = Utilities.Common.Utility.DateTimeToFiletime(lastWriteUtc),
                 oldFileSize = existing.Length,
                 newFileSize = entry.Size,
                 userOption = HDDRestoreConflictUserOption.HDDRestoreConflictUserOption_Nothing
@@ -332,12 +331,6 @@ namespace NorveTor.Native
                 default:
                     return null;
             }
-        }
-
-        private static FILETIME ToFileTime(DateTime utc)
-        {
-            long fileTime = utc.ToFileTimeUtc();
-            return new FILETIME { dwLowDateTime = (int)(fileTime & 0xFFFFFFFF), dwHighDateTime = (int)(fileTime >> 32) };
         }
     }
 }

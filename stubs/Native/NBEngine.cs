@@ -124,7 +124,7 @@ namespace NBEngineLib
         /// <summary>The .nbi an archive of the HDD backup stand-in holds, copied out; "" when it holds none.</summary>
         public object ExtactNbiFromNba(string bstrNbaFilePath, string bstrExtratTo)
         {
-            return NorveTor.Native.HDDArchive.ExtractIndexFile(bstrNbaFilePath, ".nbi", bstrExtratTo);
+            return HDDArchive.ExtractIndexFile(bstrNbaFilePath, ".nbi", bstrExtratTo);
         }
     }
 
@@ -208,12 +208,9 @@ namespace NBEngineLib
 
     public class DriveBackupItem
     {
-        private readonly Dictionary<NB_DRIVEBACKUPITEM_PROPERTY_TYPE, object> properties = new Dictionary<NB_DRIVEBACKUPITEM_PROPERTY_TYPE, object>();
-
         public object GetProperty(NB_DRIVEBACKUPITEM_PROPERTY_TYPE eType)
         {
-            object value;
-            return properties.TryGetValue(eType, out value) ? value : null;
+            return null;
         }
     }
 
@@ -276,7 +273,6 @@ namespace NBEngineLib
 
         public dynamic GetProperty(NB_FILEBACKUPITEM_PROPERTY_TYPE eType)
         {
-            var copy = new FileInfo(ODDBackupMethods.DiscPath(path ?? string.Empty));
             switch (eType)
             {
                 case NB_FILEBACKUPITEM_PROPERTY_TYPE.NB_FILEBACKUPITEM_PROPERTY_PATH:
@@ -284,9 +280,10 @@ namespace NBEngineLib
                 case NB_FILEBACKUPITEM_PROPERTY_TYPE.NB_FILEBACKUPITEM_PROPERTY_ATTRIBUTES:
                     return (uint)(isFolder ? FileAttributes.Directory : FileAttributes.Normal);
                 case NB_FILEBACKUPITEM_PROPERTY_TYPE.NB_FILEBACKUPITEM_PROPERTY_ACTUALSIZE:
+                    var copy = new FileInfo(ODDBackupMethods.DiscPath(path ?? string.Empty));
                     return isFolder || !copy.Exists ? 0L : copy.Length;
                 case NB_FILEBACKUPITEM_PROPERTY_TYPE.NB_FILEBACKUPITEM_PROPERTY_MODIFIEDDATEUTC:
-                    return copy.LastWriteTimeUtc;
+                    return new FileInfo(ODDBackupMethods.DiscPath(path ?? string.Empty)).LastWriteTimeUtc;
                 case NB_FILEBACKUPITEM_PROPERTY_TYPE.NB_FILEBACKUPITEM_PROPERTY_CREATEDDATEUTC:
                     return createdUtc;
                 default:

@@ -35,7 +35,7 @@ namespace NorveTor.Native
 
         internal static string DiscPath(string entry)
         {
-            return Path.Combine(DiscFolder, entry.Replace(":", "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+            return Path.Combine(DiscFolder, HDDArchive.MapPath(entry));
         }
 
         /// <summary>Starts the burn on its own thread; its end comes through BackupFinishedCallback, once.</summary>

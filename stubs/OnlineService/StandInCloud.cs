@@ -168,18 +168,13 @@ namespace BackItUp.OnlineService
         /// <summary>Subscription of the account: plan from the record, usage from the stored files.</summary>
         internal static Subscription GetSubscription(string email, CloudStorageProvider provider)
         {
-            Properties record;
-            lock (accountLock)
-            {
-                record = LoadRecord(email);
-            }
-            if (record == null)
-            {
-                return null;
-            }
             bool paid;
             lock (accountLock)
             {
+                if (LoadRecord(email) == null)
+                {
+                    return null;
+                }
                 paid = paidAccounts.Contains(email);
             }
             var plan = new Newtonsoft.Json.Linq.JObject();
