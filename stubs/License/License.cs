@@ -46,7 +46,7 @@ namespace Nero.License
 
     public enum GetLimitation_Flag { GetLimitation_Flag_None = 0, GetLimitation_Flag_ShowDialog = 1, GetLimitation_Flag_ShowMessage = 2 }
 
-    public enum MultipleLimitationCombination_Flag { MultipleLimitationCombination_And }
+    public enum MultipleLimitationCombination_Flag { }
 
     public enum WebLinkId { }
 

@@ -47,16 +47,6 @@ namespace BackItUp.Tests
             return job;
         }
 
-        private static void WaitUntil(Func<bool> condition)
-        {
-            DateTime until = DateTime.Now.AddSeconds(30);
-            while (!condition() && DateTime.Now < until)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(condition(), "timed out");
-        }
-
         [Fact]
         public void TreeBackedUpToTheCloudIsRestoredIntoAnotherFolderAfterARestart()
         {
@@ -80,7 +70,7 @@ namespace BackItUp.Tests
             using (var engine = new EngineSession(dataRoot))
             {
                 // The kept sign-in joins the account list again at the start.
-                WaitUntil(() => CloudManager.Instance.FindCloudByEmail(OnlineTarget.EllemexCloud, Email) != null);
+                Assert.True(TestEnvironment.WaitUntil(() => CloudManager.Instance.FindCloudByEmail(OnlineTarget.EllemexCloud, Email) != null), "timed out");
                 RestoreJob restore = NewCloudRestoreJob(source, target, Email);
                 engine.Jobs.AddRestoreJob(restore);
                 Assert.Equal(ErrorCode.ErrorOK, engine.Run(restore));
@@ -122,40 +112,32 @@ namespace BackItUp.Tests
                     }
                 };
                 engine.Jobs.ShowDialog += onDialog;
-                try
+                Func<ErrorCode> restoreAskingMe = () =>
                 {
                     RestoreJob restore = NewCloudRestoreJob(source, target, Email);
                     restore.RestoreOption.ConflictOpt = ConflictOption.AskMe;
                     engine.Jobs.AddRestoreJob(restore);
-                    Assert.Equal(ErrorCode.ErrorOK, engine.Run(restore));
-                    Assert.Equal(2, asked);
-                    // The dialog shows the cloud copy as the new file and the local file as the old one.
-                    Assert.Equal("cloud b".Length, newSize);
-                    Assert.Equal("local".Length, oldSize);
-                    Assert.Equal("local", File.ReadAllText(Path.Combine(restored, "a.txt")));
-                    Assert.Equal("local", File.ReadAllText(Path.Combine(restored, "b.txt")));
+                    return engine.Run(restore);
+                };
 
-                    asked = 0;
-                    answer = FileConflictAction.FCA_ReplaceAll;
-                    restore = NewCloudRestoreJob(source, target, Email);
-                    restore.RestoreOption.ConflictOpt = ConflictOption.AskMe;
-                    engine.Jobs.AddRestoreJob(restore);
-                    Assert.Equal(ErrorCode.ErrorOK, engine.Run(restore));
-                    Assert.Equal(1, asked);
-                    Assert.Equal("cloud a", File.ReadAllText(Path.Combine(restored, "a.txt")));
-                    Assert.Equal("cloud b", File.ReadAllText(Path.Combine(restored, "b.txt")));
+                Assert.Equal(ErrorCode.ErrorOK, restoreAskingMe());
+                Assert.Equal(2, asked);
+                // The dialog shows the cloud copy as the new file and the local file as the old one.
+                Assert.Equal("cloud b".Length, newSize);
+                Assert.Equal("local".Length, oldSize);
+                Assert.Equal("local", File.ReadAllText(Path.Combine(restored, "a.txt")));
+                Assert.Equal("local", File.ReadAllText(Path.Combine(restored, "b.txt")));
 
-                    TestEnvironment.WriteFile(restored, "a.txt", "local");
-                    answer = FileConflictAction.FCA_Cancel;
-                    restore = NewCloudRestoreJob(source, target, Email);
-                    restore.RestoreOption.ConflictOpt = ConflictOption.AskMe;
-                    engine.Jobs.AddRestoreJob(restore);
-                    Assert.Equal(ErrorCode.UserAbort, engine.Run(restore));
-                }
-                finally
-                {
-                    engine.Jobs.ShowDialog -= onDialog;
-                }
+                asked = 0;
+                answer = FileConflictAction.FCA_ReplaceAll;
+                Assert.Equal(ErrorCode.ErrorOK, restoreAskingMe());
+                Assert.Equal(1, asked);
+                Assert.Equal("cloud a", File.ReadAllText(Path.Combine(restored, "a.txt")));
+                Assert.Equal("cloud b", File.ReadAllText(Path.Combine(restored, "b.txt")));
+
+                TestEnvironment.WriteFile(restored, "a.txt", "local");
+                answer = FileConflictAction.FCA_Cancel;
+                Assert.Equal(ErrorCode.UserAbort, restoreAskingMe());
             }
         }
 
@@ -193,11 +175,8 @@ namespace BackItUp.Tests
             }
             using (var engine = new EngineSession())
             {
-                engine.SignInCloud(Email, Password, false);
-                // Room for one file only; configuring the account again revokes the sign-in.
-                StandInCloud.ConfigureAccount(Email, Password, 15);
-                DataManager.MyCloudInstance.SignIn(Email, Password);
-                WaitUntil(() => DataManager.MyCloudInstance.IsSignedIn && !DataManager.MyCloudInstance.IsBusy);
+                // Room for one file only.
+                engine.SignInCloud(Email, Password, false, 15);
 
                 BackupJob job = NewCloudBackupJob(source, Email);
                 engine.Jobs.AddBackupJob(job);

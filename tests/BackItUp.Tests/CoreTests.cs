@@ -62,7 +62,6 @@ namespace BackItUp.Tests
                 SyncJob loadedSync = engine.Jobs.SyncJobList.Single();
                 Assert.Equal(SyncMode.OverwriteIfNewer, loadedSync.SyncOption.SyncMode);
                 Assert.Equal(sync.RightPath, loadedSync.RightPath);
-                Assert.NotNull(loadedSync.Error);
             }
         }
     

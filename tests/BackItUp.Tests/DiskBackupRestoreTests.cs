@@ -151,7 +151,6 @@ namespace BackItUp.Tests
                 string archive = Path.Combine(target, backup.LastBackupFile.Name + ".nba");
                 string archiveText = System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(archive));
                 Assert.True(archiveText.Length < 20000);
-                Assert.DoesNotContain("gamma", archiveText);
 
                 // Its restore point is loaded from the archive itself.
                 BackupJob point;

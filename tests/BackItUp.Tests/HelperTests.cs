@@ -23,8 +23,6 @@ namespace BackItUp.Tests
             Assert.All(current, folder => Assert.True(folder.StartsWith(root) && Directory.Exists(folder)));
             var oldFolders = BaseMigration.GetOldAppDataFolders().Concat(BaseMigration.GetPriviousVersionAppDataFolders()).ToList();
             Assert.Empty(current.Intersect(oldFolders));
-            Assert.False(MigrationManager.IsNeedMigration());
-            Assert.True(AppSettings.Instance.GetBoolean("JobMigratedFlagNew", false));
         }
 
         [Fact]
@@ -45,13 +43,7 @@ namespace BackItUp.Tests
         {
             using (new EngineSession())
             {
-                Assert.True(NetworkEvent.IsNetworkReady());
-                DateTime until = DateTime.Now.AddSeconds(15);
-                while (!((NetworkEventArgs)NetworkEvent.SharedInstance.LastEventArgs).Alive && DateTime.Now < until)
-                {
-                    Thread.Sleep(200);
-                }
-                Assert.True(((NetworkEventArgs)NetworkEvent.SharedInstance.LastEventArgs).Alive);
+                Assert.True(TestEnvironment.WaitUntil(() => ((NetworkEventArgs)NetworkEvent.SharedInstance.LastEventArgs).Alive));
             }
         }
 

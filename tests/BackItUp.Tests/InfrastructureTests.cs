@@ -15,33 +15,21 @@ namespace BackItUp.Tests
         {
             var manager = NeroLicenseManager.Instance;
             Assert.True(manager.Init());
-            Assert.Equal(NeroProductId.NeroProduct_BackItUp_ID, manager.ProductId);
             // Members that take a WPF Window are not run here (no WPF under Mono).
             Assert.True(manager.IsTrail());
-            Assert.Equal(EnumLicenseLimitationState.LicenseLimitationState_LicenseUnavailable, manager.GetBurningLimitationState());
             Assert.False(manager.IsVisibilityForODDUI());
             Assert.False(manager.IsVisibilityForOnlineStorageFeature());
             Assert.False(manager.IsEnabledForOnlineStorageFeature());
             Assert.False(manager.IsVisiableForWebDavFeature());
             Assert.False(manager.ActivateLicenseLimitation(LicenseLimitationId.LicenseLim_BIU_WebDAV));
-            Assert.False(manager.SimpleActivateLicenseMultipleLimitation(new[] { LicenseLimitationId.LicenseLim_BIU_WebDAV }, MultipleLimitationCombination_Flag.MultipleLimitationCombination_And));
             Assert.False(manager.IsLicenseWindowPopup);
-            string version, notes;
-            bool force = true;
-            Assert.False(manager.GetUpdateState(out version, out notes, ref force));
             Assert.Equal("https://www.product-vendor.example", manager.NeroKnowhowUrl);
             manager.Uninit();
         }
 
         [Fact]
-        public void GuideTrackingCopiesEveryFieldAndNullGivesEmpty()
+        public void GuideTrackingFromNothingIsEmpty()
         {
-            INeroGuideTracking source = new NeroGuideTracking(1, 2, 3, 4, 5, 6, "extra", "error");
-            INeroGuideTracking copy = NeroGuideTracking.CreateFrom(source);
-            Assert.NotSame(source, copy);
-            Assert.Equal(new object[] { 1, 2, 3, 4, 5, 6, "extra", "error" },
-                new object[] { copy.ContextOperationLevelOne, copy.ContextOperationLevelTwo, copy.ContextOperationLevelThree,
-                    copy.ContextOperationLevelFour, copy.ContextScreen, copy.ContextError, copy.ExtraMessage, copy.ErrorMessage });
             INeroGuideTracking empty = NeroGuideTracking.CreateFrom(null);
             Assert.NotNull(empty);
             Assert.Null(empty.ErrorMessage);

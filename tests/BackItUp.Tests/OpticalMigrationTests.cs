@@ -112,15 +112,13 @@ namespace BackItUp.Tests
         public void MigrationBringsPreviousVersionJobsOnceAndIsNotNeededWithoutOldData()
         {
             string source = TestEnvironment.NewFolder("prev-src");
-            string dataRoot;
-            using (var engine = new EngineSession())
+            using (new EngineSession())
             {
-                dataRoot = engine.DataRoot;
                 Assert.False(MigrationManager.IsNeedMigration());
                 Assert.True(Utilities.AppSettings.Instance.GetBoolean("JobMigratedFlagNew", false));
             }
 
-            dataRoot = TestEnvironment.NewDataRoot();
+            string dataRoot = TestEnvironment.NewDataRoot();
             var previous = (BackupJob)Job.CreateNewJob(JobType.Backup);
             previous.JobName = "previous";
             previous.JobTarget = JobTarget.HardDisk;

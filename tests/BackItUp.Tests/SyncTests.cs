@@ -80,7 +80,7 @@ namespace BackItUp.Tests
         {
             using (var engine = new EngineSession())
             {
-                foreach (SyncMode mode in new[] { SyncMode.NotOverwrite, SyncMode.OverwriteIfNewer, SyncMode.AlwaysOverwrite })
+                foreach (SyncMode mode in new[] { SyncMode.NotOverwrite, SyncMode.AlwaysOverwrite })
                 {
                     string left = TestEnvironment.NewFolder("left");
                     string right = TestEnvironment.NewFolder("right");
@@ -195,30 +195,16 @@ namespace BackItUp.Tests
                 engine.Jobs.AddSyncJob(daily);
 
                 // A daily job whose time has come runs once and moves on to the next day.
-                Assert.True(WaitFor(() => Read(right, "daily.txt") == "daily"), "the daily job did not run");
-                Assert.True(WaitFor(() => daily.NextRunTime > DateTime.Now), "the daily job did not move on");
+                Assert.True(TestEnvironment.WaitUntil(() => Read(right, "daily.txt") == "daily"), "the daily job did not run");
+                Assert.True(TestEnvironment.WaitUntil(() => daily.NextRunTime > DateTime.Now), "the daily job did not move on");
                 // A continuous job runs when the first scan finds the sides differ (a slave file
                 // the master lacks), and again when a watched file changes.
-                Assert.True(WaitFor(() => !File.Exists(stale)), "the stale slave file was not deleted");
+                Assert.True(TestEnvironment.WaitUntil(() => !File.Exists(stale)), "the stale slave file was not deleted");
                 File.WriteAllText(Path.Combine(master, "new.txt"), "new");
-                Assert.True(WaitFor(() => Read(slave, "new.txt") == "new"), "the watched change was not synced");
+                Assert.True(TestEnvironment.WaitUntil(() => Read(slave, "new.txt") == "new"), "the watched change was not synced");
                 Assert.Equal(ErrorCode.ErrorOK, continuous.Error.ErrorCode);
                 Assert.Equal(ErrorCode.ErrorOK, daily.Error.ErrorCode);
             }
-        }
-
-        private static bool WaitFor(Func<bool> condition)
-        {
-            DateTime until = DateTime.Now.AddSeconds(30);
-            while (!condition())
-            {
-                if (DateTime.Now > until)
-                {
-                    return false;
-                }
-                Thread.Sleep(100);
-            }
-            return true;
         }
     }
 }

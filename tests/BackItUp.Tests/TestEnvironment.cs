@@ -40,6 +40,21 @@ namespace BackItUp.Tests
             File.SetLastWriteTimeUtc(path, lastWriteTimeUtc ?? new DateTime(2020, 5, 17, 10, 30, 0, DateTimeKind.Utc));
             return path;
         }
+
+        /// <summary>Waits up to 30 seconds for the condition; false when it never held.</summary>
+        public static bool WaitUntil(Func<bool> condition)
+        {
+            DateTime until = DateTime.Now.AddSeconds(30);
+            while (!condition())
+            {
+                if (DateTime.Now > until)
+                {
+                    return false;
+                }
+                Thread.Sleep(100);
+            }
+            return true;
+        }
     }
 
     /// <summary>
@@ -98,11 +113,7 @@ namespace BackItUp.Tests
             if (DataManager.MyCloudInstance != null && DataManager.MyCloudInstance.IsSignedIn)
             {
                 DataManager.MyCloudInstance.SignOut();
-                DateTime until = DateTime.Now.AddSeconds(30);
-                while ((DataManager.MyCloudInstance.IsSignedIn || DataManager.MyCloudInstance.IsBusy) && DateTime.Now < until)
-                {
-                    Thread.Sleep(100);
-                }
+                TestEnvironment.WaitUntil(() => !DataManager.MyCloudInstance.IsSignedIn && !DataManager.MyCloudInstance.IsBusy);
             }
         }
 
@@ -110,16 +121,12 @@ namespace BackItUp.Tests
         /// Configures an account of the cloud stand-in, with a paid or unpaid subscription, and
         /// signs the program's cloud in to it.
         /// </summary>
-        public void SignInCloud(string email, string password, bool paid)
+        public void SignInCloud(string email, string password, bool paid, long quotaBytes = BackItUp.OnlineService.StandInCloud.DefaultQuota)
         {
-            BackItUp.OnlineService.StandInCloud.ConfigureAccount(email, password);
+            BackItUp.OnlineService.StandInCloud.ConfigureAccount(email, password, quotaBytes);
             BackItUp.OnlineService.StandInCloud.SetSubscription(email, paid);
             DataManager.MyCloudInstance.SignIn(email, password);
-            DateTime until = DateTime.Now.AddSeconds(30);
-            while (!(DataManager.MyCloudInstance.IsSignedIn && !DataManager.MyCloudInstance.IsBusy) && DateTime.Now < until)
-            {
-                Thread.Sleep(100);
-            }
+            TestEnvironment.WaitUntil(() => DataManager.MyCloudInstance.IsSignedIn && !DataManager.MyCloudInstance.IsBusy);
             Assert.True(DataManager.MyCloudInstance.IsSignedIn, "the cloud sign-in did not finish");
         }
 

@@ -268,16 +268,9 @@ namespace BackItUp.Tests
                     }
                 };
                 engine.Jobs.ShowDialog += onDialog;
-                try
-                {
-                    restore = NewRestoreJob(backup, source, target, ConflictOption.AskMe);
-                    engine.Jobs.AddRestoreJob(restore);
-                    Assert.Equal(ErrorCode.ErrorOK, engine.Run(restore));
-                }
-                finally
-                {
-                    engine.Jobs.ShowDialog -= onDialog;
-                }
+                restore = NewRestoreJob(backup, source, target, ConflictOption.AskMe);
+                engine.Jobs.AddRestoreJob(restore);
+                Assert.Equal(ErrorCode.ErrorOK, engine.Run(restore));
                 Assert.Equal("backed up".Length, newSize);
                 Assert.Equal("local, newer".Length, oldSize);
             }
