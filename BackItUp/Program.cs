@@ -44,8 +44,9 @@ namespace BackItUp
             }
 
             var jobManager = DataManager.UIJobManagerInstance;
-            Console.WriteLine("Jobs loaded: {0}", jobManager.BackupJobList.Count + jobManager.SyncJobList.Count + jobManager.MobileBackupJobList.Count);
-            foreach (var job in jobManager.BackupJobList.Cast<NorveTor.Models.Job>().Concat(jobManager.SyncJobList).Concat(jobManager.MobileBackupJobList))
+            var jobs = jobManager.BackupJobList.Cast<NorveTor.Models.Job>().Concat(jobManager.SyncJobList).Concat(jobManager.MobileBackupJobList).ToList();
+            Console.WriteLine("Jobs loaded: {0}", jobs.Count);
+            foreach (var job in jobs)
             {
                 Console.WriteLine("  {0} {1}", job.Type, job);
             }

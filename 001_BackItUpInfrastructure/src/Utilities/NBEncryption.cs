@@ -15,10 +15,6 @@ namespace Utilities.Common
 
         public static string EncrypteString(string value, string key)
         {
-            if (value == null)
-            {
-                return null;
-            }
             using (Aes aes = CreateAes(key))
             using (var output = new MemoryStream())
             {
@@ -35,10 +31,6 @@ namespace Utilities.Common
         /// <summary>Null for a null, malformed or differently keyed text.</summary>
         public static string DecryptString(string value, string key)
         {
-            if (value == null)
-            {
-                return null;
-            }
             try
             {
                 byte[] data = Convert.FromBase64String(value);
@@ -64,7 +56,7 @@ namespace Utilities.Common
         private static Aes CreateAes(string key)
         {
             Aes aes = Aes.Create();
-            using (var derive = new Rfc2898DeriveBytes(key ?? string.Empty, salt, 1000))
+            using (var derive = new Rfc2898DeriveBytes(key, salt, 1000))
             {
                 aes.Key = derive.GetBytes(32);
             }

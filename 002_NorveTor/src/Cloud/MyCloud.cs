@@ -663,7 +663,7 @@ namespace NorveTor.Cloud
         {
             LogHelper.UILogger.Info("====CheckMaintenanceMode Enter");
 
-            // Maintenance Mode is disabled to Fix 203-938
+            // Maintenance mode is not checked; the service always counts as working.
             LogHelper.UILogger.Warn("CheckMaintenanceMode is disabled in code, please reopen it if you needed it again");
             int state = (int)CloudServiceState.Working;
 
@@ -758,7 +758,7 @@ namespace NorveTor.Cloud
             return isFromCache ? this.CachedUser?.Lastname : this.User?.Lastname;
         }
 
-        //Ellemex-202: the total cloud storage space,e.g. Premium 200GB
+        // The total cloud storage space, e.g. Premium 200GB
         public long GetTotalSpace(bool isFromCache = false)
         {
             // The cached values serve display before sign-in finishes. A missing subscription or
@@ -773,7 +773,7 @@ namespace NorveTor.Cloud
                                           this.Subscription.TotalSpace.IsNull() ? 0L : this.Subscription.TotalSpace.Value;
         }
 
-        //Ellemex-202 show the used cloud storage space
+        // The used cloud storage space
         public long GetUsedSpace(bool isFromCache = false)
         {
             if (isFromCache)

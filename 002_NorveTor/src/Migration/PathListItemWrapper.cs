@@ -189,7 +189,6 @@ namespace NorveTor.Migration
                 PathListItemWrapper itemWrapper = PathListItemWrapper.Converter(sourceNBCollection.At(i) as IPathListItem);
                 if (itemWrapper != null && itemWrapper.Paths != null && itemWrapper.Paths.Count > 0)
                 {                  
-                    // Paths[0] is safe here because the converted list is not empty.
                     str = itemWrapper.Paths[0].Path;
                     break;
                 }

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using NorveTor.Error;
-using NorveTor.Event;
 using NorveTor.Models;
 using NorveTor.Native;
 using NorveTor.Transfer;

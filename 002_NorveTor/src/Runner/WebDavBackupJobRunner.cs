@@ -55,7 +55,7 @@ namespace NorveTor.Runner
         /// reports it instead of the transfer's own result code.
         /// </summary>
         private ErrorCode databaseError = ErrorCode.NoError;
-        private bool databaseRebuildPending = false;
+        private bool databaseRebuildPending;
         private int resumeTimerDuration = 0;
 
 

@@ -101,7 +101,6 @@ namespace NorveTor.Transfer
 					return this.isStopWhenAllItemTransferred;
 				}
             }
-            // The setter stores the given value under the lock.
             set
             {
                 lock (locker)

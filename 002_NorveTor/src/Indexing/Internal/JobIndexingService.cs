@@ -52,9 +52,9 @@ namespace NorveTor.Indexing.Internal
         {
             lock (_tasks)
             {
-                foreach (var pair in _tasks.ToList())
+                foreach (TaskWatch watch in _tasks.Values)
                 {
-                    StopWatching(pair.Key, pair.Value);
+                    StopWatching(watch);
                 }
                 _tasks.Clear();
             }
@@ -62,7 +62,6 @@ namespace NorveTor.Indexing.Internal
             {
                 if (_database != null)
                 {
-                    _database.IsExit = true;
                     _database.Close();
                     _database = null;
                 }
@@ -105,7 +104,7 @@ namespace NorveTor.Indexing.Internal
                 _tasks.Remove(jobTask);
             }
             jobTask.ScanningStatus = ScanningState.TaskRemoved;
-            StopWatching(jobTask, watch);
+            StopWatching(watch);
             return true;
         }
 
@@ -198,10 +197,9 @@ namespace NorveTor.Indexing.Internal
                     return;
                 }
                 var files = new List<IndexingFile>();
-                var scannedDirectories = new List<string>();
                 foreach (string path in task.Paths)
                 {
-                    Enumerate(path, files, scannedDirectories);
+                    Enumerate(path, files);
                 }
                 lock (_dbLock)
                 {
@@ -212,7 +210,6 @@ namespace NorveTor.Indexing.Internal
                     _database.RemoveFilesForPaths(task.Paths);
                     _database.Add(files);
                 }
-                task.ScannedDirectories = scannedDirectories;
                 var callback = task.Callback;
                 if (callback != null)
                 {
@@ -234,7 +231,7 @@ namespace NorveTor.Indexing.Internal
             }
         }
 
-        private static void Enumerate(string path, List<IndexingFile> files, List<string> scannedDirectories)
+        private static void Enumerate(string path, List<IndexingFile> files)
         {
             if (File.Exists(path))
             {
@@ -247,7 +244,6 @@ namespace NorveTor.Indexing.Internal
             while (pending.Count > 0)
             {
                 DirectoryInfo directory = pending.Pop();
-                scannedDirectories.Add(directory.FullName);
                 IEnumerable<FileSystemInfo> entries;
                 try
                 {
@@ -307,7 +303,7 @@ namespace NorveTor.Indexing.Internal
             }
         }
 
-        private void StopWatching(JobIndexingTask task, TaskWatch watch)
+        private void StopWatching(TaskWatch watch)
         {
             foreach (FileSystemWatcher watcher in watch.Watchers)
             {
