@@ -175,8 +175,11 @@ namespace BackItUp.Tests
             }
             using (var engine = new EngineSession())
             {
-                // Room for one file only.
-                engine.SignInCloud(Email, Password, false, 15);
+                engine.SignInCloud(Email, Password, false);
+                // Room for one file only; configuring the account again revokes the sign-in.
+                StandInCloud.ConfigureAccount(Email, Password, 15);
+                DataManager.MyCloudInstance.SignIn(Email, Password);
+                Assert.True(TestEnvironment.WaitUntil(() => DataManager.MyCloudInstance.IsSignedIn && !DataManager.MyCloudInstance.IsBusy), "timed out");
 
                 BackupJob job = NewCloudBackupJob(source, Email);
                 engine.Jobs.AddBackupJob(job);

@@ -121,9 +121,9 @@ namespace BackItUp.Tests
         /// Configures an account of the cloud stand-in, with a paid or unpaid subscription, and
         /// signs the program's cloud in to it.
         /// </summary>
-        public void SignInCloud(string email, string password, bool paid, long quotaBytes = BackItUp.OnlineService.StandInCloud.DefaultQuota)
+        public void SignInCloud(string email, string password, bool paid)
         {
-            BackItUp.OnlineService.StandInCloud.ConfigureAccount(email, password, quotaBytes);
+            BackItUp.OnlineService.StandInCloud.ConfigureAccount(email, password);
             BackItUp.OnlineService.StandInCloud.SetSubscription(email, paid);
             DataManager.MyCloudInstance.SignIn(email, password);
             TestEnvironment.WaitUntil(() => DataManager.MyCloudInstance.IsSignedIn && !DataManager.MyCloudInstance.IsBusy);
