@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using BackItUp.OnlineService;
 using NorveTor;
 using NorveTor.Cloud;
@@ -21,13 +20,10 @@ namespace BackItUp.Tests
 
         private static BackupJob NewCloudBackupJob(string source, string email)
         {
-            var job = (BackupJob)Job.CreateNewJob(JobType.Backup);
-            job.JobName = "cloud";
-            job.JobTarget = JobTarget.Online;
+            BackupJob job = TestEnvironment.NewBackupJob("cloud", JobTarget.Online, source);
             job.ExtendJobTarget.ServiceProtocol = ServiceProtocol.RESTful;
             job.ExtendJobTarget.OnlineTarget = OnlineTarget.EllemexCloud;
             job.Option.OnlineUserEmail = email;
-            job.SourceList.Add(new BackupSource { SourcePath = source });
             return job;
         }
 

@@ -20,12 +20,9 @@ namespace BackItUp.Tests
     {
         private static BackupJob NewCopyBackupJob(string source, string target, string name = "copy")
         {
-            var job = (BackupJob)Job.CreateNewJob(JobType.Backup);
-            job.JobName = name;
-            job.JobTarget = JobTarget.HardDisk;
+            BackupJob job = TestEnvironment.NewBackupJob(name, JobTarget.HardDisk, source);
             job.ExtendJobTarget.IsCopyBackup = true;
             job.TargetPath = target;
-            job.SourceList.Add(new BackupSource { SourcePath = source });
             return job;
         }
 
@@ -38,12 +35,7 @@ namespace BackItUp.Tests
             backup.JobScheduleOption.ScheduleType = JobScheduleType.Weekly;
             backup.JobScheduleOption.Weekly.DayOfWeek = DayOfWeek.Tuesday;
             backup.JobScheduleOption.Weekly.StartTime = new DateTime(2026, 1, 1, 21, 15, 0);
-            var sync = (SyncJob)Job.CreateNewJob(JobType.Sync);
-            sync.JobName = "sync";
-            sync.LeftPath = source;
-            sync.RightPath = TestEnvironment.NewFolder("right");
-            sync.SyncOption.SyncType = SyncType.LeftToRight;
-            sync.SyncOption.SyncMode = SyncMode.OverwriteIfNewer;
+            SyncJob sync = TestEnvironment.NewSyncJob(source, TestEnvironment.NewFolder("right"), SyncType.LeftToRight, SyncMode.OverwriteIfNewer);
             using (var engine = new EngineSession())
             {
                 dataRoot = engine.DataRoot;

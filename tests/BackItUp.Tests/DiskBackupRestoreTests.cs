@@ -15,12 +15,9 @@ namespace BackItUp.Tests
     {
         private static BackupJob NewBackupJob(string source, string target, bool isCopyBackup = false)
         {
-            var job = (BackupJob)Job.CreateNewJob(JobType.Backup);
-            job.JobName = "disk";
-            job.JobTarget = JobTarget.HardDisk;
+            BackupJob job = TestEnvironment.NewBackupJob("disk", JobTarget.HardDisk, source);
             job.ExtendJobTarget.IsCopyBackup = isCopyBackup;
             job.TargetPath = target;
-            job.SourceList.Add(new BackupSource { SourcePath = source });
             return job;
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using DeviceManage.Helper;
 using NorveTor.Event;
 using NorveTor.Migration;

@@ -42,11 +42,8 @@ namespace BackItUp.Tests
                     e.ResultCode = ShowDialogResult.SDR_Ok;
                 };
                 engine.Jobs.ShowDialog += insertDisc;
-                var backup = (BackupJob)Job.CreateNewJob(JobType.Backup);
-                backup.JobName = "disc";
-                backup.JobTarget = JobTarget.OpticalDisk;
+                BackupJob backup = TestEnvironment.NewBackupJob("disc", JobTarget.OpticalDisk, source);
                 backup.TargetPath = disc;
-                backup.SourceList.Add(new BackupSource { SourcePath = source });
                 engine.Jobs.AddBackupJob(backup);
 
                 Assert.Equal(ErrorCode.ErrorOK, engine.Run(backup));
@@ -119,11 +116,8 @@ namespace BackItUp.Tests
             }
 
             string dataRoot = TestEnvironment.NewDataRoot();
-            var previous = (BackupJob)Job.CreateNewJob(JobType.Backup);
-            previous.JobName = "previous";
-            previous.JobTarget = JobTarget.HardDisk;
+            BackupJob previous = TestEnvironment.NewBackupJob("previous", JobTarget.HardDisk, source);
             previous.TargetPath = TestEnvironment.NewFolder("prev-dst");
-            previous.SourceList.Add(new BackupSource { SourcePath = source });
             string jobFolder = Path.Combine(Utilities.Common.FolderDefine.PriviousVersionDataFolder, "Jobs");
             Directory.CreateDirectory(jobFolder);
             Assert.True(new JobLoader().Save(previous, Path.Combine(jobFolder, previous.JobID + ".nji")));

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using NorveTor;
 using NorveTor.Error;
 using NorveTor.Models;
@@ -12,17 +11,6 @@ namespace BackItUp.Tests
     {
         private static readonly DateTime Older = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         private static readonly DateTime Newer = new DateTime(2021, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-
-        private static SyncJob NewSyncJob(string left, string right, SyncType type, SyncMode mode)
-        {
-            var job = (SyncJob)Job.CreateNewJob(JobType.Sync);
-            job.JobName = "sync " + type + " " + mode;
-            job.LeftPath = left;
-            job.RightPath = right;
-            job.SyncOption.SyncType = type;
-            job.SyncOption.SyncMode = mode;
-            return job;
-        }
 
         private static string Read(string folder, string relativePath)
         {
@@ -43,7 +31,7 @@ namespace BackItUp.Tests
             TestEnvironment.WriteFile(right, "rightonly.txt", "right only");
             using (var engine = new EngineSession())
             {
-                SyncJob job = NewSyncJob(left, right, SyncType.LeftToRight, SyncMode.OverwriteIfNewer);
+                SyncJob job = TestEnvironment.NewSyncJob(left, right, SyncType.LeftToRight, SyncMode.OverwriteIfNewer);
                 engine.Jobs.AddSyncJob(job);
                 Assert.Equal(ErrorCode.ErrorOK, engine.Run(job));
                 Assert.Equal("new", Read(right, Path.Combine("sub", "new.txt")));
@@ -64,7 +52,7 @@ namespace BackItUp.Tests
             TestEnvironment.WriteFile(left, Path.Combine("sub", "b.txt"), "b");
             using (var engine = new EngineSession())
             {
-                SyncJob job = NewSyncJob(left, right, SyncType.LeftToRight, SyncMode.OverwriteIfNewer);
+                SyncJob job = TestEnvironment.NewSyncJob(left, right, SyncType.LeftToRight, SyncMode.OverwriteIfNewer);
                 engine.Jobs.AddSyncJob(job);
                 Assert.Equal(ErrorCode.ErrorOK, engine.Run(job));
                 Assert.Equal(2, job.JobStatus.SucceededCount);
@@ -90,7 +78,7 @@ namespace BackItUp.Tests
                     TestEnvironment.WriteFile(right, "b.txt", "right b", Newer);
                     TestEnvironment.WriteFile(left, "leftonly.txt", "left only");
                     TestEnvironment.WriteFile(right, Path.Combine("sub", "rightonly.txt"), "right only");
-                    SyncJob job = NewSyncJob(left, right, SyncType.SyncBothSide, mode);
+                    SyncJob job = TestEnvironment.NewSyncJob(left, right, SyncType.SyncBothSide, mode);
                     engine.Jobs.AddSyncJob(job);
 
                     Assert.Equal(ErrorCode.ErrorOK, engine.Run(job));
@@ -118,7 +106,7 @@ namespace BackItUp.Tests
             TestEnvironment.WriteFile(right, "rightonly.txt", "right only");
             using (var engine = new EngineSession())
             {
-                SyncJob job = NewSyncJob(left, right, SyncType.RightToLeft, SyncMode.AlwaysOverwrite);
+                SyncJob job = TestEnvironment.NewSyncJob(left, right, SyncType.RightToLeft, SyncMode.AlwaysOverwrite);
                 engine.Jobs.AddSyncJob(job);
                 Assert.Equal(ErrorCode.ErrorOK, engine.Run(job));
                 Assert.Equal("right a", Read(left, "a.txt"));
@@ -140,7 +128,7 @@ namespace BackItUp.Tests
             TestEnvironment.WriteFile(slave, Path.Combine("staledir", "deeper", "x.txt"), "stale");
             using (var engine = new EngineSession())
             {
-                SyncJob job = NewSyncJob(master, slave, SyncType.MasterSlave, SyncMode.OverwriteIfNewer);
+                SyncJob job = TestEnvironment.NewSyncJob(master, slave, SyncType.MasterSlave, SyncMode.OverwriteIfNewer);
                 engine.Jobs.AddSyncJob(job);
                 Assert.Equal(ErrorCode.ErrorOK, engine.Run(job));
                 Assert.Equal("master a", Read(slave, "a.txt"));
@@ -160,11 +148,11 @@ namespace BackItUp.Tests
             TestEnvironment.WriteFile(left, "a.txt", "a");
             using (var engine = new EngineSession())
             {
-                SyncJob missing = NewSyncJob(left, Path.Combine(right, "gone"), SyncType.LeftToRight, SyncMode.OverwriteIfNewer);
+                SyncJob missing = TestEnvironment.NewSyncJob(left, Path.Combine(right, "gone"), SyncType.LeftToRight, SyncMode.OverwriteIfNewer);
                 engine.Jobs.AddSyncJob(missing);
                 Assert.Equal(ErrorCode.ESyncPathIsNotFound, engine.Run(missing));
 
-                SyncJob continuous = NewSyncJob(left, right, SyncType.LeftToRight, SyncMode.OverwriteIfNewer);
+                SyncJob continuous = TestEnvironment.NewSyncJob(left, right, SyncType.LeftToRight, SyncMode.OverwriteIfNewer);
                 continuous.JobScheduleOption.ScheduleType = JobScheduleType.Continuously;
                 engine.Jobs.AddSyncJob(continuous);
                 Assert.Equal(ErrorCode.NotLogin, engine.Run(continuous));
@@ -186,10 +174,10 @@ namespace BackItUp.Tests
             using (var engine = new EngineSession(supportScheduleBackup: true))
             {
                 engine.SignInCloud("sync@example.org", "secret", paid: true);
-                SyncJob continuous = NewSyncJob(master, slave, SyncType.MasterSlave, SyncMode.OverwriteIfNewer);
+                SyncJob continuous = TestEnvironment.NewSyncJob(master, slave, SyncType.MasterSlave, SyncMode.OverwriteIfNewer);
                 continuous.JobScheduleOption.ScheduleType = JobScheduleType.Continuously;
                 engine.Jobs.AddSyncJob(continuous);
-                SyncJob daily = NewSyncJob(left, right, SyncType.LeftToRight, SyncMode.OverwriteIfNewer);
+                SyncJob daily = TestEnvironment.NewSyncJob(left, right, SyncType.LeftToRight, SyncMode.OverwriteIfNewer);
                 daily.JobScheduleOption.ScheduleType = JobScheduleType.Daily;
                 daily.JobScheduleOption.Daily.StartTime = DateTime.Now.AddMinutes(-1);
                 engine.Jobs.AddSyncJob(daily);

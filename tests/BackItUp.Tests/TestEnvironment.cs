@@ -41,6 +41,27 @@ namespace BackItUp.Tests
             return path;
         }
 
+        /// <summary>A backup job of the given name and target kind over one source folder.</summary>
+        public static BackupJob NewBackupJob(string name, JobTarget target, string source)
+        {
+            var job = (BackupJob)Job.CreateNewJob(JobType.Backup);
+            job.JobName = name;
+            job.JobTarget = target;
+            job.SourceList.Add(new BackupSource { SourcePath = source });
+            return job;
+        }
+
+        public static SyncJob NewSyncJob(string left, string right, SyncType type, SyncMode mode)
+        {
+            var job = (SyncJob)Job.CreateNewJob(JobType.Sync);
+            job.JobName = "sync " + type + " " + mode;
+            job.LeftPath = left;
+            job.RightPath = right;
+            job.SyncOption.SyncType = type;
+            job.SyncOption.SyncMode = mode;
+            return job;
+        }
+
         /// <summary>Waits up to 30 seconds for the condition; false when it never held.</summary>
         public static bool WaitUntil(Func<bool> condition)
         {

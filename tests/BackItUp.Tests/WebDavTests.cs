@@ -154,13 +154,10 @@ namespace BackItUp.Tests
 
         private BackupJob NewBackupJob(string source, OnlineServiceInfo account)
         {
-            var job = (BackupJob)Job.CreateNewJob(JobType.Backup);
-            job.JobName = "webdav";
-            job.JobTarget = JobTarget.Online;
+            BackupJob job = TestEnvironment.NewBackupJob("webdav", JobTarget.Online, source);
             job.ExtendJobTarget.ServiceProtocol = ServiceProtocol.WebDav;
             job.ExtendJobTarget.OnlineTarget = OnlineTarget.WebDav_Custom;
             job.ExtendJobTarget.OnlineServiceInfo = account;
-            job.SourceList.Add(new BackupSource { SourcePath = source });
             return job;
         }
 
