@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BackItUp.OnlineService;
 using NorveTor;
 using NorveTor.Cloud;
@@ -56,6 +57,11 @@ namespace BackItUp.Tests
             {
                 dataRoot = engine.DataRoot;
                 engine.SignInCloud(Email, Password, false);
+                // Signed in, but user and plan not fetched (as after a failed refresh): the check
+                // before a job fetches them.
+                IUserService users = DataManager.MyCloudInstance.CloudService.UserService;
+                users.GetType().GetMethod("Clear", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(users, null);
+                Assert.True(DataManager.MyCloudInstance.CheckAndRefreshSubscriptionSyncMode());
                 engine.Jobs.AddBackupJob(job);
                 Assert.Equal(ErrorCode.ErrorOK, engine.Run(job));
                 Assert.Equal(14, job.CloudUser.UsedSpace);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using NorveTor.Core;
+using NorveTor.Error;
 using NorveTor.Models;
 using Utilities.Common;
 using Xunit;
@@ -75,6 +76,8 @@ namespace BackItUp.Tests
                 Assert.False(File.Exists(jobFile) || File.Exists(errorFile));
                 Assert.Null(JobSetting.Load(job.JobID));
                 Assert.Empty(engine.Jobs.BackupJobList);
+                // A deleted job is never saved again, so adding it back fails.
+                Assert.Equal(ErrorCode.Failed, engine.Jobs.AddBackupJob(job));
             }
         }
     }

@@ -40,6 +40,9 @@ namespace NorveTor.Cloud
         private bool _isBusy;
         private bool _isSignedIn;
         private CachedAccountInfo _cachedAccountInfo;
+        // Serialises the checks apart from Save's lock(this), which the subscription callback
+        // takes while a check waits for it.
+        private readonly object _checkLock = new object();
 
         public CloudStorageProvider CloudProvider
         {
@@ -240,7 +243,7 @@ namespace NorveTor.Cloud
             LogManager.DefaultLogger.Debug("MyCloud , >>CheckAndRefreshSubscriptionSyncMode Start");
             bool ret = false;
 
-            lock (this)
+            lock (_checkLock)
             {
                 if (_cloudService.IsAuthorized)
                 {

@@ -6,17 +6,13 @@ namespace NorveTor.Core
 {
     public class SortByLastBackedupTimeAscending : IComparer<Job>
     {
-        /// <summary>
-        /// This orders by CreatedTime, exactly like SortByCreatedTimeAscending, not by last backup
-        /// time.
-        /// </summary>
         public int Compare(Job x, Job y)
         {
-            if (x.CreatedTime > y.CreatedTime)
+            if (x.LastRunTime > y.LastRunTime)
             {
                 return 1;
             }
-            if (x.CreatedTime < y.CreatedTime)
+            if (x.LastRunTime < y.LastRunTime)
             {
                 return -1;
             }

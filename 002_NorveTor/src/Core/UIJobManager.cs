@@ -354,8 +354,8 @@ namespace NorveTor.Core
 
         public ErrorCode AddBackupJob(BackupJob bkJob)
         {
-            // The job is added to the list and core only when the save succeeds, but ErrorOK is
-            // returned either way, so callers cannot tell a failed save from this result.
+            // The job is added to the list and core only when the save succeeds; a failed save
+            // returns Failed.
             if (SaveJob(bkJob) == true)
             {
                 _backupJobList.Add(bkJob);
@@ -378,6 +378,10 @@ namespace NorveTor.Core
                 {
                     this.JobListModified(this, new JobListModifiedEventArgs(JobListModifiedEventArgs.ModifyType.Add, bkJob.JobID) { AttachedJob = bkJob });
                 }
+            }
+            else
+            {
+                return ErrorCode.Failed;
             }
 
             return ErrorCode.ErrorOK;
@@ -459,6 +463,10 @@ namespace NorveTor.Core
                     this.JobListModified(this, new JobListModifiedEventArgs(JobListModifiedEventArgs.ModifyType.Add, syncJob.JobID) { AttachedJob = syncJob });
                 }
             }
+            else
+            {
+                return ErrorCode.Failed;
+            }
 
             return ErrorCode.ErrorOK;
         }
@@ -478,6 +486,10 @@ namespace NorveTor.Core
                 {
                     this.JobListModified(this, new JobListModifiedEventArgs(JobListModifiedEventArgs.ModifyType.Add, mbJob.JobID) { AttachedJob = mbJob });
                 }
+            }
+            else
+            {
+                return ErrorCode.Failed;
             }
 
             return ErrorCode.ErrorOK;

@@ -42,8 +42,6 @@ namespace NorveTor.Migration
             INBCollection destCollection = (NBCollection)Activator.CreateInstance(NBEngineLib.ComObject.GetTypeFromCLSID(new Guid("E2C2C754-98C1-4CAB-9C12-5D2DC26885B2")));
             IEnumerator<TSource> enumerable = enumerableSource.GetEnumerator();
 
-            // Reset may throw for iterator-based enumerables, which do not support it.
-            enumerable.Reset();
             // With no converter, source items are added unchanged, so TDest is ignored.
             if (null == converter)
             {

@@ -367,17 +367,17 @@ namespace NorveTor.Transfer
                     Action<CloudServiceWithDataEventArgs<ChildrenParameters>> cb = (e) =>
                     {
                         eArgs = e;
+                        // The next-page entry is saved before the loop is woken to read it; a
+                        // null entry marks the last page.
+                        if (e.IsSucceeded && e.Data != null)
+                        {
+                            nextPage = e.Data.NextPagingEntry;
+                        }
                         try
                         {
                             childernWaiter.Set();
                         }
                         catch (ObjectDisposedException) { }
-                        // The next-page entry is saved before the loop reads it; a null entry
-                        // marks the last page.
-                        if (e.IsSucceeded && e.Data != null)
-                        {
-                            nextPage = e.Data.NextPagingEntry;
-                        }
                     };
                     folder.GetChildrenAsync(cb, nextPage);
                     while (!IsStopped && !childernWaiter.WaitOne(sleepTime)) ;

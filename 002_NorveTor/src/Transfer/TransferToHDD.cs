@@ -331,9 +331,12 @@ namespace NorveTor.Transfer
                             remainingItem--;
                             // Refills before the engine runs dry. For example, with 1000 queued,
                             // the next batch is added at the 981st finished item.
-                            if (!isAllItemsInserted && remainingItem < 20)
+                            if (!isAllItemsInserted && remainingItem < 20 && !InsertItemToHDDBackupNative())
                             {
-                                InsertItemToHDDBackupNative();
+                                // A batch that cannot be queued fails the run instead of leaving
+                                // the engine waiting for more input.
+                                _lastError = ErrorCode.UnknownError;
+                                Stop();
                             }
 
                         }
@@ -392,9 +395,12 @@ namespace NorveTor.Transfer
 
                             
                             remainingItem--;
-                            if (!isAllItemsInserted && remainingItem < 20)
+                            if (!isAllItemsInserted && remainingItem < 20 && !InsertItemToHDDBackupNative())
                             {
-                                InsertItemToHDDBackupNative();
+                                // A batch that cannot be queued fails the run instead of leaving
+                                // the engine waiting for more input.
+                                _lastError = ErrorCode.UnknownError;
+                                Stop();
                             }
 
                         }
@@ -414,8 +420,8 @@ namespace NorveTor.Transfer
                             NativeUndo();
                         }
 
-                        // A database error recorded during the run adds its message to the final
-                        // result.
+                        // An error recorded during the run (a database error with its message, or
+                        // a batch that could not be queued) replaces the final result.
                         if (_lastError != 0)
                         {
                             result.ErrCode = _lastError;
